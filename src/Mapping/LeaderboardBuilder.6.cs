@@ -1,5 +1,4 @@
 using System.Linq;
-using DorriVio.Core;
 using DorriVio.Packets;
 using SimHub.Plugins;
 
@@ -362,15 +361,15 @@ namespace DorriVio.Mapping
             return true;
         }
 
-        private static LeaderboardBuilder HoldBuilder(out LeaderboardPacket pkt, out CarInput[] cars, bool player)
+        private static LeaderboardBuilder HoldBuilder(out LeaderboardPacket pkt, out CarInput[] cars, bool isStoppingLap)
         {
             var b = new LeaderboardBuilder { CountPitStops = true };
             b.RestartPitStopCount(true);
             pkt = new LeaderboardPacket();
-            // Five completed laps. player sets IsPlayer, so the same scripts can run against both
-            // a player car and a non-player car.
+            // Five completed laps. isStoppingLap sets IsPlayer, so the same scripts can run against
+            // both a player car and a non-player car.
             cars = new[] { MakeCar("T", "1", "A", "#FF0000", 1, 5, null, 90000, null) };
-            cars[0].IsPlayer = player;
+            cars[0].IsPlayer = isStoppingLap;
             return b;
         }
     }

@@ -28,10 +28,10 @@ namespace DorriVio.Mapping
 			HoldSeg(seq, b, cs, pkt, 0, ref t, 2, 3, 0.200f, 0.000f, LmuPitState.Stopped);
 			HoldSeg(seq, b, cs, pkt, 0, ref t, 3, 1, 0.2003f, 0.000f, LmuPitState.Stopped);
 			HoldSeg(seq, b, cs, pkt, 0, ref t, 3, 3, 0.2003f, 0.000f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 3, 2, 0.2003f, 0.000f, LmuPitState.Moving);
+			HoldSeg(seq, b, cs, pkt, 0, ref t, 3, 2, 0.2003f, 0.000f, LmuPitState.Exiting);
 			HoldSeg(seq, b, cs, pkt, 0, ref t, 3, 2, 0.2003f, 0.000f, LmuPitState.Stopped);
 			// A raw state of 3 does not re-arm the visit. Neither a later STOPPED nor a STOPPED
-			// after Moving brings the car back from X to I.
+			// after Exiting brings the car back from X to I.
 			if (!HoldExpect("raw in, then STOPPED and movement, no re-arming in the visit",
 				seq.ToString(), "IIIXXXXXXXX"))
 				return false;
@@ -118,7 +118,7 @@ namespace DorriVio.Mapping
 			t = 0;
 			seq.Clear();
 			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 6, 0.200f, 0.0005f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 4, 0.20259f, 0.00009f, LmuPitState.Moving);
+			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 4, 0.20259f, 0.00009f, LmuPitState.Exiting);
 			if (!HoldExpect("STOPPED follows a rolling car, REST leaving STOPPED freezes it",
 				seq.ToString(), "IIIIIIIIXX"))
 				return false;
@@ -140,7 +140,7 @@ namespace DorriVio.Mapping
 			HoldSeg(seq, b, cs, pkt, 0, ref t, 0, 5, 0.100f, 0.000f, null);
 			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 20, 0.200f, 0.0020f, null);
 			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 3, 0.240f, 0.0020f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 20, 0.246f, 0.0020f, LmuPitState.Moving);
+			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 20, 0.246f, 0.0020f, LmuPitState.Exiting);
 			HoldSeg(seq, b, cs, pkt, 0, ref t, 0, 30, 0.300f, 0.000f, null);
 			// A STOPPED run of only 3 ticks while rolling counts no stop, so PitCount must stay 0.
 			if (!HoldExpect("drive-through with a fugitive STOPPED", seq.ToString(),
@@ -158,7 +158,7 @@ namespace DorriVio.Mapping
 				HoldSeg(seq, b, cs, pkt, 0, ref t, 0, 5, 0.100f, 0.000f, null);
 				HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 20, 0.200f, 0.0020f, null);
 				HoldSeg(seq, b, cs, pkt, 0, ref t, 1, streak, 0.240f, 0.0020f, LmuPitState.Stopped);
-				HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 20, 0.240f + 0.0020f * streak, 0.0020f, LmuPitState.Moving);
+				HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 20, 0.240f + 0.0020f * streak, 0.0020f, LmuPitState.Exiting);
 				HoldSeg(seq, b, cs, pkt, 0, ref t, 0, 30, 0.300f, 0.000f, null);
 				if (!HoldExpect("rolling car, STOPPED for " + streak + " ticks", seq.ToString(),
 					Repeat('O', 5) + Repeat('N', 20) + Repeat('I', streak) + Repeat('X', 20) + Repeat('O', 30))
@@ -176,7 +176,7 @@ namespace DorriVio.Mapping
 			HoldSeg(seq, b, cs, pkt, 0, ref t, 0, 5, 0.100f, 0.000f, null);
 			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 10, 0.195f, 0.0005f, null);
 			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 25, 0.200f, 0.000f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 5, 0.20009f, 0.00009f, LmuPitState.Moving);
+			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 5, 0.20009f, 0.00009f, LmuPitState.Exiting);
 			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 10, 0.201f, 0.0020f, LmuPitState.None);
 			HoldSeg(seq, b, cs, pkt, 0, ref t, 0, 30, 0.300f, 0.000f, null);
 			// A 25-tick STOPPED stop counts once even though SimHub never reports a pit-box state
@@ -203,7 +203,7 @@ namespace DorriVio.Mapping
 						i < stoppedFrom[r] ? (LmuPitState?)null : LmuPitState.Stopped, ref t));
 				seq.Append(HoldReal(b, cs, pkt, 0, HoldRealAState, HoldRealAPos, ref t, LmuPitState.Stopped, NoBest, null));
 				HoldSeg(seq, b, cs, pkt, 0, ref t, 2, 124, 0.085180715f, 0f, LmuPitState.Stopped);
-				seq.Append(HoldReal(b, cs, pkt, 0, HoldRealBState, HoldRealBPos, ref t, LmuPitState.Stopped, 36, LmuPitState.Moving));
+				seq.Append(HoldReal(b, cs, pkt, 0, HoldRealBState, HoldRealBPos, ref t, LmuPitState.Stopped, 36, LmuPitState.Exiting));
 				// The expected length adds up the ticks fed in: the C ticks (states.Length), then
 				// 39, 124 and 51 more for the A segment, the held segment and the B segment. Only
 				// the 13 ticks at the end are X. Ticks before stoppedFrom[r] stay N because they
@@ -220,12 +220,12 @@ namespace DorriVio.Mapping
 			HoldSeg(seq, b, cs, pkt, 0, ref t, 2, 2, 0.400f, 0.000f, LmuPitState.None);
 			// seq is not cleared before the next builder, so the check at 211 covers both
 			// builders. "IIX" comes from this one, then "NNNNN" from the next.
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 3, 1, 0.500f, 0.000f, LmuPitState.Idle);
+			HoldSeg(seq, b, cs, pkt, 0, ref t, 3, 1, 0.500f, 0.000f, LmuPitState.Unknown);
 
 			b = HoldBuilder(out pkt, out cs, false);
 			t = 0;
 			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 3, 0.400f, 0.000f, LmuPitState.None);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 2, 0.400f, 0.000f, LmuPitState.Idle);
+			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 2, 0.400f, 0.000f, LmuPitState.Unknown);
 			// The expected string holds both runs: IIX from the 201 builder, NNNNN from the 207
 			// builder.
 			if (!HoldExpect("NONE with the raw in, unknown name", seq.ToString(),

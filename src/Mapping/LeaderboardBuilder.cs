@@ -447,7 +447,6 @@ namespace DorriVio.Mapping
         }
 
         internal bool IsRaceSession { get; set; }
-        internal bool CountPitStops { get; set; }
         internal int? PlayerPosClass { get; private set; }
         internal int? PlayerClassCarCount { get; private set; }
 

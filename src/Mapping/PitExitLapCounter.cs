@@ -156,7 +156,7 @@ namespace DorriVio.Mapping
             _prevTp[idx] = tp;
             _lastGame[idx] = gameLaps;
             _seenTick[idx] = _tick;
-            distance = _laps[idx] + tp;
+            distance = _laps[idx] + (double)tp;
             return true;
         }
     }

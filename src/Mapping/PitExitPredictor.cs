@@ -1530,7 +1530,7 @@ namespace DorriVio.Mapping
         private static bool SelfTestLapCounter()
         {
             var c = new PitExitLapCounter();
-            double d;
+            double d = double.NaN;
 
             foreach (float tp in new[] { 0.95f, 0.02f, 0.2f, 0.4f, 0.6f, 0.8f, 0.97f, 0.03f })
                 c.Observe(1, 0, tp, true, false, out d);

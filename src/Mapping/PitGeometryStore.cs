@@ -414,6 +414,9 @@ namespace DorriVio.Mapping
 
         internal sealed class Lane
         {
+            public const int PerKmBinCount = 1000;
+            public const int FixedPointCount = DorriVio.Packets.TrackMapPacket.PitLanePointCount;
+            public const int WorldFloatCount = DorriVio.Packets.TrackMapPacket.PitLaneFloatCount;
             public readonly float From;
             public readonly float To;
             public readonly double[] World;

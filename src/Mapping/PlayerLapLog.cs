@@ -216,24 +216,24 @@ namespace DorriVio.Mapping
 
         public void Update(
             double nowS,
-            int completedLaps,
-            float fuelL,
+            int completed,
+            float fuel,
             bool inPit,
-            float? speedKmh,
+            float? speed,
             double lastLapS,
             bool isRace,
             bool paused,
-            int? lapCurrent,
+            int? lap,
             float? trackPos,
-            int? statusTimeLeftS)
+            int? timeLeftS)
         {
-            UpdateTimeLeft(nowS, statusTimeLeftS);
+            UpdateTimeLeft(nowS, timeLeftS);
 
             if (!_started)
             {
                 _started = true;
                 _prevNowS = nowS;
-                _prevCompleted = completedLaps;
+                _prevCompleted = completed;
                 _prevInPit = inPit;
                 _prevLastLapS = lastLapS;
                 // Set to negative infinity so that, until lastLapTime changes once, nowS minus
@@ -242,13 +242,13 @@ namespace DorriVio.Mapping
                 // The start window opens only after a real restart (second or later Reset) and
                 // with no completed laps. On the initial load the car may already be mid-stint, so
                 // the stint stays unknown.
-                _startWindowOpen = _sessionStartSeen && completedLaps <= 0;
+                _startWindowOpen = _sessionStartSeen && completed <= 0;
                 ApplyStartWindow(inPit);
                 PublishStint();
                 // dt is 0 on the first tick, so the pit timer can arm when already stopped but
                 // accumulates nothing.
-                UpdatePitStopElapsed(0.0, inPit, paused, speedKmh);
-                UpdatePosition(nowS, lapCurrent, trackPos);
+                UpdatePitStopElapsed(0.0, inPit, paused, speed);
+                UpdatePosition(nowS, lap, trackPos);
                 return;
             }
 
@@ -271,13 +271,13 @@ namespace DorriVio.Mapping
 
             // The pit timer runs before the stint logic and takes the same dt, so both freeze over
             // the same gaps.
-            UpdatePitStopElapsed(dt, inPit, paused, speedKmh);
+            UpdatePitStopElapsed(dt, inPit, paused, speed);
 
             // Tiempo parado en boxes; se congela en pausa.
             if (inPit && !paused)
             {
                 // A missing speed counts as moving and resets the stationary time.
-                if (speedKmh.HasValue && speedKmh.Value < StopSpeedKmh)
+                if (speed.HasValue && speed.Value < StopSpeedKmh)
                 {
                     _stationaryS += dt;
                     if (_stationaryS >= StopMinS)
@@ -333,27 +333,27 @@ namespace DorriVio.Mapping
             {
                 // Vuelta en boxes o sin combustible: descartada hasta el
                 // siguiente cierre.
-                if (inPit || fuelL <= 0f)
+                if (inPit || fuel <= 0f)
                 {
                     _lapDiscarded = true;
                 }
                 // Subida de combustible (repostaje).
-                if (fuelL < _lapFuelMin)
+                if (fuel < _lapFuelMin)
                 {
-                    _lapFuelMin = fuelL;
+                    _lapFuelMin = fuel;
                 }
-                else if (fuelL > _lapFuelMin + RefuelThresholdL)
+                else if (fuel > _lapFuelMin + RefuelThresholdL)
                 {
                     _lapDiscarded = true;
                 }
             }
 
-            int delta = completedLaps - _prevCompleted;
+            int delta = completed - _prevCompleted;
             // Any change of completed laps, including a rewind or a jump of several laps, closes
             // the start window and re-marks the lap.
             if (delta != 0)
             {
-                _prevCompleted = completedLaps;
+                _prevCompleted = completed;
                 _startWindowOpen = false;
 
                 // Solo un avance de una vuelta cierra la vuelta; otros saltos
@@ -361,7 +361,7 @@ namespace DorriVio.Mapping
                 if (delta == 1)
                 {
                     // Cuenta atrás en el cruce de meta.
-                    RecordTimeLeftAtLine(completedLaps);
+                    RecordTimeLeftAtLine(completed);
 
                     // La vuelta de stint avanza también sin marca; el consumo
                     // por vuelta exige marca.
@@ -369,21 +369,21 @@ namespace DorriVio.Mapping
 
                     if (_hasMark)
                     {
-                        CloseLap(nowS, completedLaps, fuelL, lastLapS, isRace);
+                        CloseLap(nowS, completed, fuel, lastLapS, isRace);
                     }
                 }
 
                 // Every lap change starts a new mark from the current fuel, so the next close
                 // measures fuel only from here.
                 _hasMark = true;
-                _markFuel = fuelL;
-                _lapFuelMin = fuelL;
+                _markFuel = fuel;
+                _lapFuelMin = fuel;
                 // A lap that starts in the pits or with no fuel is discarded from its first tick.
-                _lapDiscarded = inPit || fuelL <= 0f;
+                _lapDiscarded = inPit || fuel <= 0f;
             }
 
             PublishStint();
-            UpdatePosition(nowS, lapCurrent, trackPos);
+            UpdatePosition(nowS, lap, trackPos);
         }
 
         private void CloseLap(double nowS, int completedLaps, float fuelL, double lastLapS, bool isRace)

@@ -108,23 +108,23 @@ namespace DorriVio.Mapping.Adapters
                         var c = clouds.Value;
                         // Thresholds are checked from brightest down, so 1.2 falls into cloudy and
                         // anything under 0.5 counts as night.
-                        if (c >= 1.5) condition = StatusPacket.WeatherCondition.CLEAR;
-                        else if (c >= 1.0) condition = StatusPacket.WeatherCondition.CLOUDY;
-                        else if (c >= 0.5) condition = StatusPacket.WeatherCondition.DARK;
-                        else condition = StatusPacket.WeatherCondition.NIGHT;
+                        if (c >= 1.5) condition = Protocol.WeatherCondition.Clear;
+                        else if (c >= 1.0) condition = Protocol.WeatherCondition.Cloudy;
+                        else if (c >= 0.5) condition = Protocol.WeatherCondition.Overcast;
+                        else condition = Protocol.WeatherCondition.Overcast;
                     }
                 }
-                else if (r > 0.7) condition = StatusPacket.WeatherCondition.HEAVY_RAIN;
-                else if (r > 0.3) condition = StatusPacket.WeatherCondition.LIGHT_RAIN;
-                else condition = StatusPacket.WeatherCondition.DRIZZLE;
+                else if (r > 0.7) condition = Protocol.WeatherCondition.HeavyRain;
+                else if (r > 0.3) condition = Protocol.WeatherCondition.LightRain;
+                else condition = Protocol.WeatherCondition.LightRain;
 
                 // Track bands use strict less-than, so exactly 0.3 is wet while the condition
                 // calls it drizzle, and exactly 0.7 is flooded while the condition calls it light
                 // rain.
-                if (r <= 0) trackState = StatusPacket.WeatherTrackStatus.DRY;
-                else if (r < 0.3) trackState = StatusPacket.WeatherTrackStatus.DAMP;
-                else if (r < 0.7) trackState = StatusPacket.WeatherTrackStatus.WET;
-                else trackState = StatusPacket.WeatherTrackStatus.FLOODED;
+                if (r <= 0) trackState = Protocol.TrackState.Dry;
+                else if (r < 0.3) trackState = Protocol.TrackState.Damp;
+                else if (r < 0.7) trackState = Protocol.TrackState.Wet;
+                else trackState = Protocol.TrackState.Flooded;
             }
 
             var windSpeedMs = RawProps.RawDouble(pm, WindSpeed);
@@ -180,13 +180,13 @@ namespace DorriVio.Mapping.Adapters
             _cachedTyreCompound = raw.ToUpperInvariant();
             // Classificação por substring: "Slick" -> seco; "Pluie"/"Wet"/"Rain" -> chuva.
             if (raw.IndexOf("slick", StringComparison.OrdinalIgnoreCase) >= 0)
-                _cachedTyreType = WireTypes.TyreType.DRY;
+                _cachedTyreType = Protocol.TyreType.Dry;
             else if (raw.IndexOf("pluie", StringComparison.OrdinalIgnoreCase) >= 0
                      || raw.IndexOf("wet", StringComparison.OrdinalIgnoreCase) >= 0
                      || raw.IndexOf("rain", StringComparison.OrdinalIgnoreCase) >= 0)
-                _cachedTyreType = WireTypes.TyreType.WET;
+                _cachedTyreType = Protocol.TyreType.Wet;
             else
-                _cachedTyreType = WireTypes.TyreType.UNKNOWN;
+                _cachedTyreType = Protocol.TyreType.Unknown;
         }
     }
 }
