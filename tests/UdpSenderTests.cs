@@ -86,14 +86,7 @@ namespace DorriVio.Tests
             _listener = new HelloListener(helloPort, _registry);
             _listener.Start();
 
-            var hello = new MsgPackWriter();
-            hello.WriteMapHeader(2);
-            hello.WriteInt(2); hello.WriteString("Tab A");
-            hello.WriteInt(3); hello.WriteInt(TabletPort);
-            var datagram = new byte[PacketHeader.Size + hello.Length];
-            PacketHeader.Write(datagram, Protocol.PacketType.Hello, 0);
-            Array.Copy(hello.Buffer, 0, datagram, PacketHeader.Size, hello.Length);
-            _tablet.Send(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, helloPort));
+            SendHello(helloPort, TabletPort);
             for (int i = 0; i < 100 && _registry.Count == 0; i++) Thread.Sleep(20);
             Assert.Equal("Tab A", _registry.Snapshot().Single().DeviceName);
 
@@ -126,6 +119,44 @@ namespace DorriVio.Tests
                 got[frame[5]] = frame;
             }
             foreach (var pair in bodies) AssertFrame(got[pair.Key], pair.Key, pair.Value);
+        }
+
+        private void SendHello(int helloPort, int listenPort, byte version = 1, byte type = Protocol.PacketType.Hello)
+        {
+            var hello = new MsgPackWriter();
+            hello.WriteMapHeader(2);
+            hello.WriteInt(2); hello.WriteString("Tab A");
+            hello.WriteInt(3); hello.WriteInt(listenPort);
+            var datagram = new byte[PacketHeader.Size + hello.Length];
+            PacketHeader.Write(datagram, type, 0);
+            datagram[4] = version;
+            Array.Copy(hello.Buffer, 0, datagram, PacketHeader.Size, hello.Length);
+            _tablet.Send(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, helloPort));
+        }
+
+        [Fact]
+        public void HelloFromANewerProtocolAnotherTypeOrWithoutPortIsIgnored_AndAStaleTabletIsPruned()
+        {
+            int helloPort = FreePort();
+            _listener = new HelloListener(helloPort, _registry);
+            _listener.Start();
+            SendHello(helloPort, TabletPort, version: 2);
+            SendHello(helloPort, TabletPort, type: Protocol.PacketType.Status);
+            SendHello(helloPort, 0);
+            SendHello(helloPort, TabletPort);
+            for (int i = 0; i < 100 && _registry.Count == 0; i++) Thread.Sleep(20);
+            Assert.Equal(1, _registry.Count);
+            Assert.Equal(1, _registry.JoinGeneration);
+
+            // A repeated Hello is no new join; one after a prune is.
+            SendHello(helloPort, TabletPort);
+            for (int i = 0; i < 100 && _registry.Version < 2; i++) Thread.Sleep(20);
+            Assert.Equal(1, _registry.JoinGeneration);
+            _registry.Prune(TimeSpan.Zero);
+            Assert.Equal(0, _registry.Count);
+            SendHello(helloPort, TabletPort);
+            for (int i = 0; i < 100 && _registry.Count == 0; i++) Thread.Sleep(20);
+            Assert.Equal(2, _registry.JoinGeneration);
         }
 
         [Fact]
