@@ -81,13 +81,13 @@ namespace SimHub.Plugins
     }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class PluginNameAttribute : Attribute { public PluginNameAttribute(string name) { Name = name; } public string Name { get; } }
+    public sealed class PluginNameAttribute : Attribute { public PluginNameAttribute(string name) { } }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class PluginDescriptionAttribute : Attribute { public PluginDescriptionAttribute(string description) { Description = description; } public string Description { get; } }
+    public sealed class PluginDescriptionAttribute : Attribute { public PluginDescriptionAttribute(string description) { } }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class PluginAuthorAttribute : Attribute { public PluginAuthorAttribute(string author) { Author = author; } public string Author { get; } }
+    public sealed class PluginAuthorAttribute : Attribute { public PluginAuthorAttribute(string author) { } }
 
     public static class PluginExtensions
     {
