@@ -49,7 +49,7 @@ public class LeaderboardTests
         nd.Opponents[0].CarClassColor = "#00ff00";
         nd.Opponents[1].CarClassColor = "0x800000ff";
         var cars = new CarInput[64];
-        int n = BuildCarInputs(nd, cars);
+        int n = GameDataMapper.BuildCarInputs(nd, cars);
         var builder = new LeaderboardBuilder();
         var board = new LeaderboardPacket();
         builder.BuildLeaderboard(cars, n, board, 1000);

@@ -481,6 +481,72 @@ namespace DorriVio.Mapping
             }
         }
 
+        internal static int BuildCarInputs(StatusDataBase nd, CarInput[] scratch)
+        {
+            if (nd == null || nd.Opponents == null)
+            {
+                return 0;
+            }
+            var opponents = nd.Opponents;
+            int count = opponents.Count;
+            int n = 0;
+            var player = FindPlayer(nd);
+            for (int i = 0; i < count && n < scratch.Length; i++)
+            {
+                var opp = opponents[i];
+                if (opp == null)
+                {
+                    continue;
+                }
+                string key = LeaderboardBuilder.CarKeyFor(opp.Id, opp.CarNumber);
+                if (key == null)
+                {
+                    continue;
+                }
+                CarInput ci = default(CarInput);
+                ci.Id = key;
+                ci.CarNumber = opp.CarNumber;
+                ci.ClassKey = LeaderboardBuilder.ClassKeyFor(opp.CarClassID, opp.CarClass);
+                ci.ClassColorRaw = opp.CarClassColor;
+                ci.CarClassRaw = opp.CarClass;
+                ci.Position = opp.Position;
+                // CurrentLap counts the lap in progress, so completed laps are one less, clamped
+                // at zero. Example: CurrentLap 5 gives 4 laps.
+                ci.Laps = opp.CurrentLap.HasValue ? Math.Max(0, opp.CurrentLap.Value - 1) : 0;
+                ci.LapCurrent = opp.CurrentLap;
+                ci.PitEnterAtLap = opp.PitEnterAtLap;
+                ci.GapToLeaderS = opp.GaptoLeader;
+                ci.GapToPlayerS = opp.GaptoPlayer;
+                ci.LapsToLeader = opp.LapsToLeader;
+                // A zero lap time means no time recorded and becomes null.
+                ci.BestMs = opp.BestLapTime != TimeSpan.Zero ? (int?)opp.BestLapTime.TotalMilliseconds : null;
+                ci.LastMs = opp.LastLapTime != TimeSpan.Zero ? (int?)opp.LastLapTime.TotalMilliseconds : null;
+                var s1 = opp.LastLapSectorTimes != null ? opp.LastLapSectorTimes.GetSectorSplit(1) : null;
+                var s2 = opp.LastLapSectorTimes != null ? opp.LastLapSectorTimes.GetSectorSplit(2) : null;
+                var s3 = opp.LastLapSectorTimes != null ? opp.LastLapSectorTimes.GetSectorSplit(3) : null;
+                ci.S1Ms = s1.HasValue ? (int?)s1.Value.TotalMilliseconds : null;
+                ci.S2Ms = s2.HasValue ? (int?)s2.Value.TotalMilliseconds : null;
+                ci.S3Ms = s3.HasValue ? (int?)s3.Value.TotalMilliseconds : null;
+                ci.InPit = opp.IsCarInPit;
+                ci.InPitLane = opp.IsCarInPitLane;
+                ci.StandingStill = opp.StandingStillInPitLane;
+                ci.PitCount = opp.PitCount;
+                ci.StartPosition = opp.StartPosition;
+                double? tp = opp.TrackPositionPercent;
+                // Track positions outside 0..1 are dropped as null.
+                ci.TrackPos = (tp.HasValue && tp.Value >= 0.0 && tp.Value <= 1.0) ? (float?)tp.Value : null;
+                // Only the opponent object that is the same instance as the player found by the
+                // mapper is flagged, so a second entry marked as player is not counted.
+                ci.IsPlayer = opp.IsPlayer && ReferenceEquals(opp, player);
+                ci.IsConnected = opp.IsConnected;
+                ci.CarModel = CarNameTable.ModelOf(opp) ?? opp.CarName; // ADR-0014
+                ci.ShortName = opp.ShortName;
+                ci.DriverName = opp.Name;
+                scratch[n++] = ci;
+            }
+            return n;
+        }
+
         internal static Opponent FindPlayer(StatusDataBase nd)
         {
             if (nd == null || nd.Opponents == null)
