@@ -415,7 +415,6 @@ namespace DorriVio.Net
         /// <summary>One immutable set of ports and manual IP, swapped whole by Configure.</summary>
         private sealed class Destination
         {
-            public readonly int DataPort;
             public readonly int HelloPort;
             public readonly int BroadcastPort;
             public readonly IPAddress Manual;
@@ -423,7 +422,6 @@ namespace DorriVio.Net
 
             public Destination(int dataPort, int helloPort, int broadcastPort, IPAddress manual)
             {
-                DataPort = dataPort;
                 HelloPort = helloPort;
                 BroadcastPort = broadcastPort;
                 Manual = manual;
