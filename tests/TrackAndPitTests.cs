@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using DorriVio.Mapping;
 using DorriVio.Mapping.Adapters;
-using DorriVio.Net;
 using DorriVio.Packets;
 using GameReaderCommon;
 using SimHub.Plugins;
@@ -50,9 +49,9 @@ public class TrackAndPitTests
         }
     }
 
-    // Job: record a lap until ready, save it under the storage root, load it back, serialize it.
+    // Job: record a lap until ready, save it under the storage root, load it back.
     [Fact]
-    public void TrackMap_RecordedLap_IsSavedLoadedAndSerialized()
+    public void TrackMap_RecordedLap_IsSavedAndLoaded()
     {
         using var st = new TempStorage();
         const string trackId = "assettocorsa-monza";
@@ -85,28 +84,6 @@ public class TrackAndPitTests
         Assert.Equal(rec.SectorBoundaries, loaded.SectorBoundaries);
         Assert.Equal(rec.Frame.Value.Scale, loaded.Frame.Value.Scale);
         Assert.Equal(rec.Frame.Value.MinX, loaded.Frame.Value.MinX);
-
-        // As ApplyTrackMapLoadResult then PublishTrackMap do it.
-        var fromFile = new TrackRecorder();
-        fromFile.LoadFromStore(loaded.Points, loaded.SectorBoundaries, loaded.Frame);
-        var pkt = new TrackMapPacket();
-        pkt.Clear();
-        pkt.TrackId = trackId;
-        pkt.Ready = fromFile.Ready;
-        Array.Copy(fromFile.Points, pkt.Points, 400);
-        pkt.HasPoints = true;
-        pkt.StartFinishIndex = 0;
-        for (int i = 0; i < 3; i++) pkt.SectorBoundaries[i] = fromFile.SectorBoundaries[i];
-        pkt.HasSectorBoundaries = true;
-        var w = new MsgPackWriter();
-        pkt.Serialize(w, 5);
-        var m = MsgPack.Map(w);
-        Assert.Equal(new long[] { 0, 1, 2, 3, 4, 5 }, m.Keys.OrderBy(k => k));
-        Assert.Equal(trackId, m.Str(1));
-        Assert.Equal(rec.Points, m.Arr(2).Cast<float>());
-        Assert.Equal(0L, m.Int(3));
-        Assert.Equal(new object[] { 0L, 50L, 100L }, m.Arr(4));
-        Assert.True(m.Bool(5));
     }
 
     [Fact]

@@ -143,6 +143,8 @@ namespace DorriVio.Tests
             SendHello(helloPort, TabletPort, version: 2);
             SendHello(helloPort, TabletPort, type: Protocol.PacketType.Status);
             SendHello(helloPort, 0);
+            Thread.Sleep(300);
+            Assert.Equal(0, _registry.Count);
             SendHello(helloPort, TabletPort);
             for (int i = 0; i < 100 && _registry.Count == 0; i++) Thread.Sleep(20);
             Assert.Equal(1, _registry.Count);
@@ -173,7 +175,6 @@ namespace DorriVio.Tests
 
             var frames = new[] { Receive(_tablet), Receive(_tablet), Receive(_tablet) };
             foreach (byte[] frame in frames) AssertFrame(frame, Protocol.PacketType.Command, body);
-            Assert.Equal(0, _registry.Count);
             Thread.Sleep(150);
             Assert.Equal(0, _tablet.Available);
         }

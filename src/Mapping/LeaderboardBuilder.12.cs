@@ -12,8 +12,8 @@ namespace DorriVio.Mapping
 
         /// <summary>
         /// The worst-case board of a full grid fits one datagram beside its frame header. It does
-        /// because the builder sends no finish status past FinishStatusMaxGrid cars: with key 33
-        /// on all 64 rows the board would not fit.
+        /// because the board is serialized without finish status past FinishStatusMaxGrid cars:
+        /// with key 33 on all 64 rows it would not fit. The rows keep their finish status.
         /// </summary>
         private static bool SelfTestSize()
         {
@@ -37,15 +37,24 @@ namespace DorriVio.Mapping
                 }
                 var pkt = new LeaderboardPacket();
                 new LeaderboardBuilder().BuildLeaderboard(cars, grid, pkt, 0L);
-                byte? expected = grid <= FinishStatusMaxGrid ? (byte?)3 : null;
+                w.Reset();
+                pkt.Serialize(w, 0);
+                int withStatus = w.Length;
                 for (int i = 0; i < pkt.EntryCount; i++)
                 {
-                    if (pkt.Entries[i].FinishStatus != expected)
+                    if (pkt.Entries[i].FinishStatus != 3)
                     {
-                        LogFailure("size: finish status on a grid of " + grid + " cars is " + pkt.Entries[i].FinishStatus
-                            + ", expected " + (expected.HasValue ? expected.ToString() : "none"));
+                        LogFailure("size: finish status on a grid of " + grid + " cars is " + pkt.Entries[i].FinishStatus + ", expected 3");
                         return false;
                     }
+                    pkt.Entries[i].FinishStatus = null;
+                }
+                w.Reset();
+                pkt.Serialize(w, 0);
+                if ((withStatus != w.Length) != (grid <= FinishStatusMaxGrid))
+                {
+                    LogFailure("size: key 33 on a grid of " + grid + " cars is " + (withStatus != w.Length ? "sent" : "left out"));
+                    return false;
                 }
             }
             return true;
@@ -387,7 +396,7 @@ namespace DorriVio.Mapping
                 e.GapToPlayerMs = int.MinValue;
                 e.TrackPos = 0.5f;
                 e.PitState = 3;
-                e.FinishStatus = carCount <= FinishStatusMaxGrid ? (byte?)3 : null;
+                e.FinishStatus = 3;
                 // Positions stay fixints; start rank 64 against class rank 1 is the widest gain.
                 e.Pos = i + 1;
                 e.PosClass = i / classCount + 1;

@@ -293,8 +293,7 @@ namespace DorriVio.Mapping
                 row.LastPitLap = _lastPitLapByIdx[_idxForCar[carIdx]];
                 row.PosGainClass = ResolvePosGainClass(_idxForCar[carIdx], row.PosClass);
                 row.Penalties = c.RestPenalties.HasValue ? c.RestPenalties : _penaltiesByIdx[_idxForCar[carIdx]];
-                // Past FinishStatusMaxGrid cars key 33 is left out, so a full grid still fits a datagram.
-                row.FinishStatus = count > FinishStatusMaxGrid ? null : c.RestFinishStatus.HasValue ? c.RestFinishStatus : _finishByIdx[_idxForCar[carIdx]];
+                row.FinishStatus = c.RestFinishStatus.HasValue ? c.RestFinishStatus : _finishByIdx[_idxForCar[carIdx]];
 
                 // Personal-best marker: a connected car whose best lap ties the class's fastest
                 // connected best lap.

@@ -15,15 +15,16 @@ namespace DorriVio.Net
     /// sends the frame to every destination, records it and writes the perf log.
     /// <para>
     /// Status, telemetry, leaderboard and track map are latest-wins slots: a newer body replaces
-    /// one the thread has not sent yet. Roster, test and command packets go through a bounded
-    /// queue, so none of them is replaced by the next.
+    /// one the thread has not sent yet. Roster and test packets go through a bounded queue, so
+    /// neither is replaced by the next; commands go through the repeat list, each sent again
+    /// under its one sequence number.
     /// </para>
     /// </summary>
     internal sealed class UdpSender
     {
         /// <summary>Queued frames beyond this are dropped and counted.</summary>
         private const int QueueCapacity = 64;
-        /// <summary>The discovery beacon goes out once a second while no manual IP is set.</summary>
+        /// <summary>The registry is pruned once a second, and the discovery beacon goes out as often while no manual IP is set.</summary>
         private const int DiscoveryIntervalMs = 1000;
         /// <summary>A tablet that sent no Hello for this long is removed from the registry.</summary>
         private static readonly TimeSpan ClientTimeout = TimeSpan.FromSeconds(10);
@@ -88,7 +89,13 @@ namespace DorriVio.Net
 
         public string ActiveRecordingPath
         {
-            get { lock (_recordLock) return _recorder.CurrentPath; }
+            get
+            {
+                lock (_recordLock)
+                {
+                    return _recorder.CurrentPath;
+                }
+            }
         }
 
         /// <summary>
@@ -169,18 +176,26 @@ namespace DorriVio.Net
             byte[] frame = MakeFrame(type, buf, len);
             if (frame == null || repeats <= 0) return;
             lock (_repeats)
+            {
                 _repeats.Add(new Repeat { Frame = frame, Left = repeats, SpacingMs = spacingMs, DueMs = _clock.ElapsedMilliseconds });
+            }
             _wake.Set();
         }
 
         public void StartRecording(string path)
         {
-            lock (_recordLock) _recorder.Start(path, Protocol.ProtocolVersion);
+            lock (_recordLock)
+            {
+                _recorder.Start(path, Protocol.ProtocolVersion);
+            }
         }
 
         public void StopRecording()
         {
-            lock (_recordLock) _recorder.Stop();
+            lock (_recordLock)
+            {
+                _recorder.Stop();
+            }
         }
 
         public void ConfigurePerfLog(string path)
@@ -245,11 +260,11 @@ namespace DorriVio.Net
         {
             long now = _clock.ElapsedMilliseconds;
             Destination dest = _destination;
-            if (dest.Manual == null && now >= _nextDiscoveryMs)
+            if (now >= _nextDiscoveryMs)
             {
                 _nextDiscoveryMs = now + DiscoveryIntervalMs;
                 _registry.Prune(ClientTimeout);
-                SendDiscovery(dest);
+                if (dest.Manual == null) SendDiscovery(dest);
             }
             List<IPEndPoint> targets = Targets(dest);
 
@@ -294,7 +309,9 @@ namespace DorriVio.Net
             long now = _clock.ElapsedMilliseconds;
             long wait = IdleWaitMs;
             lock (_repeats)
+            {
                 foreach (Repeat r in _repeats) wait = Math.Min(wait, r.DueMs - now);
+            }
             return (int)Math.Max(0, wait);
         }
 
@@ -354,7 +371,10 @@ namespace DorriVio.Net
             {
                 PacketHeader.Write(frame, type, _seq++);
                 Interlocked.Increment(ref _sentByType[type]);
-                lock (_recordLock) _recorder.RecordFrame(frame, len);
+                lock (_recordLock)
+                {
+                    _recorder.RecordFrame(frame, len);
+                }
             }
             UdpClient socket = _socket;
             if (socket == null) return;
@@ -390,8 +410,14 @@ namespace DorriVio.Net
                 Clients = _registry.Count,
             };
             for (int i = 0; i < _sentByType.Length; i++) c.SentByType[i] = Interlocked.Read(ref _sentByType[i]);
-            lock (_queue) c.QueueCount = _queue.Count;
-            lock (_repeats) foreach (Repeat r in _repeats) c.PendingRepeats += r.Left;
+            lock (_queue)
+            {
+                c.QueueCount = _queue.Count;
+            }
+            lock (_repeats)
+            {
+                foreach (Repeat r in _repeats) c.PendingRepeats += r.Left;
+            }
             return c;
         }
 

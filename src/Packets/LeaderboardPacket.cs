@@ -97,7 +97,9 @@ namespace DorriVio.Packets
             for (int k = 0; k < ClassCount; k++) Classes[k].Serialize(w);
             w.WriteInt(2);
             w.WriteArrayHeader(EntryCount);
-            for (int k = 0; k < EntryCount; k++) Entries[k].Serialize(w);
+            // Past FinishStatusMaxGrid cars key 33 is left out, so a full grid still fits a datagram.
+            bool withFinishStatus = EntryCount <= Mapping.LeaderboardBuilder.FinishStatusMaxGrid;
+            for (int k = 0; k < EntryCount; k++) Entries[k].Serialize(w, withFinishStatus);
 
             if (AheadIdx.HasValue) { w.WriteInt(3); w.WriteInt(AheadIdx.Value); }
             if (BehindIdx.HasValue) { w.WriteInt(4); w.WriteInt(BehindIdx.Value); }
@@ -241,7 +243,7 @@ namespace DorriVio.Packets
             /// <summary>Reset to defaults before repopulating.</summary>
             public void Clear() { Idx = 0; CarNumber = null; ClassId = 0; Laps = 0; BestMs = null; LastMs = null; S1 = null; S2 = null; S3 = null; PitState = null; GapClassMs = null; IntervalMs = null; GapToPlayerMs = null; PitCount = null; TrackPos = null; IsPlayer = false; Pos = null; PosClass = null; LapsToLeader = null; IsConnected = false; GapLeaderMs = null; PosGainClass = null; Penalties = null; LastPitLap = null; IsClassBest = false; GapAtExitMs = null; PassesWhileStopped = false; PassedWhileStopped = false; TrackGapAtExitMs = null; FinishStatus = null; }
 
-            public void Serialize(MsgPackWriter w)
+            public void Serialize(MsgPackWriter w, bool withFinishStatus = true)
             {
                 // Six keys are always written: 1, 2, 3, 8, 20 and 24. Every optional key below
                 // must be counted under the same condition used to write it.
@@ -272,7 +274,7 @@ namespace DorriVio.Packets
                 if (TrackGapAtExitMs != null) cN++;
                 // A FinishStatus of 0 counts and writes the same as null, so an in-race car sends
                 // no key 33.
-                if (EmitsFinishStatus) cN++;
+                if (withFinishStatus && EmitsFinishStatus) cN++;
 
                 w.WriteMapHeader(cN);
 
@@ -316,7 +318,7 @@ namespace DorriVio.Packets
                 if (PassesWhileStopped && !PassedWhileStopped) { w.WriteInt(31); w.WriteBool(true); }
                 if (TrackGapAtExitMs != null) { w.WriteInt(32); w.WriteInt(TrackGapAtExitMs.Value); }
                 // The ! is covered by EmitsFinishStatus, which requires HasValue.
-                if (EmitsFinishStatus) { w.WriteInt(33); w.WriteInt(FinishStatus!.Value); }
+                if (withFinishStatus && EmitsFinishStatus) { w.WriteInt(33); w.WriteInt(FinishStatus!.Value); }
                 if (PassedWhileStopped) { w.WriteInt(34); w.WriteBool(true); }
             }
         }

@@ -107,20 +107,17 @@ namespace DorriVio.Mapping.Adapters
                     {
                         var c = clouds.Value;
                         // Thresholds are checked from brightest down, so 1.2 falls into cloudy and
-                        // anything under 0.5 counts as night.
+                        // anything under 1.0 counts as overcast.
                         if (c >= 1.5) condition = Protocol.WeatherCondition.Clear;
                         else if (c >= 1.0) condition = Protocol.WeatherCondition.Cloudy;
-                        else if (c >= 0.5) condition = Protocol.WeatherCondition.Overcast;
                         else condition = Protocol.WeatherCondition.Overcast;
                     }
                 }
                 else if (r > 0.7) condition = Protocol.WeatherCondition.HeavyRain;
-                else if (r > 0.3) condition = Protocol.WeatherCondition.LightRain;
                 else condition = Protocol.WeatherCondition.LightRain;
 
-                // Track bands use strict less-than, so exactly 0.3 is wet while the condition
-                // calls it drizzle, and exactly 0.7 is flooded while the condition calls it light
-                // rain.
+                // Track bands use strict less-than, so exactly 0.7 is flooded while the condition
+                // calls it light rain.
                 if (r <= 0) trackState = Protocol.TrackState.Dry;
                 else if (r < 0.3) trackState = Protocol.TrackState.Damp;
                 else if (r < 0.7) trackState = Protocol.TrackState.Wet;
