@@ -418,9 +418,8 @@ namespace DorriVio
                 _lmuRestPoller.SetActive(lmuRestWanted, Settings.LmuRestPort);
 
                 // The boundary check only runs while a session is active, so the key tracker is
-                // never asked about a null NewData. It is assigned nowhere in this file, so it
-                // must be set before the first active tick or this line throws and the whole tick
-                // is caught as an error.
+                // never asked about a null NewData. The tracker is a struct, so the field needs no
+                // assignment; its first call reports a change.
                 bool sessionBoundary = sessionActive && _sessionKeyTracker.Changed(data, data.NewData);
                 bool sessionStarted = sessionActive && !_wasSessionActive;
                 // All per-session learners are reset before the new track map starts, and pit

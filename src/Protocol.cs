@@ -20,7 +20,7 @@ namespace DorriVio
         public const int DefaultHelloPort = 20778;
 
         /// <summary>Default destination port for UDP broadcast discovery.</summary>
-        public const int DefaultBroadcastPort = 20777;
+        public const int DefaultBroadcastPort = 20778;
 
         /// <summary>Largest datagram the plugin sends.</summary>
         public const int MaxPacketSize = 8192;

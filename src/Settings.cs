@@ -16,7 +16,7 @@ namespace DorriVio
         // --- Network ---
         public int DataPort = Protocol.DefaultDataPort;
         /// <summary>
-        /// Data and broadcast default to the same port, 20777, while hello uses 20778.
+        /// Hello and broadcast default to the same port, 20778, while data uses 20777.
         /// </summary>
         public int HelloPort = Protocol.DefaultHelloPort;
         public int BroadcastPort = Protocol.DefaultBroadcastPort;

@@ -277,6 +277,16 @@ public class StatusTelemetryTests
         Assert.True(s2.Weather.IsNight);
         Assert.Equal((byte?)1, s2.Weather.Condition);     // no rain: the sky value stays
         Assert.Equal(0f, s2.Weather.RainPct);
+
+        // A number sent as a string reads the same where the culture writes a decimal comma.
+        var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+        System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            pm.SetPropertyValue(Tel + "Precipitation", "0.8");
+            Assert.Equal(80f, Enrich(pm).Weather.RainPct);
+        }
+        finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
     }
 
     [Fact]

@@ -241,9 +241,18 @@ namespace DorriVio.Tests
         [Fact]
         public void DiscoveryBeaconReachesTheBroadcastPortAndStopsInManualMode()
         {
+            // With the default settings the beacon reaches the hello port, where the pitboard
+            // listens for Discovery.
+            var defaults = new Settings();
+            using (var pitboard = new UdpClient(new IPEndPoint(IPAddress.Loopback, defaults.HelloPort)) { Client = { ReceiveTimeout = 3000 } })
+            {
+                _sender.Configure(defaults.DataPort, defaults.HelloPort, defaults.BroadcastPort, defaults.ManualIp);
+                _sender.Start();
+                Assert.Equal(Protocol.PacketType.Discovery, Receive(pitboard)[5]);
+            }
+
             int helloPort = FreePort();
             _sender.Configure(FreePort(), helloPort, BroadcastPort, "");
-            _sender.Start();
 
             byte[] frame = Receive(_broadcast);
             Assert.Equal(Protocol.PacketType.Discovery, frame[5]);

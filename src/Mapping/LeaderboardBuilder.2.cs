@@ -91,7 +91,7 @@ namespace DorriVio.Mapping
                 {
                     // In a pileup, a car already on lap 2 or later keeps its earlier stored start
                     // rather than overwriting it.
-                    if (!gridInLap1StartPileup || cars[i].Laps < 2)
+                    if (!gridInLap1StartPileup || cars[i].Laps < 1)
                     {
                         _startPositionByIdx[idx] = start.Value;
                         _startClassByIdx[idx] = classId;
@@ -99,9 +99,10 @@ namespace DorriVio.Mapping
                 }
 
                 _classCarCountScratch[classId]++;
-                // Unlike the connected minimum, a zero or negative best lap is not filtered here
-                // and can become the class minimum, which drives class ordering.
-                if (cars[i].BestMs.HasValue && cars[i].BestMs.Value < _classBestMsScratch[classId])
+                // Fastest positive best lap of the class, which drives class ordering; a zero or
+                // negative best lap is no timed lap.
+                if (cars[i].BestMs.HasValue && cars[i].BestMs.Value > 0
+                    && cars[i].BestMs.Value < _classBestMsScratch[classId])
                     _classBestMsScratch[classId] = cars[i].BestMs.Value;
 
                 // Same minimum, but over this packet's connected cars only.

@@ -359,16 +359,16 @@ namespace DorriVio.Mapping
 				return false;
 			}
 
-			// no count, key 7 omitted with its indices
+			// no count, keys 7 and 8 omitted
 			pkt.Clear();
 			pkt.ExitTrafficTotal = 9;
 			w.Reset();
 			pkt.Serialize(w, 5u);
-			// With count 0 and total 9, the map header must be 0x83, written with key 8 but no key
-			// 7.
+			// With count 0 and total 9, the map header must be 0x83: neither key 7 nor key 8 is
+			// written.
 			if (w.Buffer[0] != 0x83)
 			{
-				LogFailure("exit_traffic_count: key 8 written without key 7, header 0x" +
+				LogFailure("exit_traffic_count: keys 7 and 8 must be left out with no count, header 0x" +
 					w.Buffer[0].ToString("x2"));
 				return false;
 			}

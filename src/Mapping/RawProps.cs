@@ -1,3 +1,4 @@
+using System.Globalization;
 using SimHub.Logging;
 using SimHub.Plugins;
 using GameReaderCommon;
@@ -22,8 +23,8 @@ namespace DorriVio.Mapping
             if (v is bool) return ((bool)v) ? 1.0 : 0.0;
             double d;
             string s = v as string;
-            // Strings parse with the current culture, since no format provider is given.
-            if (s != null && double.TryParse(s, out d)) return d;
+            // Strings parse with the invariant culture, so a dot is the decimal point on any machine.
+            if (s != null && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out d)) return d;
             return null;
         }
 

@@ -69,7 +69,15 @@ namespace DorriVio.Mapping
             // While a load runs, only the latest requested track id is kept and is loaded
             // afterwards; earlier requests are dropped.
             if (Interlocked.CompareExchange(ref _loadInProgress, 1, 0) != 0)
-            { Volatile.Write(ref _pendingLoadTrackId, trackId); return; }   // latest wins
+            {
+                Interlocked.Exchange(ref _pendingLoadTrackId, trackId);   // latest wins
+                // A load that ended before the write has already read the pending slot, so the
+                // request is then taken back and loaded here.
+                if (Volatile.Read(ref _loadInProgress) != 0) return;
+                string pending = Interlocked.Exchange(ref _pendingLoadTrackId, null);
+                if (pending != null) BeginLoad(pm, pending);
+                return;
+            }
             RunLoad(pm, trackId);
         }
 
