@@ -129,24 +129,24 @@ namespace DorriVio.Net
         private void HandlePacket(byte[] data, IPAddress from)
         {
             // Hellos shorter than the 8-byte header are dropped before bytes 4 and 5 are read.
-            if (!PacketHeader.HasValidMagic(data) || data.Length < 8) return;
+            if (!PacketHeader.HasValidMagic(data) || data.Length < PacketHeader.Size) return;
             byte protocolVersion = data[4];
             byte type = data[5];
-            if (protocolVersion > 1)
+            if (protocolVersion > Protocol.ProtocolVersion)
             {
                 if (!_loggedVersionMismatch)
                 {
                     _loggedVersionMismatch = true;
-                    SimHub.Logging.Current.Warn("DorriVio: received a Hello with protocol_version " + protocolVersion + " > " + 1 + " supported by this plugin - update GALRANIA Pitboard Bridge.");
+                    SimHub.Logging.Current.Warn("DorriVio: received a Hello with protocol_version " + protocolVersion + " > " + Protocol.ProtocolVersion + " supported by this plugin - update GALRANIA Pitboard Bridge.");
                 }
                 return; // ignored after a one-time warning
             }
             // Other packet types arriving on this port are ignored silently.
-            if (type != 2) return;
+            if (type != Protocol.PacketType.Hello) return;
 
             int listenPort;
             string deviceName;
-            if (!MiniMsgPack.TryReadHelloBody(data, 8, data.Length - 8, out listenPort, out deviceName)) return;
+            if (!MiniMsgPack.TryReadHelloBody(data, PacketHeader.Size, data.Length - PacketHeader.Size, out listenPort, out deviceName)) return;
             // Keeps only valid UDP port numbers; a missing key 3 leaves 0 and is rejected here.
             if (listenPort <= 0 || listenPort > 65535) return;
             // Registration uses the sender's source address, not anything inside the body.

@@ -27,7 +27,7 @@ namespace DorriVio.Packets
             buf[1] = Magic[1];
             buf[2] = Magic[2];
             buf[3] = Magic[3];
-            buf[4] = 1;
+            buf[4] = Protocol.ProtocolVersion;
             buf[5] = type;
             // The sequence is written low byte first. Example: seq 0x1234 writes 0x34 then 0x12.
             buf[6] = (byte)(seq & 0xFF);

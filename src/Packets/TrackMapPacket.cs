@@ -186,7 +186,7 @@ namespace DorriVio.Packets
             var writer = new MsgPackWriter();
             maxPacket.Serialize(writer, 0);
             // Eight bytes are added for the packet header that precedes the MsgPack body.
-            if (8 + writer.Length > MsgPackWriter.Capacity) return false;
+            if (PacketHeader.Size + writer.Length > MsgPackWriter.Capacity) return false;
 
             maxPacket.PitEntryPos = 0.957f;
             maxPacket.PitExitPos = 0.092f;
@@ -197,7 +197,7 @@ namespace DorriVio.Packets
             // bound is a worst case.
             maxPacket.Serialize(writer, uint.MaxValue);
             // 4088 plus the 8-byte header leaves the full-pit packet at no more than 4096 bytes.
-            return 8 + writer.Length <= 4088;
+            return PacketHeader.Size + writer.Length <= 4088;
         }
 
         private static void FillSelfTestPitLane(TrackMapPacket packet)
