@@ -237,8 +237,8 @@ namespace DorriVio.Packets
             public byte? FinishStatus;
 
             /// <summary>True for <see cref="FinishStatus"/> 2 or 3.</summary>
-            public bool IsOutOfRace => FinishStatus == 2 || FinishStatus == 3;
-            private bool EmitsFinishStatus => FinishStatus.HasValue && FinishStatus.Value != 0;
+            public bool IsOutOfRace => FinishStatus == Protocol.FinishStatus.Dnf || FinishStatus == Protocol.FinishStatus.Dq;
+            private bool EmitsFinishStatus => FinishStatus.HasValue && FinishStatus.Value != Protocol.FinishStatus.None;
 
             /// <summary>Reset to defaults before repopulating.</summary>
             public void Clear() { Idx = 0; CarNumber = null; ClassId = 0; Laps = 0; BestMs = null; LastMs = null; S1 = null; S2 = null; S3 = null; PitState = null; GapClassMs = null; IntervalMs = null; GapToPlayerMs = null; PitCount = null; TrackPos = null; IsPlayer = false; Pos = null; PosClass = null; LapsToLeader = null; IsConnected = false; GapLeaderMs = null; PosGainClass = null; Penalties = null; LastPitLap = null; IsClassBest = false; GapAtExitMs = null; PassesWhileStopped = false; PassedWhileStopped = false; TrackGapAtExitMs = null; FinishStatus = null; }
