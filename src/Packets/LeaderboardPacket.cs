@@ -145,11 +145,11 @@ namespace DorriVio.Packets
             public void Serialize(MsgPackWriter w)
             {
                 // Keys 1 (Id) and 4 (CarCount) are always written.
-                int cN = 2;
-                if (Name != null) cN++;
-                if (ColorHint != null) cN++;
-                if (Sof.HasValue) cN++;
-                w.WriteMapHeader(cN);
+                int n = 2;
+                if (Name != null) n++;
+                if (ColorHint != null) n++;
+                if (Sof.HasValue) n++;
+                w.WriteMapHeader(n);
                 w.WriteInt(1);
                 w.WriteInt(Id);
                 if (Name != null) { w.WriteInt(2); w.WriteString(Name); }
@@ -247,36 +247,36 @@ namespace DorriVio.Packets
             {
                 // Six keys are always written: 1, 2, 3, 8, 20 and 24. Every optional key below
                 // must be counted under the same condition used to write it.
-                int cN = 6;
-                if (BestMs != null) cN++;
-                if (LastMs != null) cN++;
-                if (S1 != null) cN++;
-                if (S2 != null) cN++;
-                if (S3 != null) cN++;
-                if (PitState != null) cN++;
-                if (GapClassMs != null) cN++;
-                if (IntervalMs != null) cN++;
+                int n = 6;
+                if (BestMs != null) n++;
+                if (LastMs != null) n++;
+                if (S1 != null) n++;
+                if (S2 != null) n++;
+                if (S3 != null) n++;
+                if (PitState != null) n++;
+                if (GapClassMs != null) n++;
+                if (IntervalMs != null) n++;
                 // Null means the key is absent.
-                if (GapToPlayerMs != null) cN++;
-                if (PitCount != null) cN++;
-                if (TrackPos != null) cN++;
-                if (Pos != null) cN++;
-                if (PosClass != null) cN++;
-                if (LapsToLeader != null) cN++;
-                if (GapLeaderMs != null) cN++;
-                if (PosGainClass != null) cN++;
-                if (Penalties != null) cN++;
-                if (LastPitLap != null) cN++;
-                if (IsClassBest) cN++;
-                if (GapAtExitMs != null) cN++;
+                if (GapToPlayerMs != null) n++;
+                if (PitCount != null) n++;
+                if (TrackPos != null) n++;
+                if (Pos != null) n++;
+                if (PosClass != null) n++;
+                if (LapsToLeader != null) n++;
+                if (GapLeaderMs != null) n++;
+                if (PosGainClass != null) n++;
+                if (Penalties != null) n++;
+                if (LastPitLap != null) n++;
+                if (IsClassBest) n++;
+                if (GapAtExitMs != null) n++;
                 // One key for the pair: 34 when passed, otherwise 31 when passes.
-                if (PassesWhileStopped || PassedWhileStopped) cN++;
-                if (TrackGapAtExitMs != null) cN++;
+                if (PassesWhileStopped || PassedWhileStopped) n++;
+                if (TrackGapAtExitMs != null) n++;
                 // A FinishStatus of 0 counts and writes the same as null, so an in-race car sends
                 // no key 33.
-                if (withFinishStatus && EmitsFinishStatus) cN++;
+                if (withFinishStatus && EmitsFinishStatus) n++;
 
-                w.WriteMapHeader(cN);
+                w.WriteMapHeader(n);
 
                 w.WriteInt(1);
                 w.WriteInt(Idx);

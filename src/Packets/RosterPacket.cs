@@ -76,14 +76,14 @@ namespace DorriVio.Packets
             {
                 // Keys 1, 2 and 3 are always written. The optional keys are 4 and 6..9, and key 5
                 // is never used.
-                int cN = 3;
-                if (DriverShort != null) cN++;
-                if (Mfr != null) cN++;
-                if (CarModel != null) cN++;
-                if (IRating != null) cN++;
-                if (LicClass != null) cN++;
+                int n = 3;
+                if (DriverShort != null) n++;
+                if (Mfr != null) n++;
+                if (CarModel != null) n++;
+                if (IRating != null) n++;
+                if (LicClass != null) n++;
 
-                w.WriteMapHeader(cN);
+                w.WriteMapHeader(n);
 
                 w.WriteInt(1);
                 w.WriteInt(Idx);
