@@ -112,27 +112,26 @@ namespace DorriVio.Perf
             // Invariant culture keeps '.' as the decimal separator, so the numbers stay valid JSON
             // under any system locale.
             var inv = CultureInfo.InvariantCulture;
-            var b = _sb;
-            b.Clear();
-            b.Append("{\"src\":\"plugin\",\"t\":\"").Append(s.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", inv)).Append('"');
-            b.Append(",\"up_s\":").Append(s.UptimeS.ToString("0.#", inv));
-            b.Append(",\"win_s\":").Append(s.WindowS.ToString("0.#", inv));
-            b.Append(",\"ver\":");
-            AppendString(b, version);
-            b.Append(",\"game\":");
-            AppendString(b, s.Game);
-            b.Append(",\"active\":").Append(s.Active ? "true" : "false");
-            b.Append(",\"cars\":").Append(s.Cars.ToString(inv));
-            b.Append(",\"du_n\":").Append(s.DuTicks.ToString(inv));
-            b.Append(",\"du_p50_us\":").Append(s.DuP50Us.ToString(inv));
-            b.Append(",\"du_p99_us\":").Append(s.DuP99Us.ToString(inv));
-            b.Append(",\"du_max_us\":").Append(s.DuMaxUs.ToString(inv));
-            b.Append(",\"du_alloc_b\":").Append(s.DuAllocBytes.ToString(inv));
-            b.Append(",\"gc_heap_b\":").Append(s.GcHeapBytes.ToString(inv));
-            b.Append(",\"gc0\":").Append(s.Gc0.ToString(inv));
-            b.Append(",\"gc1\":").Append(s.Gc1.ToString(inv));
-            b.Append(",\"gc2\":").Append(s.Gc2.ToString(inv));
-            b.Append(",\"pkt\":{");
+            _sb.Clear();
+            _sb.Append("{\"src\":\"plugin\",\"t\":\"").Append(s.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", inv)).Append('"');
+            _sb.Append(",\"up_s\":").Append(s.UptimeS.ToString("0.#", inv));
+            _sb.Append(",\"win_s\":").Append(s.WindowS.ToString("0.#", inv));
+            _sb.Append(",\"ver\":");
+            AppendString(_sb, version);
+            _sb.Append(",\"game\":");
+            AppendString(_sb, s.Game);
+            _sb.Append(",\"active\":").Append(s.Active ? "true" : "false");
+            _sb.Append(",\"cars\":").Append(s.Cars.ToString(inv));
+            _sb.Append(",\"du_n\":").Append(s.DuTicks.ToString(inv));
+            _sb.Append(",\"du_p50_us\":").Append(s.DuP50Us.ToString(inv));
+            _sb.Append(",\"du_p99_us\":").Append(s.DuP99Us.ToString(inv));
+            _sb.Append(",\"du_max_us\":").Append(s.DuMaxUs.ToString(inv));
+            _sb.Append(",\"du_alloc_b\":").Append(s.DuAllocBytes.ToString(inv));
+            _sb.Append(",\"gc_heap_b\":").Append(s.GcHeapBytes.ToString(inv));
+            _sb.Append(",\"gc0\":").Append(s.Gc0.ToString(inv));
+            _sb.Append(",\"gc1\":").Append(s.Gc1.ToString(inv));
+            _sb.Append(",\"gc2\":").Append(s.Gc2.ToString(inv));
+            _sb.Append(",\"pkt\":{");
             bool first = true;
             // Only packet types with a non-zero count are written, keyed by their decimal type
             // number. Type 0x20 with 1800 sends becomes "32":1800.
@@ -141,29 +140,29 @@ namespace DorriVio.Perf
                 if (c.SentByType[t] == 0)
                     continue;
                 if (!first)
-                    b.Append(',');
+                    _sb.Append(',');
                 first = false;
-                b.Append('"').Append(t.ToString(inv)).Append("\":").Append(c.SentByType[t].ToString(inv));
+                _sb.Append('"').Append(t.ToString(inv)).Append("\":").Append(c.SentByType[t].ToString(inv));
             }
-            b.Append('}');
-            b.Append(",\"bytes\":").Append(c.BytesSent.ToString(inv));
-            b.Append(",\"drops\":").Append(c.Drops.ToString(inv));
-            b.Append(",\"send_errors\":").Append(c.SendErrors.ToString(inv));
+            _sb.Append('}');
+            _sb.Append(",\"bytes\":").Append(c.BytesSent.ToString(inv));
+            _sb.Append(",\"drops\":").Append(c.Drops.ToString(inv));
+            _sb.Append(",\"send_errors\":").Append(c.SendErrors.ToString(inv));
             // The "cnt" object is not closed after the counters. The final "}}" closes it and the
             // record together, so udp_queue, udp_pending_repeats and clients sit inside "cnt".
-            b.Append(",\"cnt\":{");
+            _sb.Append(",\"cnt\":{");
             for (int i = 0; i < PerfSample.CounterNames.Length; i++)
             {
                 if (i > 0)
-                    b.Append(',');
+                    _sb.Append(',');
                 // Counters is indexed in step with CounterNames. Both arrays have the same length
                 // because Counters is sized from CounterNames.
-                b.Append('"').Append(PerfSample.CounterNames[i]).Append("\":").Append(s.Counters[i].ToString(inv));
+                _sb.Append('"').Append(PerfSample.CounterNames[i]).Append("\":").Append(s.Counters[i].ToString(inv));
             }
-            b.Append(",\"udp_queue\":").Append(c.QueueCount.ToString(inv));
-            b.Append(",\"udp_pending_repeats\":").Append(c.PendingRepeats.ToString(inv));
-            b.Append(",\"clients\":").Append(c.Clients.ToString(inv));
-            b.Append("}}");
+            _sb.Append(",\"udp_queue\":").Append(c.QueueCount.ToString(inv));
+            _sb.Append(",\"udp_pending_repeats\":").Append(c.PendingRepeats.ToString(inv));
+            _sb.Append(",\"clients\":").Append(c.Clients.ToString(inv));
+            _sb.Append("}}");
         }
 
         /// <summary>Minimal JSON string escape for the version and game name: quotes and
