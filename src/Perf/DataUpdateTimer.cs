@@ -40,9 +40,9 @@ namespace DorriVio.Perf
             var t0 = Stopwatch.GetTimestamp();
             for (int i = 0; i < 1_000_000; i++)
             {
-                var a = Stopwatch.GetTimestamp();
-                var o = System.GC.GetAllocatedBytesForCurrentThread();
-                t.EndTick(a, o);
+                var startTicks = Stopwatch.GetTimestamp();
+                var startAlloc = System.GC.GetAllocatedBytesForCurrentThread();
+                t.EndTick(startTicks, startAlloc);
             }
             // The loop time in ns is divided by the one million iterations to give ns per
             // iteration. Example: 50 ms total gives 50 ns.
