@@ -97,7 +97,7 @@ namespace DorriVio.Update
                     catch (Win32Exception e)
                     {
                         // Refusing UAC keeps SimHub and the current bridge running.
-                        ((IDisposable)verified).Dispose();
+                        verified.Dispose();
                         verified = null;
                         DeleteQuietly(path);
                         if (e.NativeErrorCode == ErrorCancelledByUser)
