@@ -167,7 +167,7 @@ namespace DorriVio.Tests
             StartManual();
             // The test packet as SendTestPacket builds it.
             byte[] test = Body(w => new StatusPacket { Game = 0, GameRunning = false, SessionLoaded = false }.Serialize(w, 1));
-            _sender.Enqueue(16, test, test.Length);
+            _sender.Enqueue(Protocol.PacketType.Status, test, test.Length);
             AssertFrame(Receive(_tablet), Protocol.PacketType.Status, test);
 
             byte[] body = Body(w => new CommandPacket { Command = 2, Arg = 1 }.Serialize(w, 1));
