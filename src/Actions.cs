@@ -18,15 +18,15 @@ namespace DorriVio
         /// </summary>
         public static void Register(DorriVioPlugin plugin)
         {
-            plugin.AddAction("NextPanel", (mgr, arg) => Send(plugin, 0, null));
-            plugin.AddAction("PrevPanel", (mgr, arg) => Send(plugin, 1, null));
-            plugin.AddAction("GotoPanel1", (mgr, arg) => Send(plugin, 2, 1));
-            plugin.AddAction("GotoPanel2", (mgr, arg) => Send(plugin, 2, 2));
-            plugin.AddAction("GotoPanel3", (mgr, arg) => Send(plugin, 2, 3));
+            plugin.AddAction("NextPanel", (mgr, arg) => Send(plugin, Protocol.Command.NextPanel, null));
+            plugin.AddAction("PrevPanel", (mgr, arg) => Send(plugin, Protocol.Command.PrevPanel, null));
+            plugin.AddAction("GotoPanel1", (mgr, arg) => Send(plugin, Protocol.Command.GotoPanel, 1));
+            plugin.AddAction("GotoPanel2", (mgr, arg) => Send(plugin, Protocol.Command.GotoPanel, 2));
+            plugin.AddAction("GotoPanel3", (mgr, arg) => Send(plugin, Protocol.Command.GotoPanel, 3));
             plugin.AddAction("GotoIdle",
-                (mgr, arg) => Send(plugin, 3, null));
-            plugin.AddAction("ScrollBoardDown", (mgr, arg) => Send(plugin, 4, 1));
-            plugin.AddAction("ScrollBoardUp", (mgr, arg) => Send(plugin, 4, -1));
+                (mgr, arg) => Send(plugin, Protocol.Command.GotoIdle, null));
+            plugin.AddAction("ScrollBoardDown", (mgr, arg) => Send(plugin, Protocol.Command.ScrollBoard, 1));
+            plugin.AddAction("ScrollBoardUp", (mgr, arg) => Send(plugin, Protocol.Command.ScrollBoard, -1));
         }
 
         private static readonly MsgPackWriter SharedWriter = new MsgPackWriter();
@@ -56,7 +56,7 @@ namespace DorriVio
                     packet.Serialize(SharedWriter, Protocol.UptimeMs());
                     // Each press goes out 3 times, 40 ms apart, so the last copy leaves about 80
                     // ms after the first.
-                    udp.EnqueueRepeated(64, SharedWriter.Buffer, SharedWriter.Length, repeats: 3, spacingMs: 40);
+                    udp.EnqueueRepeated(Protocol.PacketType.Command, SharedWriter.Buffer, SharedWriter.Length, repeats: 3, spacingMs: 40);
                 }
             }
             catch (Exception ex)
