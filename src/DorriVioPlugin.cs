@@ -56,7 +56,7 @@ namespace DorriVio
         private readonly RosterPacket _rosterPacket = new RosterPacket();
         private readonly MsgPackWriter _leaderboardWriter = new MsgPackWriter();
         private readonly MsgPackWriter _rosterWriter = new MsgPackWriter();
-        private readonly CarInput[] _carInputScratch = new CarInput[64];
+        private readonly CarInput[] _carInputScratch = new CarInput[LeaderboardBuilder.MaxCars];
         private readonly Stopwatch _leaderboardTimer = Stopwatch.StartNew();
         private readonly Stopwatch _rosterTimer = Stopwatch.StartNew();
         private int _consecutiveErrors;
@@ -462,7 +462,7 @@ namespace DorriVio
                     GameDataMapper.MapStatusGeneric(data, _statusPacket);
                     // Session type 3 is treated as a race; with no session type the builder is
                     // told it is not a race.
-                    _leaderboardBuilder.IsRaceSession = _statusPacket.SessionType.HasValue && _statusPacket.SessionType.Value == 3;
+                    _leaderboardBuilder.IsRaceSession = _statusPacket.SessionType.HasValue && _statusPacket.SessionType.Value == Protocol.SessionType.Race;
                     if (sessionActive)
                     {
                         _adapter.EnrichStatus(pluginManager, data, _statusPacket);
@@ -609,7 +609,7 @@ namespace DorriVio
                         int joined = LmuRestJoin.Apply(_lmuRestStore.Standings, LmuRestClock.NowMs, _carInputScratch, carCount);
                         // A join result of -1 means no fresh REST standings; -2 is a mismatched
                         // player row and still counts as fresh here.
-                        _leaderboardBuilder.RestSnapshotFresh = joined != -1;
+                        _leaderboardBuilder.RestSnapshotFresh = joined != LmuRestJoin.NoSnapshot;
                         LogLmuRestJoin(joined, carCount);
                     }
                     else
@@ -655,7 +655,7 @@ namespace DorriVio
                             _rosterTimer.Restart();
                             _rosterWriter.Reset();
                             _rosterPacket.Serialize(_rosterWriter, Protocol.UptimeMs());
-                            Sender.Enqueue(34, _rosterWriter.Buffer, _rosterWriter.Length);
+                            Sender.Enqueue(Protocol.PacketType.Roster, _rosterWriter.Buffer, _rosterWriter.Length);
                         }
                     }
                 }
@@ -835,8 +835,8 @@ namespace DorriVio
             int state = joined < 0 ? joined : 0;
             if (state == _lmuRestJoinState) return;
             _lmuRestJoinState = state;
-            string how = joined == -1 ? "no fresh standings, pit_count and penalties as without REST"
-                : joined == -2 ? "REST player row is not the SimHub player, join skipped, pit_count and penalties as without REST"
+            string how = joined == LmuRestJoin.NoSnapshot ? "no fresh standings, pit_count and penalties as without REST"
+                : joined == LmuRestJoin.PlayerMismatch ? "REST player row is not the SimHub player, join skipped, pit_count and penalties as without REST"
                 : $"joined {joined} of {carCount} cars, pit_count / penalties from the game";
             Logging.Current.Info($"DorriVio: LMU REST join: {how}");
         }
@@ -892,9 +892,9 @@ namespace DorriVio
             try
             {
                 var w = new MsgPackWriter();
-                var pkt = new StatusPacket { Game = 0, GameRunning = false, SessionLoaded = false };
+                var pkt = new StatusPacket { Game = Protocol.Game.None, GameRunning = false, SessionLoaded = false };
                 pkt.Serialize(w, Protocol.UptimeMs());
-                Sender.Enqueue(16, w.Buffer, w.Length);
+                Sender.Enqueue(Protocol.PacketType.Status, w.Buffer, w.Length);
                 Logging.Current.Info("DorriVio: test packet queued");
             }
             catch (Exception ex)
@@ -1101,11 +1101,11 @@ namespace DorriVio
             {
                 // Exactly 400 points are copied, so the recorder's points array must hold at least
                 // that many once ready.
-                Array.Copy(_trackRecorder.Points, _trackMapPacket.Points, 400);
+                Array.Copy(_trackRecorder.Points, _trackMapPacket.Points, TrackRecorder.PointFloatCount);
                 _trackMapPacket.HasPoints = true;
-                _trackMapPacket.StartFinishIndex = 0;
+                _trackMapPacket.StartFinishIndex = TrackRecorder.StartFinishIndex;
                 var boundaries = _trackRecorder.SectorBoundaries;
-                for (int i = 0; i < 3; i++)
+                for (int i = 0; i < TrackRecorder.SectorBoundaryCount; i++)
                 {
                     _trackMapPacket.SectorBoundaries[i] = boundaries[i];
                 }
