@@ -192,8 +192,7 @@ namespace DorriVio
             }
             catch (Exception ex)
             {
-                Exception inner = ex.GetBaseException();
-                error = inner.Message;
+                error = ex.GetBaseException().Message;
             }
             long t1 = LmuRestClock.NowMs;
             // A result that arrives after stopping is dropped.
@@ -205,7 +204,7 @@ namespace DorriVio
                 // failure.
                 if (health.OnFailure())
                     Current.Warn("DorriVio: LMU REST " + path + " lost after "
-                        + 10.ToString() + " failures (" + error +
+                        + LmuRestEndpointHealth.FailuresBeforeSlow.ToString() + " failures (" + error +
                         "), retrying every " + 5.ToString() + " s");
                 return;
             }
