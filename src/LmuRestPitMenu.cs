@@ -86,7 +86,7 @@ namespace DorriVio
                 return null;
             // Energy percent times ratio gives litres, e.g. 80 percent at ratio 0.9 gives 0.8 *
             // 0.9 * 100 = 72 L.
-            double target = menu.EnergyTargetPct.Value / 100.0 * menu.FuelRatio.Value * 100.0;
+            double target = menu.EnergyTargetPct.Value / 100.0 * menu.FuelRatio.Value * LmuRestFuelCapacity.RatioBaseL;
             // The tank size from the refuel screen wins; the caller's tank size is used only if
             // that is missing or not positive.
             double? tank = fuel.MaxFuelL.HasValue && fuel.MaxFuelL.Value > 0 ? fuel.MaxFuelL

@@ -45,7 +45,7 @@ namespace DorriVio
                     return;
                 // Litres become an energy fraction, e.g. 36 L at ratio 0.9 gives 36 / 90 = 0.4.
                 frac = l /
-                       (menu.FuelRatio.Value * 100.0);
+                       (menu.FuelRatio.Value * LmuRestFuelCapacity.RatioBaseL);
                 Add(EnergyJobS(r, frac), r.EnergyConcurrent.Value, ref sumS, ref maxS);
             }
             withoutTyresS = (float)(sumS + maxS);
@@ -98,7 +98,7 @@ namespace DorriVio
                 return null;
             // Energy fraction per second times the litres per full energy, e.g. ratio 0.9 and 0.01
             // per s gives 0.9 L/s.
-            return menu.FuelRatio.Value * 100.0 * r.EnergyFillRate.Value;
+            return menu.FuelRatio.Value * LmuRestFuelCapacity.RatioBaseL * r.EnergyFillRate.Value;
         }
 
         private static bool Ready(LmuRepairAndRefuel r, LmuPitMenu menu, long nowMs)
