@@ -106,7 +106,7 @@ namespace DorriVio
         private string _adapterGameName;
         private bool _wasSessionActive;
 
-        // Performance self-measurement (ADR-0016). Histogram fills from the
+        // Performance self-measurement. Histogram fills from the
         // DataUpdate thread, the publish lands in the sender thread's snapshot.
         private readonly DataUpdateTimer _perfTimer = new DataUpdateTimer();
         private int _adaptersCreated;
@@ -126,7 +126,7 @@ namespace DorriVio
         private int _dumpInProgress;
         private volatile string _lastDumpPath;
 
-        // Auto-update (ADR-0011). Only the check starts on plugin init; the
+        // Auto-update. Only the check starts on plugin init; the
         // installer only ever runs by explicit click.
         private int _updateInProgress;
         internal volatile LatestRelease AvailableUpdate;
@@ -433,7 +433,7 @@ namespace DorriVio
                     _leaderboardBuilder.Reset();
                     _refuel.ResetStopInProgress();
                     _lmuRestStop.Reset();
-                    FlushPitGeometrySave();  // ADR-0013: never drop unsaved measurements across a track switch
+                    FlushPitGeometrySave();  // never drop unsaved measurements across a track switch
                     StartTrackMapForCurrentSession(data);
                 }
 
@@ -491,7 +491,7 @@ namespace DorriVio
                     // overwritten from the REST pit menu, and the tank value is set only if the
                     // two differ.
                     if (lmuRestWanted)
-                    {                    // ADR-0018: the REST pit menu values take precedence
+                    {                    // the REST pit menu values take precedence
                         float? ceiling = _telemetryPacket.FuelCapacityL;
                         _telemetryPacket.FuelCapacityL = LmuRestFuelCapacity.Resolve(_lmuRestStore.PitMenu, LmuRestClock.NowMs, ceiling);
                         _telemetryPacket.FuelTankL = LmuRestFuelCapacity.TankIfDiffers(_telemetryPacket.FuelCapacityL, ceiling);
