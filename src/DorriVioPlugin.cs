@@ -737,15 +737,15 @@ namespace DorriVio
                 s.Gc2 = GC.CollectionCount(2);
                 int cars = data != null && data.NewData != null && data.NewData.Opponents != null ? data.NewData.Opponents.Count : 0;
                 s.Cars = cars;
-                long[] c = s.Counters;
-                c[0] = _leaderboardBuilder.IdxByOpponentCount;
-                c[1] = _leaderboardBuilder.ClassIdByKeyCount;
-                c[2] = _leaderboardBuilder.ClassSofOverrideCount;
-                c[3] = _refuel.RatesCount;
-                c[4] = _refuel.MeasuredHereCount;
-                c[5] = _lmuRestStore.StandingsCarCount;
-                c[6] = cars;
-                c[7] = _adaptersCreated;
+                long[] counters = s.Counters;
+                counters[0] = _leaderboardBuilder.IdxByOpponentCount;
+                counters[1] = _leaderboardBuilder.ClassIdByKeyCount;
+                counters[2] = _leaderboardBuilder.ClassSofOverrideCount;
+                counters[3] = _refuel.RatesCount;
+                counters[4] = _refuel.MeasuredHereCount;
+                counters[5] = _lmuRestStore.StandingsCarCount;
+                counters[6] = cars;
+                counters[7] = _adaptersCreated;
                 s.WindowS = _perfTimer.Restart();
                 Sender.SetPerfSample(s);
             }
