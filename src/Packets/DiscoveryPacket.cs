@@ -15,7 +15,7 @@ namespace DorriVio.Packets
         /// <summary>CB Pitboard protocol version implemented.</summary>
         public int ProtocolVersion;
 
-        /// <summary>TCP port the plugin accepts pit-board connections on.</summary>
+        /// <summary>UDP port the plugin listens on for pit-board Hellos.</summary>
         public int HelloPort;
 
         public void Serialize(MsgPackWriter w, uint tsMs)

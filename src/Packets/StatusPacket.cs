@@ -58,7 +58,7 @@ namespace DorriVio.Packets
             // The timestamp under key 0 is always written, so the map has at least one entry even
             // when every field is null; count must match the number of key/value pairs written
             // below exactly, or a reader will misparse everything after this map.
-            int count = 1; // type
+            int count = 1; // timestamp
             if (Game.HasValue) count++;
             if (GameRunning.HasValue) count++;
             if (SessionLoaded.HasValue) count++;

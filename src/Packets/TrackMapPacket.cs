@@ -5,7 +5,7 @@ using DorriVio.Net;
 namespace DorriVio.Packets
 {
     /// <summary>
-    /// PKT_TRACK_MAP (type 1) - one track centerline, normalised to the unit
+    /// PKT_TRACK_MAP (type 0x30) - one track centerline, normalised to the unit
     /// square, plus sector boundary markers expressed as index positions into
     /// the 200-entry point array, optional pit entry / exit / box positions
     /// and an optional 40-point pit lane polyline with its lap-fraction span.
