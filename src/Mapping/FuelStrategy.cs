@@ -79,10 +79,10 @@ namespace DorriVio.Mapping
             // A per-lap value of 0 or less would make the need zero or negative, so it gives null
             // rather than a misleading 0.
             if (lapsRemaining == null || perLap == null || perLap <= 0 || fuelL == null) return null;
-            double lap = perLap.Value;
-            // The 1.0 factor is the one-lap reserve. Example: 30.5 laps at 2 per lap with 20 in
+            double perLapL = perLap.Value;
+            // MarginLaps is the one-lap reserve. Example: 30.5 laps at 2 per lap with 20 in
             // the tank needs 61 + 2 - 20 = 43.
-            double needed = lapsRemaining.Value * lap + 1.0 * lap - fuelL.Value;
+            double needed = lapsRemaining.Value * perLapL + MarginLaps * perLapL - fuelL.Value;
             // A full enough tank gives 0 rather than a negative amount; StopsAndMinimum reads 0 as
             // no stop.
             return needed > 0 ? (float)needed : 0f;
@@ -112,15 +112,15 @@ namespace DorriVio.Mapping
             // Guards the divisions by p below.
             if (perLap <= 0) return;
             double p = perLap;
-            double needed = lapsRemaining * p + 1.0 * p;
+            double needed = lapsRemaining * p + MarginLaps * p;
             // The fuel already covers the rest of the race plus the reserve: there is no window,
             // and from and to both stay null.
             if (fuelL >= needed) return;
             // The same distance covered as in LapsRemaining: (lap - 1) + trackPos.
-            double lpAtLeap = (lap - 1) + trackPos;
+            double done = (lap - 1) + trackPos;
             // The laps the tank covers beyond the reserve, added to the distance covered and
             // floored to a whole lap. Example: 9.5 + (20 - 2) / 2 = 18.5 gives 18.
-            int to = (int)Math.Floor(lpAtLeap + (fuelL - 1.0 * p) / p);
+            int to = (int)Math.Floor(done + (fuelL - MarginLaps * p) / p);
             // With less fuel than the reserve the offset is negative and to would fall behind the
             // car, so it is held at the current lap. Example: 5.6 in the tank at 2 per lap on lap
             // 9 gives floor(8 + 1.8) = 9.
@@ -132,7 +132,7 @@ namespace DorriVio.Mapping
                 // The earliest point from which one full tank, less the reserve, still reaches the
                 // finish. Example: ceil(9.5 + 30.5 - (50 - 2) / 2) = 16. From the start of a
                 // 60-lap race with 100 of capacity: ceil(60 - 49) = 11.
-                int from = (int)Math.Ceiling(lpAtLeap + lapsRemaining - (capacityL.Value - 1.0 * p) / p);
+                int from = (int)Math.Ceiling(done + lapsRemaining - (capacityL.Value - MarginLaps * p) / p);
                 // In a short race a full tank already covers the rest, so the window opens now.
                 if (from < lap) from = lap;
                 // When one tank cannot cover the rest, from would pass to; it is pinned to to, so
@@ -258,7 +258,6 @@ namespace DorriVio.Mapping
                 double k = ticks > 1 ? (double)i / (ticks - 1) : 1.0;
                 // The session clock is always passed as null here, so any drive clears it; the
                 // clock tests call Update directly.
-                int? n = null;
                 log.Update(
                     t,
                     completed,
@@ -270,7 +269,7 @@ namespace DorriVio.Mapping
                     paused: paused,
                     lap: lap,
                     trackPos: posFrom == null || posTo == null ? (float?)null : (float)(posFrom.Value + (posTo.Value - posFrom.Value) * k),
-                    timeLeftS: n);
+                    timeLeftS: null);
                 // Returns one tick past the last reading, so a chained call continues without a
                 // repeated instant.
                 t += Tick;

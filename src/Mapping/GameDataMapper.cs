@@ -262,9 +262,9 @@ namespace DorriVio.Mapping
             tel.FuelToAddL = FuelStrategy.FuelToAdd(lapsRemaining, usedPerLap, tel.FuelL);
             // The margin reported is one lap. This matches fuelMin below, which is one lap's worth
             // of fuel, for example 2.8 L per lap gives 2.8 L.
-            tel.FuelMarginLaps = tel.FuelToAddL.HasValue ? 1f : (float?)null;
+            tel.FuelMarginLaps = tel.FuelToAddL.HasValue ? FuelStrategy.MarginLaps : (float?)null;
             float? fuelMin = usedPerLap.HasValue
-                ? 1f * usedPerLap.Value
+                ? FuelStrategy.MarginLaps * usedPerLap.Value
                 : (float?)null;
             FuelStrategy.StopsAndMinimum(tel.FuelToAddL, tel.FuelCapacityL, fuelMin,
                 out int? stops, out float? addMin);
@@ -277,10 +277,10 @@ namespace DorriVio.Mapping
             {
                 FuelStrategy.PitWindow(lapLog.PositionLap.Value, lapLog.PositionTrackPos.Value,
                     lapsRemaining.Value, usedPerLap.Value, tel.FuelL.Value, tel.FuelCapacityL,
-                    out int? wf, out int? wt);
-                tel.PitWindowFromLap = wf;
-                tel.PitWindowToLap = wt;
-                tel.LapsToPit = FuelStrategy.LapsToPit(wt, lapLog.PositionLap.Value);
+                    out int? fromLap, out int? toLap);
+                tel.PitWindowFromLap = fromLap;
+                tel.PitWindowToLap = toLap;
+                tel.LapsToPit = FuelStrategy.LapsToPit(toLap, lapLog.PositionLap.Value);
             }
         }
 
@@ -297,7 +297,7 @@ namespace DorriVio.Mapping
             // "R" is reverse (-1) and "N" is neutral (0). Other non-numeric strings give null.
             if (gear == "R") return -1;
             if (gear == "N") return 0;
-            { int tmpI; if (int.TryParse(gear, out tmpI)) return tmpI; }
+            { int gearNumber; if (int.TryParse(gear, out gearNumber)) return gearNumber; }
             return null;
         }
 
@@ -539,7 +539,7 @@ namespace DorriVio.Mapping
                 // mapper is flagged, so a second entry marked as player is not counted.
                 ci.IsPlayer = opp.IsPlayer && ReferenceEquals(opp, player);
                 ci.IsConnected = opp.IsConnected;
-                ci.CarModel = CarNameTable.ModelOf(opp) ?? opp.CarName; // ADR-0014
+                ci.CarModel = CarNameTable.ModelOf(opp) ?? opp.CarName;
                 ci.ShortName = opp.ShortName;
                 ci.DriverName = opp.Name;
                 scratch[n++] = ci;
