@@ -177,14 +177,14 @@ namespace DorriVio.Mapping
                 var e = entries[i];
                 int idx = e.Idx;
                 byte prev = _prevState[idx];
-                byte buffed = e.PitState ?? Unknown;
+                byte state = e.PitState ?? Unknown;
                 float previousPos = _prevTrackPos[idx];
                 // The new position is stored before any check so the next tick always compares
                 // against this tick; an unusable position becomes NaN and disables the teleport
                 // check next time.
                 _prevTrackPos[idx] = e.TrackPos.HasValue && IsUsable(e.TrackPos.Value) ? e.TrackPos.Value : float.NaN;
 
-                if (prev != Unknown && buffed != Unknown && prev != buffed)
+                if (prev != Unknown && state != Unknown && prev != state)
                 {
                     // From state 0 only a direct change to 2 opens a visit; 0 to 1, 0 to 3 or any
                     // entry rejected by the checks closes it, so later exits and box points for
@@ -193,10 +193,10 @@ namespace DorriVio.Mapping
                     {
                         // Entree en voie depuis la piste (0 -> 2), hors teleportation
                         // et hors de la voie deja publiee.
-                        if (buffed != 2 || e.IsOutOfRace || IsTeleport(previousPos, e.TrackPos) || OutsideLane(EntryPos, ExitPos, e.TrackPos)) _visitFromTrack[idx] = false;
+                        if (state != 2 || e.IsOutOfRace || IsTeleport(previousPos, e.TrackPos) || OutsideLane(EntryPos, ExitPos, e.TrackPos)) _visitFromTrack[idx] = false;
                         else { _visitFromTrack[idx] = true; if (AddIfUsable(_entry, e.TrackPos)) changed = true; }
                     }
-                    else if (buffed == 0)
+                    else if (state == 0)
                     {
                         // Exit is measured only on a 3 to 0 change inside a visit opened from the
                         // track; oscillating between 3 and 1 never reaches this branch, so it adds
@@ -205,7 +205,7 @@ namespace DorriVio.Mapping
                         _visitFromTrack[idx] = false;
                     }
                 }
-                else if (buffed == Unknown)
+                else if (state == Unknown)
                 {
                     // A car whose state becomes unknown loses its visit, since the path in between
                     // was not seen.
@@ -217,7 +217,7 @@ namespace DorriVio.Mapping
 
                 // Stored after the transition checks because they compare against the state of the
                 // previous tick.
-                _prevState[idx] = buffed;
+                _prevState[idx] = state;
 
                 if (e.IsPlayer && !playerStopObserved)
                 {
@@ -549,7 +549,7 @@ namespace DorriVio.Mapping
                 Tick(g, e, 0, 0, 0.95f);
                 Tick(g, e, 0, 2, entries[k]);
                 if (k == 0 && !Near(g.EntryPos, 0.957f)) return false;  // premiere mesure publiee tout de suite
-                Tick(g, e, 0, 1, TeleportJumpLaps);
+                Tick(g, e, 0, 1, 0.05f);
                 Tick(g, e, 0, 3, 0.06f);
                 Tick(g, e, 0, 0, exits[k]);
             }
@@ -566,7 +566,7 @@ namespace DorriVio.Mapping
             // car 1: passage direct par 1 et 3, puis etat inconnu
             Tick(g, e, 1, 0, 0.40f);
             Tick(g, e, 1, 1, 0.041f);
-            Tick(g, e, 1, 3, TeleportJumpLaps);
+            Tick(g, e, 1, 3, 0.05f);
             Tick(g, e, 1, 0, 0.093f);
             Tick(g, e, 1, null, null);
             Tick(g, e, 1, 2, 0.958f);
@@ -580,7 +580,7 @@ namespace DorriVio.Mapping
             var g = new PitGeometry();
             var e = TestEntries(1);
             Tick(g, e, 0, 0, 0.95f); Tick(g, e, 0, 2, 0.959f);
-            Tick(g, e, 0, 1, TeleportJumpLaps);
+            Tick(g, e, 0, 1, 0.05f);
 
             // oscillation 3 <-> 1: aucune sortie
             for (int k = 0; k < 3; k++)
@@ -613,16 +613,16 @@ namespace DorriVio.Mapping
             e[0].IsPlayer = true;
             // chrono sans entree vue en voie: pas de box
             Tick(g, e, 0, 0, 0.30f); Tick(g, e, 0, 1, 0.041f, true);
-            Tick(g, e, 0, 3, TeleportJumpLaps);
+            Tick(g, e, 0, 3, 0.05f);
             Tick(g, e, 0, 0, 0.093f);
             if (g.BoxPos != null) return false;
             Tick(g, e, 0, 0, 0.95f); Tick(g, e, 0, 2, 0.959f);
             Tick(g, e, 0, 2, 0.0495f);
-            Tick(g, e, 0, 2, TeleportJumpLaps, true);       // demarrage du chrono: box mesuree
+            Tick(g, e, 0, 2, 0.05f, true);       // demarrage du chrono: box mesuree
             Tick(g, e, 0, 1, 0.0502f, true);                // chrono deja actif: rien
             Tick(g, e, 0, 3, 0.0503f, true);
             Tick(g, e, 0, 0, 0.0945f);
-            return Near(g.BoxPos, TeleportJumpLaps) && g._box.Count == 1;
+            return Near(g.BoxPos, 0.05f) && g._box.Count == 1;
         }
 
         private static bool SelfTestSeedKeepsObservedNewest()

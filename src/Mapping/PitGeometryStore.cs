@@ -20,8 +20,8 @@ namespace DorriVio.Mapping
     /// </remarks>
     internal sealed class PitGeometryStore
     {
-        internal const string Folder1 = "RallaRen";
-        internal const string Folder2 = "pit";
+        internal const string StorageFolder = "RallaRen";
+        internal const string PitFolder = "pit";
 
         private const int FileVersion = 1;
 
@@ -614,10 +614,10 @@ namespace DorriVio.Mapping
             store.BeginSaveRefuelRates(new Dictionary<string, float> { { "IRacing|Car A", 2.74f } });
             store.BeginLoadRefuelRates();
             var merged = WaitForRefuel(store);
-            float ratioA, ratioB;
+            float rateA, rateB;
             return merged != null && merged.Count == 2
-                && merged.TryGetValue("IRacing|Car A", out ratioA) && ratioA == 2.74f
-                && merged.TryGetValue("Automobilista2|Oreca 07", out ratioB) && ratioB == 2.5f;
+                && merged.TryGetValue("IRacing|Car A", out rateA) && rateA == 2.74f
+                && merged.TryGetValue("Automobilista2|Oreca 07", out rateB) && rateB == 2.5f;
         }
 
         // with deferStart, a load queued before the path resolver is ready does not run until Start(),
@@ -646,8 +646,8 @@ namespace DorriVio.Mapping
             Volatile.Write(ref ready, 1);
             store.Start();
             var rates = WaitForRefuel(store);
-            float ratio;
-            return rates != null && rates.TryGetValue("IRacing|Car A", out ratio) && ratio == 3.5f;
+            float rate;
+            return rates != null && rates.TryGetValue("IRacing|Car A", out rate) && rate == 3.5f;
         }
 
         // a rate file that cannot be re-read (here a different version) must not be overwritten with

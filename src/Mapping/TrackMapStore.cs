@@ -14,8 +14,8 @@ namespace DorriVio.Mapping
     /// </summary>
     internal sealed class TrackMapStore
     {
-        private const string Folder1 = "RallaRen";
-        private const string Folder2 = "tracks";
+        private const string StorageFolder = "RallaRen";
+        private const string TracksFolder = "tracks";
         private const int FileVersion = 2;
 
         private LoadedMap _lastLoad;
@@ -128,8 +128,8 @@ namespace DorriVio.Mapping
             // the file name as it stands.
             return Path.GetFullPath(pm.GetCommonStoragePath(
                 true,
-                Folder1,
-                Folder2,
+                StorageFolder,
+                TracksFolder,
                 trackId + ".json"));
         }
 
