@@ -88,15 +88,15 @@ namespace DorriVio.Mapping
         private readonly bool[] _lastHas = new bool[MaxIdx];
         private readonly long[] _lastT = new long[MaxIdx];
         private readonly double[] _lastD = new double[MaxIdx];
-        private readonly bool[] _lastBHas = new bool[MaxIdx];
-        private readonly double[] _lastBt = new double[MaxIdx];
-        private readonly long[] _lastBk = new long[MaxIdx];
+        private readonly bool[] _lastBoundaryHas = new bool[MaxIdx];
+        private readonly double[] _lastBoundaryMs = new double[MaxIdx];
+        private readonly long[] _lastBoundary = new long[MaxIdx];
         private readonly int[] _classBest = new int[MaxIdx];
         private readonly int[] _classBestGen = new int[MaxIdx];
-        private readonly double[] _d = new double[MaxEntries];
-        private readonly bool[] _dKnown = new bool[MaxEntries];
+        private readonly double[] _distance = new double[MaxEntries];
+        private readonly bool[] _distanceKnown = new bool[MaxEntries];
         private readonly int[] _pace = new int[MaxEntries];
-        private readonly int[] _cbest = new int[MaxEntries];
+        private readonly int[] _entryClassBest = new int[MaxEntries];
         private readonly int[] _gap = new int[MaxEntries];
         private readonly int[] _trackGap = new int[MaxEntries];
         private readonly bool[] _projected = new bool[MaxEntries];
@@ -250,8 +250,8 @@ namespace DorriVio.Mapping
                 int idx = e.Idx;
 
                 // The class best of this tick when the class has one, otherwise none.
-                _cbest[i] = _classBestGen[e.ClassId] == _gen ? _classBest[e.ClassId] : 0;
-                _pace[i] = CarPaceMs(e.LastMs, _cbest[i], bestAll);
+                _entryClassBest[i] = _classBestGen[e.ClassId] == _gen ? _classBest[e.ClassId] : 0;
+                _pace[i] = CarPaceMs(e.LastMs, _entryClassBest[i], bestAll);
                 if (playerPos < 0 && e.IsPlayer) playerPos = i;
 
                 // A missing pit state is treated like the game's own 255, so it also clears the
@@ -276,10 +276,10 @@ namespace DorriVio.Mapping
                 _prevPit[idx] = state;
                 // A car in the lane that did not come from the track is in the garage.
                 _garage[i] = InLane(e) && !_fromTrack[idx];
-                // _d[i] is the car's distance in laps (whole laps plus track position). _dKnown
-                // says whether the counter could produce it this tick.
-                _dKnown[i] = _lapCounter.Observe(
-                    idx, e.Laps, e.TrackPos, e.IsConnected, _garage[i], out _d[i]);
+                // _distance[i] is the car's distance in laps (whole laps plus track position).
+                // _distanceKnown says whether the counter could produce it this tick.
+                _distanceKnown[i] = _lapCounter.Observe(
+                    idx, e.Laps, e.TrackPos, e.IsConnected, _garage[i], out _distance[i]);
             }
 
             // The profile is fed before the player checks, so it keeps learning on ticks where no
@@ -326,7 +326,7 @@ namespace DorriVio.Mapping
             // Any one missing input leaves every prediction key absent instead of giving a wrong
             // value.
             if (playerPos < 0 || !entries[playerPos].IsConnected || _garage[playerPos]
-                || !_dKnown[playerPos] || _pace[playerPos] <= 0
+                || !_distanceKnown[playerPos] || _pace[playerPos] <= 0
                 || lossS == null || entryPos == null || exitPos == null)
                 return;
 
@@ -335,14 +335,14 @@ namespace DorriVio.Mapping
             // With no stop time from the game, the prediction goes on with no stop.
             double playerStop = stopLeftS ?? 0.0;
 
-            double player = _d[playerPos];
+            double playerDistance = _distance[playerPos];
             int playerPace = _pace[playerPos];
-            double playerFrac = Mod1(player);
+            double playerFrac = Mod1(playerDistance);
             double entry = entryPos.Value, exit = exitPos.Value, loss = lossS.Value;
 
             // One value is read for the whole tick, so the exit time, projection and ghost all use
             // the same mode (linear or profiled).
-            bool fourMeasured = ProfileReady;
+            bool profiled = ProfileReady;
             double t;
             double laps;
             if (playerLane)
@@ -374,16 +374,16 @@ namespace DorriVio.Mapping
             {
                 t = ExitTimeTrackS(
                     playerFrac, entry, exit, playerPace, loss, playerStop,
-                    fourMeasured ? _weights : null, out laps);
+                    profiled ? _weights : null, out laps);
             }
             // dxExit is the player's distance in laps when it reaches the pit exit, counted on the
-            // same scale as _d.
-            double dxExit = player + laps;
+            // same scale as _distance.
+            double dxExit = playerDistance + laps;
 
             LaneDelays(entries, count, playerPos, entry, exit, loss, laneStops);
             int aboveAll, aboveClass, aheadNowClass;
             Project(entries, count, playerPos, t, dxExit, exit,
-                fourMeasured ? _weights : null, out aboveAll, out aboveClass, out aheadNowClass);
+                profiled ? _weights : null, out aboveAll, out aboveClass, out aheadNowClass);
 
             // Class position is one plus the same-class cars projected past the player's exit
             // distance.
@@ -400,7 +400,7 @@ namespace DorriVio.Mapping
             // The whole predicted stop, not the part left. In the lane, the remaining time goes
             // into ExitRemainingS through t instead.
             ExitStopS = stopLeftS;
-            ExitTrackPos = (float)ExitGhost(fourMeasured ? _weights : null, dxExit, t, playerPace);
+            ExitTrackPos = (float)ExitGhost(profiled ? _weights : null, dxExit, t, playerPace);
             ExitRemainingS = (float)t;
             LastExitTimeS = t;
 
@@ -422,7 +422,7 @@ namespace DorriVio.Mapping
 
             // A disconnected player, or one without a distance, keeps the visit's memory and
             // flags. No new position is taken, and ExitPlacesLostReal stays absent for the tick.
-            if (!entries[player].IsConnected || !_dKnown[player])
+            if (!entries[player].IsConnected || !_distanceKnown[player])
             {
                 MarkPassed(entries, count);
                 return;
@@ -430,7 +430,7 @@ namespace DorriVio.Mapping
 
             int pos = ClassPosByDistance(entries, count, player);
             byte classId = entries[player].ClassId;
-            double d = _d[player];
+            double d = _distance[player];
             bool entering = _realEntryPos == 0;
             // The entry position is taken on the first lane tick of the visit and kept until the
             // visit ends.
@@ -440,13 +440,13 @@ namespace DorriVio.Mapping
             {
                 Entry e = entries[i];
                 if (i == player || e.ClassId != classId || !e.IsConnected || _garage[i]
-                    || !_dKnown[i]) continue;
+                    || !_distanceKnown[i]) continue;
 
                 // At entry, only which cars are behind is recorded. After that, a car behind at
                 // entry that is now ahead by distance is flagged, and the flag is never lifted
                 // within the visit.
-                if (entering) _behindAtEntry[e.Idx] = _d[i] < d;
-                else if (_behindAtEntry[e.Idx] && _d[i] > d) _passedInVisit[e.Idx] = true;
+                if (entering) _behindAtEntry[e.Idx] = _distance[i] < d;
+                else if (_behindAtEntry[e.Idx] && _distance[i] > d) _passedInVisit[e.Idx] = true;
             }
 
             // Positive when places were lost. Example: entry position 3 and now 5 gives -2? No: 3
@@ -468,15 +468,15 @@ namespace DorriVio.Mapping
         internal int ClassPosByDistance(Entry[] entries, int count, int player)
         {
             byte classId = entries[player].ClassId;
-            double d = _d[player];
+            double d = _distance[player];
             // Cars at exactly the player's distance do not count as ahead.
             int pos = 1;
             for (int i = 0; i < count; i++)
             {
                 Entry e = entries[i];
                 if (i == player || e.ClassId != classId || !e.IsConnected || _garage[i]
-                    || !_dKnown[i]) continue;
-                if (_d[i] > d) pos++;
+                    || !_distanceKnown[i]) continue;
+                if (_distance[i] > d) pos++;
             }
 
             return pos;
@@ -521,7 +521,7 @@ namespace DorriVio.Mapping
                 _delay[i] = 0;
                 Entry o = entries[i];
                 if (laneStops == null || i == player || !InLane(o) || _garage[i]
-                    || !_dKnown[i] || _pace[i] <= 0) continue;
+                    || !_distanceKnown[i] || _pace[i] <= 0) continue;
                 float? typical = laneStops.TypicalStopS(o.ClassId);
                 if (typical == null) continue;
                 double stillS;
@@ -529,7 +529,7 @@ namespace DorriVio.Mapping
                 if (!laneStops.LaneStill(o.Idx, out stillS, out stillNow)) continue;
                 // Rest of the lane at the car's own pace and with no stop; the stop part comes
                 // from LaneDelayS.
-                double restLane = ExitTimeLaneS(Mod1(_d[i]), entry, exit, _pace[i], loss, 0,
+                double restLane = ExitTimeLaneS(Mod1(_distance[i]), entry, exit, _pace[i], loss, 0,
                     out _, out _);
                 // PitState is known to be set here, because InLane returned true.
                 _delay[i] = LaneDelayS(o.PitState.Value, stillS, stillNow, typical.Value, restLane);
@@ -606,13 +606,13 @@ namespace DorriVio.Mapping
                 int pace = _pace[i];
                 // A car leaving the run drops its sequence, so a gap is never bridged by
                 // interpolation.
-                if (!_dKnown[i] || InLane(e) || !e.IsConnected || pace <= 0)
+                if (!_distanceKnown[i] || InLane(e) || !e.IsConnected || pace <= 0)
                 {
                     _lastHas[idx] = false;
                     continue;
                 }
 
-                double d = _d[i];
+                double d = _distance[i];
                 // A repeated position within the tick limit is skipped without moving the sample
                 // time, so the next step is measured from the last real move.
                 if (_lastHas[idx] && d == _lastD[idx] && nowMs - _lastT[idx] <= ProfileMaxTickMs)
@@ -626,53 +626,52 @@ namespace DorriVio.Mapping
                     _lastHas[idx] = true;
                     _lastT[idx] = nowMs;
                     _lastD[idx] = d;
-                    _lastBHas[idx] = false;
+                    _lastBoundaryHas[idx] = false;
                     continue;
                 }
 
                 long lastT = _lastT[idx];
                 double lastD = _lastD[idx];
-                bool lastBHas = _lastBHas[idx];
-                double lastBt = _lastBt[idx];
-                long lastBk = _lastBk[idx];
+                bool lastBoundaryHas = _lastBoundaryHas[idx];
+                double lastBoundaryMs = _lastBoundaryMs[idx];
+                long lastBoundary = _lastBoundary[idx];
 
-                // The 20 here must match ProfileSegments.
-                long kLast = (long)Math.Floor(d * 20);
-                for (long k = (long)Math.Floor(lastD * 20) + 1; k <= kLast; k++)
+                long kLast = (long)Math.Floor(d * ProfileSegments);
+                for (long k = (long)Math.Floor(lastD * ProfileSegments) + 1; k <= kLast; k++)
                 {
                     // Linear interpolation of the time the boundary at k/20 was crossed. Example:
                     // 0.04 at 1000 ms to 0.06 at 1200 ms crosses 0.05 at 1100 ms.
-                    double bt = lastT + (nowMs - lastT) * (k / 20.0 - lastD) / (d - lastD);
+                    double boundaryMs = lastT + (nowMs - lastT) * ((double)k / ProfileSegments - lastD) / (d - lastD);
                     // A share is measured only between two consecutive boundaries of the same
                     // sequence. The first boundary after a restart only opens the segment.
-                    if (lastBHas && lastBk == k - 1)
+                    if (lastBoundaryHas && lastBoundary == k - 1)
                     {
                         // Time in the segment as a share of the car's lap. Example: 5000 ms at
                         // 100000 ms gives 0.05, the mean share of 20 equal segments.
-                        double share = (bt - lastBt) / pace;
+                        double share = (boundaryMs - lastBoundaryMs) / pace;
                         // Shares outside 0.3 to 3 times the even share of 0.05 are discarded.
                         if (0.015 <= share && share <= 0.15)
                         {
                             // The segment that ends at boundary k, folded onto the lap.
-                            int s = (int)((k - 1) % 20);
+                            int s = (int)((k - 1) % ProfileSegments);
                             _profSum[s] += share;
                             _profCnt[s]++;
                             any = true;
                         }
                     }
 
-                    lastBHas = true;
-                    lastBt = bt;
-                    lastBk = k;
+                    lastBoundaryHas = true;
+                    lastBoundaryMs = boundaryMs;
+                    lastBoundary = k;
                 }
 
                 _lastT[idx] = nowMs;
                 _lastD[idx] = d;
                 // The last boundary carries across ticks, so a segment can be timed over several
                 // ticks.
-                _lastBHas[idx] = lastBHas;
-                _lastBt[idx] = lastBt;
-                _lastBk[idx] = lastBk;
+                _lastBoundaryHas[idx] = lastBoundaryHas;
+                _lastBoundaryMs[idx] = lastBoundaryMs;
+                _lastBoundary[idx] = lastBoundary;
             }
 
             if (any) UpdateWeights();
@@ -781,19 +780,19 @@ namespace DorriVio.Mapping
             aheadNowClass = 0;
             int playerPace = _pace[player];
             byte classId = entries[player].ClassId;
-            double player0 = _d[player];
+            double playerDistance = _distance[player];
 
             for (int i = 0; i < count; i++)
             {
                 Entry e = entries[i];
                 _projected[i] = false;
                 if (i == player || !e.IsConnected || _garage[i]
-                    || !_dKnown[i] || _pace[i] <= 0) continue;
+                    || !_distanceKnown[i] || _pace[i] <= 0) continue;
 
-                double d0 = _d[i];
+                double d0 = _distance[i];
                 double delay = 0.0;
-                bool other = InLane(e);
-                if (other)
+                bool inLane = InLane(e);
+                if (inLane)
                 {
                     // A lane car short of the exit starts from the exit, after its own delay.
                     double margin = Mod1(exitPos - Mod1(d0));
@@ -808,7 +807,7 @@ namespace DorriVio.Mapping
                 double tau = (t - delay) * 1000.0 / _pace[i];
                 double dA = w == null ? d0 + tau : ProfileAdvance(w, d0, tau);
                 // That backward projection is stopped at the car's current distance.
-                if (other && dA < _d[i]) dA = _d[i];
+                if (inLane && dA < _distance[i]) dA = _distance[i];
                 // Compared in total laps, so a car a lap down projects below the player even at
                 // the same track position.
                 if (dA > dxExit)
@@ -818,7 +817,7 @@ namespace DorriVio.Mapping
                 }
 
                 // Counted on current distance, whatever the projection gives.
-                if (e.ClassId == classId && _d[i] > player0) aheadNowClass++;
+                if (e.ClassId == classId && _distance[i] > playerDistance) aheadNowClass++;
                 _projected[i] = true;
                 // Positive when the car is behind the player at the exit. Measured at the player's
                 // pace over whole laps, so lapped cars give large gaps.
@@ -833,7 +832,7 @@ namespace DorriVio.Mapping
             LeaderboardPacket packet, Entry[] entries, int count, int player, bool race)
         {
             byte classId = entries[player].ClassId;
-            double player0 = _d[player];
+            double playerDistance = _distance[player];
             int bestAheadIdx = -1, bestBehindIdx = -1;
             int passesCount = 0;
 
@@ -851,7 +850,7 @@ namespace DorriVio.Mapping
                 if (gap < 0 && (bestAheadIdx < 0 || gap > _gap[bestAheadIdx])) bestAheadIdx = i;
                 if (gap >= 0 && (bestBehindIdx < 0 || gap < _gap[bestBehindIdx])) bestBehindIdx = i;
                 // Behind the player now and ahead at the exit: it passes while the player is stopped.
-                if (race && gap < 0 && _d[i] < player0 && !e.PassedWhileStopped)
+                if (race && gap < 0 && _distance[i] < playerDistance && !e.PassedWhileStopped)
                 {
                     e.PassesWhileStopped = true;
                     passesCount++;
@@ -888,20 +887,20 @@ namespace DorriVio.Mapping
 
             // The strip: the nearest StripMax cars within the strip window, with their signed
             // track gaps, lane cars included.
-            int stripPasses = 0;
+            int stripCount = 0;
             for (int i = 0; i < count; i++)
             {
                 if (!_projected[i]) continue;
                 int tgap = _trackGap[i];
                 if (Math.Abs(tgap) > StripWindowMs) continue;
-                _sortKey[stripPasses] = Math.Abs(tgap);
-                _sortIdx[stripPasses] = entries[i].Idx;
+                _sortKey[stripCount] = Math.Abs(tgap);
+                _sortIdx[stripCount] = entries[i].Idx;
                 _entryOfIdx[entries[i].Idx] = i;
-                stripPasses++;
+                stripCount++;
             }
 
-            SortByKeyThenIdx(stripPasses);
-            int strip = Math.Min(stripPasses, StripMax);
+            SortByKeyThenIdx(stripCount);
+            int strip = Math.Min(stripCount, StripMax);
             for (int k = 0; k < strip; k++)
             {
                 // The sorted buffers hold idx, so the entry is found through the map filled in the
@@ -1285,8 +1284,8 @@ namespace DorriVio.Mapping
                 tick();
             }
 
-            if (withSample && (laneStops.TypicalStopS(2) != LmuDefaultStopS
-                               || laneStops.TypicalStopS(3) != LmuDefaultStopS))
+            if (withSample && (laneStops.TypicalStopS(2) != 30f
+                               || laneStops.TypicalStopS(3) != 30f))
             {
                 LogFailure(mode + "typical stop " + laneStops.TypicalStopS(2) + " / "
                     + laneStops.TypicalStopS(3));
@@ -1732,7 +1731,7 @@ namespace DorriVio.Mapping
 
             double[] learnt = ParityShares();
             for (int s = 0; s < ProfileSegments; s++)
-                if (Math.Abs(p._weights[s] - learnt[s]) > BoxPassedLaps)
+                if (Math.Abs(p._weights[s] - learnt[s]) > 0.002)
                 {
                     LogFailure("profile: segment " + s + " learnt " + p._weights[s]
                                + " expected " + learnt[s]);
@@ -2288,8 +2287,7 @@ namespace DorriVio.Mapping
 
             b.Packet.Entries[0].PitState = 1;
             b.Move(0, 6.050);
-            int? first;
-            first = null;
+            int? first = null;
             for (int i = 0; i < 20; i++)
             {
                 b.Move(1, 5.80 + 0.002 * (i / 2 + 1));
