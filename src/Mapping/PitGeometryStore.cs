@@ -414,7 +414,7 @@ namespace DorriVio.Mapping
 
         internal sealed class Lane
         {
-            public const int PerKmBinCount = 1000;
+            public const int PerLapBinCount = 1000;
             public const int FixedPointCount = DorriVio.Packets.TrackMapPacket.PitLanePointCount;
             public const int WorldFloatCount = DorriVio.Packets.TrackMapPacket.PitLaneFloatCount;
             public readonly float From;

@@ -29,7 +29,7 @@ namespace DorriVio.Mapping
             ClosureTooLarge
         }
 
-        public const int BinCount = PitGeometryStore.Lane.PerKmBinCount; // 1000
+        public const int BinCount = PitGeometryStore.Lane.PerLapBinCount; // 1000
         public const int PointCount = PitGeometryStore.Lane.FixedPointCount; // 40
         public const int FloatCount = PitGeometryStore.Lane.WorldFloatCount; // 80
         public const int MinSpanBins = 5; // 0.005
@@ -189,7 +189,7 @@ namespace DorriVio.Mapping
             bool estimates = adapter != null && adapter.EstimatesPosition;
             // An estimating adapter without a full 200-point outline (400 floats) gets no frame,
             // so nothing is read, reset or recorded and any open visit is dropped by Step.
-            if (adapter == null || estimates && (outline == null || outline.Length < 400))
+            if (adapter == null || estimates && (outline == null || outline.Length < TrackMapPacket.PointFloatCount))
                 frame = null;
             bool gotXY = false;
             double x = 0, y = 0;
@@ -341,11 +341,11 @@ namespace DorriVio.Mapping
         {
             // The ribbon has 200 points; for example p = 0.4975 gives d = 99.5, the midpoint
             // between points 99 and 100. p near 1 wraps from point 199 back to point 0.
-            double d = Wrap(p) * 200.0;
+            double d = Wrap(p) * TrackMapPacket.PointCount;
             // The modulo guards d == 200, which can occur when Wrap rounds a value just below 1 up
             // to 1.
-            int i = (int)d % 200;
-            int j = (i + 1) % 200;
+            int i = (int)d % TrackMapPacket.PointCount;
+            int j = (i + 1) % TrackMapPacket.PointCount;
             double t = d - Math.Floor(d);
             x = points[2 * i] + (points[2 * j] - points[2 * i]) * t;
             y = points[2 * i + 1] + (points[2 * j + 1] - points[2 * i + 1]) * t;
@@ -575,10 +575,9 @@ namespace DorriVio.Mapping
         }
         private static TrackFrame OvalFrame(float[] points)
         {
-            // MaxSpanBins doubles here as the 200-point ribbon size that Ribbon expects.
-            double[] ox = new double[MaxSpanBins], oy = new double[MaxSpanBins];
-            for (int i = 0; i < MaxSpanBins; i++) Oval(i / 200.0, out ox[i], out oy[i]);
-            return TrackNormalization.NormalizeToScreen(ox, oy, MaxSpanBins, points);
+            double[] ox = new double[TrackMapPacket.PointCount], oy = new double[TrackMapPacket.PointCount];
+            for (int i = 0; i < TrackMapPacket.PointCount; i++) Oval((double)i / TrackMapPacket.PointCount, out ox[i], out oy[i]);
+            return TrackNormalization.NormalizeToScreen(ox, oy, TrackMapPacket.PointCount, points);
         }
         // Drive: ten ticks on the oval before the lane, the lane itself, then one tick past its end that
         // carries the pit boundaries.
@@ -663,7 +662,7 @@ namespace DorriVio.Mapping
         private static bool SelfTestStopAndGarage()
         {
             var clock = new TestClock();
-            var frame = OvalFrame(new float[400]);
+            var frame = OvalFrame(new float[TrackMapPacket.PointFloatCount]);
             // a single clean stop
             bool hasLane;
             var r1 = new PitLaneRecorder();
@@ -696,7 +695,7 @@ namespace DorriVio.Mapping
         // discarded without touching the accepted lane; with either boundary unknown no check is made.
         private static bool SelfTestTruncated()
         {
-            var frame = OvalFrame(new float[400]);
+            var frame = OvalFrame(new float[TrackMapPacket.PointFloatCount]);
             var r = new PitLaneRecorder();
             float? entry = 0.955f, exit = 0.095f; // the lane runs 0.14 from entry to exit
             if (Drive(r, frame, 0.955, 0.07, 0.15, 0.0005, entry, exit) != Outcome.Truncated) return false; // ends short of the exit
@@ -722,7 +721,7 @@ namespace DorriVio.Mapping
         }
         private static bool SelfTestLaneAcrossTheLine()
         {
-            var points = new float[400];
+            var points = new float[TrackMapPacket.PointFloatCount];
             var frame = OvalFrame(points);
             var r = new PitLaneRecorder();
             if (Drive(r, frame, 0.955, 0.14, 0.15, 0.0005) != Outcome.Accepted || !r.HasLane || !r.Dirty)
@@ -748,14 +747,14 @@ namespace DorriVio.Mapping
         private static bool SelfTestJumpLimit()
         {
             return MaxJumpM(1.0 / 60) == MinJumpM &&
-                MaxJumpM(MaxClosureFraction) == MinJumpM &&
+                MaxJumpM(0.1) == MinJumpM &&
                 Math.Abs(MaxJumpM(1.0) - MaxLaneSpeedMs) < 1e-9;
         }
         private static bool SelfTestLaneWithinLapAndReplace()
         {
-            var frame = OvalFrame(new float[400]);
+            var frame = OvalFrame(new float[TrackMapPacket.PointFloatCount]);
             var r = new PitLaneRecorder();
-            if (Drive(r, frame, 0.3, MaxClosureFraction, MaxClosureFraction, 0.0007) != Outcome.Accepted ||
+            if (Drive(r, frame, 0.3, 0.1, 0.1, 0.0007) != Outcome.Accepted ||
                 !(r.From < r.To)) return false;
             var v = r.Version;
             var w1 = new float[FloatCount]; r.TryWriteNormalized(frame, w1);
@@ -768,22 +767,22 @@ namespace DorriVio.Mapping
         private static bool SelfTestRejects()
         {
             var clock = new TestClock();
-            var frame = OvalFrame(new float[400]);
+            var frame = OvalFrame(new float[TrackMapPacket.PointFloatCount]);
             var base_ = new PitLaneRecorder();
             // too short: a 0.002 visit spans fewer than MinSpanBins
             if (Drive(base_, frame, 0.5, 0.002, 0.0, 0.0002) != Outcome.SpanTooShort || base_.HasLane)
                 return false;
             // fill too low: steps of 0.004 fill only every fourth bin
-            if (Drive(base_, frame, 0.5, MaxClosureFraction, MaxClosureFraction, 0.004) != Outcome.FillTooLow ||
+            if (Drive(base_, frame, 0.5, 0.1, 0.1, 0.004) != Outcome.FillTooLow ||
                 base_.HasLane) return false;
             // too long: a 0.3 visit runs past MaxSpanBins
-            if (Drive(base_, frame, 0.2, 0.3, MaxClosureFraction, 0.0005) != Outcome.SpanTooLong ||
+            if (Drive(base_, frame, 0.2, 0.3, 0.1, 0.0005) != Outcome.SpanTooLong ||
                 base_.HasLane) return false;
             // accepted, then out of frame: no replacement, old lane, version and dirty preserved
-            if (Drive(base_, frame, 0.95, MaxClosureFraction, MaxClosureFraction, 0.0005) != Outcome.Accepted)
+            if (Drive(base_, frame, 0.95, 0.1, 0.1, 0.0005) != Outcome.Accepted)
                 return false;
             int v = base_.Version; float from = base_.From;
-            if (Drive(base_, frame, 0.95, MaxClosureFraction, -0.2, 0.0005) != Outcome.OutOfFrame ||
+            if (Drive(base_, frame, 0.95, 0.1, -0.2, 0.0005) != Outcome.OutOfFrame ||
                 base_.Version != v || base_.From != from || !base_.HasLane) return false;
             // a car that starts out in the pit box never opens a visit
             var r = new PitLaneRecorder();
@@ -793,9 +792,9 @@ namespace DorriVio.Mapping
                 OvalCx, OvalCy) != Outcome.None || r.HasLane) return false;
             // nor does a lane entered straight from the box
             r.Step(0.1f, false, true, Kmh, clock.Next(), frame, false, true, OvalCx, OvalCy);
-            for (double p = MaxClosureFraction; p < 0.16; p += 0.0005)
+            for (double p = 0.1; p < 0.16; p += 0.0005)
             {
-                double lx, ly; Lane(MaxClosureFraction, 0.06, MaxClosureFraction, p, out lx, out ly);
+                double lx, ly; Lane(0.1, 0.06, 0.1, p, out lx, out ly);
                 r.Step((float)p, true, false, Kmh, clock.Next(), frame, false, true, lx, ly);
             }
             if (r.Step(0.165f, false, false, Kmh, clock.Next(), frame, false, true,
@@ -805,7 +804,7 @@ namespace DorriVio.Mapping
             r2.Step(0.49f, false, false, Kmh, clock.Next(), frame, false, true, OvalCx, OvalCy);
             for (double p = 0.5; p < 0.55; p += 0.0005)
             {
-                double lx, ly; Lane(0.5, MaxClosureFraction, MaxClosureFraction, p, out lx, out ly);
+                double lx, ly; Lane(0.5, 0.1, 0.1, p, out lx, out ly);
                 r2.Step((float)p, true, false, Kmh, clock.Next(), frame, false, true, lx, ly);
             }
             if (r2.Step(0.85f, true, false, Kmh, clock.Next(), frame, false, true,
@@ -819,7 +818,7 @@ namespace DorriVio.Mapping
                 return false;
             // a sane visit is still accepted, and a tick without a frame does nothing
             var sane = new PitLaneRecorder();
-            return Drive(sane, frame, 0.3, MaxClosureFraction, MaxClosureFraction, 0.0005) == Outcome.Accepted &&
+            return Drive(sane, frame, 0.3, 0.1, 0.1, 0.0005) == Outcome.Accepted &&
                 new PitLaneRecorder().Step(0.3f, false, false, Kmh, clock.Next(), null, false, true, 0, 0) ==
                 Outcome.None;
         }
@@ -828,7 +827,7 @@ namespace DorriVio.Mapping
         // out-of-range seeds are ignored entirely.
         private static bool SelfTestSeed()
         {
-            var frame = OvalFrame(new float[400]);
+            var frame = OvalFrame(new float[TrackMapPacket.PointFloatCount]);
             var r = new PitLaneRecorder();
             if (Drive(r, frame, 0.955, 0.14, 0.15, 0.0005) != Outcome.Accepted) return false;
             var snap = r.TakeSnapshotForSave();
@@ -843,7 +842,7 @@ namespace DorriVio.Mapping
 
             // a recorder that learned a lane keeps it
             var r3 = new PitLaneRecorder();
-            if (Drive(r3, frame, 0.3, MaxClosureFraction, MaxClosureFraction, 0.0005) != Outcome.Accepted) return false;
+            if (Drive(r3, frame, 0.3, 0.1, 0.1, 0.0005) != Outcome.Accepted) return false;
             float oldFrom = r3.From;
             r3.Seed(snap);
             if (r3.From != oldFrom) return false; // seed after learning: silently ignored
@@ -865,7 +864,7 @@ namespace DorriVio.Mapping
         private static bool SelfTestRecordTickGates()
         {
             var clock = new TestClock();
-            var points = new float[400];
+            var points = new float[TrackMapPacket.PointFloatCount];
             var frame = OvalFrame(points);
             var est = new StubAdapter { Estimates = true };
             var live = new PitLaneRecorder();
@@ -886,11 +885,11 @@ namespace DorriVio.Mapping
             // positions offset by an arbitrary origin are anchored to the ribbon
             {
                 double bx, by;
-                Lane(0.3, MaxClosureFraction, MaxClosureFraction, 0.3, out bx, out by);
+                Lane(0.3, 0.1, 0.1, 0.3, out bx, out by);
                 for (double p = 0.3; p <= 0.4 + 1e-9; p += 0.0005)
                 {
                     double lx, ly;
-                    Lane(0.3, MaxClosureFraction, MaxClosureFraction, p, out lx, out ly);
+                    Lane(0.3, 0.1, 0.1, p, out lx, out ly);
                     est.X = 37.0 + (lx - bx);
                     est.Y = -12.0 + (ly - by);
                     solid.RecordTick((float)p, true, false, Kmh, clock.Next(), frame, points, null, null, est, null, null);
@@ -910,7 +909,7 @@ namespace DorriVio.Mapping
             for (double p = 0.3; p <= 0.4 + 1e-9; p += 0.0005)
             {
                 double x, y;
-                Lane(0.3, MaxClosureFraction, MaxClosureFraction, p, out x, out y);
+                Lane(0.3, 0.1, 0.1, p, out x, out y);
                 mirrored.X = x;
                 mirrored.Y = -y;
                 exact.RecordTick((float)p, true, false, Kmh, clock.Next(), frame, points, null, null, mirrored, null, null);
@@ -975,7 +974,7 @@ namespace DorriVio.Mapping
         // bound and is refused without touching the accepted lane. A stop inside the span changes nothing.
         private static bool SelfTestIRacingClosure()
         {
-            var points = new float[400];
+            var points = new float[TrackMapPacket.PointFloatCount];
             var frame = OvalFrame(points);
             var r = new PitLaneRecorder();
             if (Drive(r, frame, 0.955, 0.14, 0.15, 0.0005) != Outcome.Accepted) return false;
@@ -1021,7 +1020,7 @@ namespace DorriVio.Mapping
         private static bool SelfTestNoOpenOnJump()
         {
             var clock = new TestClock();
-            var frame = OvalFrame(new float[400]);
+            var frame = OvalFrame(new float[TrackMapPacket.PointFloatCount]);
             var r = new PitLaneRecorder();
             r.Step(0.3f, false, false, Kmh, clock.Next(), frame, false, true, OvalCx, OvalCy);
             for (double p = 0.5; p < 0.56; p += 0.0005)
