@@ -657,7 +657,7 @@ namespace DorriVio.Mapping
             // Never entered state 2: no stop began.
             var a = new Sim(3, new[] { "GT3" }, new byte[] { 1, 1, 1 });
             var walker = a.Packet.Entries[0];
-            walker.PitState = 1; walker.TrackPos = MaxJumpLaps;
+            walker.PitState = 1; walker.TrackPos = 0.05f;
             a.Tick(100);
             walker.PitState = 3;
             a.Tick(100);
@@ -801,7 +801,7 @@ namespace DorriVio.Mapping
                     Tick(100);
                 }
                 e.PitState = 1;
-                e.TrackPos = MaxJumpLaps;
+                e.TrackPos = 0.05f;
                 // Each tick is 100 ms, so 25 s is 250 ticks; the first tick is spent moving onto
                 // the anchor, which leaves 24.9 s counted as held.
                 var ticks = (int)Math.Round(stillS * 10);
@@ -810,7 +810,7 @@ namespace DorriVio.Mapping
                 e.PitState = 3;
                 for (var i = 1; i <= 100; i++)
                 {
-                    e.TrackPos = MaxJumpLaps + 0.042f * i / 100f;
+                    e.TrackPos = 0.05f + 0.042f * i / 100f;
                     Tick(100);
                 }
                 e.PitState = 0; e.TrackPos = 0.0925f;

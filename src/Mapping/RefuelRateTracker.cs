@@ -53,10 +53,10 @@ namespace DorriVio.Mapping
         private float _prevFuel;
         private bool _riseClosed;
         private int _riseTicks;
-        private double _t1;
-        private float _f1;
-        private double _t2;
-        private float _f2;
+        private double _firstRiseS;
+        private float _firstRiseL;
+        private double _lastRiseS;
+        private float _lastRiseL;
 
         internal int RatesCount { get { return _rates.Count; } }
         internal int MeasuredHereCount { get { return _measuredHere.Count; } }
@@ -136,14 +136,14 @@ namespace DorriVio.Mapping
 
             // The fill ended and a long idle followed on the same stop flag.
             // Once the gap grows too long, stop accumulating duration.
-            if (!_riseClosed && _riseTicks > 0 && nowS - _t2 > MaxRiseGapS)
+            if (!_riseClosed && _riseTicks > 0 && nowS - _lastRiseS > MaxRiseGapS)
                 _riseClosed = true;
 
             if (!_riseClosed && f > _prevFuel + RiseEpsL)
             {
-                if (_riseTicks == 0) { _t1 = nowS; _f1 = f; }
-                _t2 = nowS;
-                _f2 = f;
+                if (_riseTicks == 0) { _firstRiseS = nowS; _firstRiseL = f; }
+                _lastRiseS = nowS;
+                _lastRiseL = f;
                 _riseTicks++;
             }
             // The baseline moves on every tick, so a drop followed by a rise still counts as a
@@ -154,8 +154,8 @@ namespace DorriVio.Mapping
 
         private bool Finish()
         {
-            double dur = _t2 - _t1;
-            float vol = _f2 - _f1;
+            double dur = _lastRiseS - _firstRiseS;
+            float vol = _lastRiseL - _firstRiseL;
             // Too short, too small or too few rising ticks means no learning, and the current rate
             // stays.
             if (_riseTicks < MinRiseTicks || dur < MinRiseS || vol < MinRiseL)
