@@ -70,7 +70,7 @@ namespace DorriVio.Mapping.Adapters
         private readonly TelemetryPacket.PitRepairsInfo _pitRepairs = new TelemetryPacket.PitRepairsInfo();
 
         private const int MaxSofClasses = 8;
-        private const double SofIRatingFloor = 1600.0;
+        private const double SofIRatingScale = 1600.0;
         private const double SofLn2 = 0.69314718055994530942;
 
         private readonly string[] _sofClassKeys = new string[MaxSofClasses];
@@ -170,7 +170,7 @@ namespace DorriVio.Mapping.Adapters
 
             int ratingsResolved = 0, licencesResolved = 0, carsTotal = 0;
             List<Opponent> opps = nd.Opponents;
-            for (int s = opps.Count, i = 0; i < s; i++)
+            for (int n = opps.Count, i = 0; i < n; i++)
             {
                 Opponent o = opps[i];
                 if (o == null) continue;
@@ -182,8 +182,8 @@ namespace DorriVio.Mapping.Adapters
                 int iR = iRating.HasValue && iRating.Value >= 0.0 && iRating.Value < 1e7 ? (int)Math.Round(iRating.Value) : -1;
 
                 int licenceLetter = -1;
-                byte ll;
-                if (haveLicences && _licences.TryGet(o.Name, out ll)) licenceLetter = ll;
+                byte licClass;
+                if (haveLicences && _licences.TryGet(o.Name, out licClass)) licenceLetter = licClass;
 
                 // A car is reported only if it has a rating or a licence. Cars with neither leave
                 // no entry, because the builder's ratings were cleared above.
@@ -211,7 +211,7 @@ namespace DorriVio.Mapping.Adapters
                 // Strength of field is -1600/ln2 * ln(mean of exp(-iR*ln2/1600)). For two cars at
                 // 1600 and 3200, the terms are 0.5 and 0.25, the mean is 0.375, and the SoF comes
                 // out near 2264, which is below the arithmetic mean of 2400.
-                int sof = (int)Math.Round(-SofIRatingFloor / SofLn2 * Math.Log(meanExp));
+                int sof = (int)Math.Round(-SofIRatingScale / SofLn2 * Math.Log(meanExp));
                 builder.SetClassSof(_sofClassKeys[c], sof);
             }
 
@@ -285,7 +285,7 @@ namespace DorriVio.Mapping.Adapters
             }
             // Each rating adds 2^(-iR/1600), so higher ratings add smaller terms. A rating of 1600
             // adds 0.5 and a rating of 0 adds 1.
-            _sofExpSum[idx] += Math.Exp(-iRating / SofIRatingFloor * SofLn2);
+            _sofExpSum[idx] += Math.Exp(-iRating / SofIRatingScale * SofLn2);
             _sofCount[idx]++;
         }
 
