@@ -427,7 +427,7 @@ namespace DorriVio.Mapping
         {
             var calc = new DeltaCalculator();
             for (int cell = 0; cell < CellCount; cell++)
-                calc.Step(1, false, cell / 2000f, (int)(cell * 90000L / CellCount),
+                calc.Step(1, false, cell / (float)CellCount, (int)(cell * 90000L / CellCount),
                           TimeSpan.Zero, TimeSpan.Zero, false);
 
             var lastLap = TimeSpan.FromMilliseconds(90000);
@@ -437,7 +437,7 @@ namespace DorriVio.Mapping
             bool sawDelta = false;
             for (int cell = 1; cell < CellCount; cell++)
             {
-                int? delta = calc.Step(2, false, cell / 2000f, (int)(cell * 89500L / CellCount),
+                int? delta = calc.Step(2, false, cell / (float)CellCount, (int)(cell * 89500L / CellCount),
                                        lastLap, TimeSpan.Zero, false);
                 if (delta.HasValue) sawDelta = true;
             }
@@ -599,7 +599,7 @@ namespace DorriVio.Mapping
         {
             var calc = new DeltaCalculator();
             for (int cell = 0; cell < CellCount; cell++)
-                calc.Step(1, false, cell / 2000f, (int)(cell * 90000L / CellCount),
+                calc.Step(1, false, cell / (float)CellCount, (int)(cell * 90000L / CellCount),
                           TimeSpan.Zero, TimeSpan.Zero, false);
 
             var lapTime = TimeSpan.FromMilliseconds(90000);
@@ -612,7 +612,7 @@ namespace DorriVio.Mapping
                 // the later samples then jump far above the allowed raw rise, so the lap must be
                 // rejected.
                 int ms = cell == 1980 ? 30 : (int)(cell * 90000L / CellCount);
-                int? delta = calc.Step(2, false, cell / 2000f, ms, lapTime, lapTime, false);
+                int? delta = calc.Step(2, false, cell / (float)CellCount, ms, lapTime, lapTime, false);
                 if (cell < 1980)
                 {
                     sawDelta |= delta.HasValue;
@@ -638,7 +638,7 @@ namespace DorriVio.Mapping
 
             for (int cell = 0; cell < CellCount; cell++)
             {
-                float pos = cell / 2000f;
+                float pos = cell / (float)CellCount;
                 int ms = (int)(cell * 90000L / CellCount);
                 if (!dropped && cell > 1 && pos >= dropAtTrackPos)
                 {

@@ -123,7 +123,7 @@ namespace DorriVio.Mapping
         private double _pitStopElapsedS;
         private double _pitStopAboveResumeS;
         private bool _pitStopEndedPending;
-        private double _pitStopEndedAtS;
+        private double _pitStopEndedElapsedS;
         public float? PitStopElapsedS { get; private set; }
 
         // Vuelta actual y fracción de recorrido, muestreadas en cada tick;
@@ -164,7 +164,7 @@ namespace DorriVio.Mapping
             // false until another stop ends.
             if (_pitStopEndedPending)
             {
-                elapsedS = (float)_pitStopEndedAtS;
+                elapsedS = (float)_pitStopEndedElapsedS;
                 _pitStopEndedPending = false;
                 return true;
             }
@@ -196,7 +196,7 @@ namespace DorriVio.Mapping
             _pitStopElapsedS = 0.0;
             _pitStopAboveResumeS = 0.0;
             _pitStopEndedPending = false;
-            _pitStopEndedAtS = 0.0;
+            _pitStopEndedElapsedS = 0.0;
             _hasPosition = false;
             _timeLeftValue = null;
             _timeLeftAtLineS = null;
@@ -566,7 +566,7 @@ namespace DorriVio.Mapping
             }
 
             _pitStopEndedPending = true;
-            _pitStopEndedAtS = _pitStopElapsedS;
+            _pitStopEndedElapsedS = _pitStopElapsedS;
         }
 
         private void UpdateTimeLeft(double nowS, int? statusTimeLeftS)
