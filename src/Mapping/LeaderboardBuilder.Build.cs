@@ -10,8 +10,6 @@ namespace DorriVio.Mapping
         // Builds the leaderboard packet for one tick's snapshot.
         internal void BuildLeaderboard(CarInput[] cars, int count, LeaderboardPacket outPkt, long nowMs)
         {
-            const int classSlots = 8;
-
             outPkt.Clear();
             _newCarSeenThisBuild = false;
             // A new stamp each build, so per-build claims from ResolveIdx start fresh.
@@ -26,7 +24,7 @@ namespace DorriVio.Mapping
             }
 
             // Per-class scratch starts empty every build.
-            for (int c = 0; c < classSlots; c++)
+            for (int c = 0; c < MaxClasses; c++)
             {
                 _classBestMsScratch[c] = NoBest;
                 _classBestConnectedMsScratch[c] = NoBest;
@@ -117,12 +115,12 @@ namespace DorriVio.Mapping
                     // The literal "None" counts as no class name.
                     if (!string.IsNullOrEmpty(cars[i].CarClassRaw) && cars[i].CarClassRaw != "None")
                     {
-                        _classNameById[classId] = Truncate(cars[i].CarClassRaw, 16);
+                        _classNameById[classId] = Truncate(cars[i].CarClassRaw, LeaderboardPacket.ClassInfo.MaxNameLength);
                     }
                     else
                     {
                         string derived = CarNameTable.ClassNameFromCarName(cars[i].CarModel);
-                        if (derived != null) _classNameById[classId] = Truncate(derived, 16);
+                        if (derived != null) _classNameById[classId] = Truncate(derived, LeaderboardPacket.ClassInfo.MaxNameLength);
                     }
                 }
 
@@ -144,7 +142,7 @@ namespace DorriVio.Mapping
             if (IsRaceSession) ComputeStartRanks();
 
             // Order classes by fastest accepted best lap, ties by class id.
-            int classCount = _nextClassId < classSlots ? _nextClassId : classSlots;
+            int classCount = _nextClassId < MaxClasses ? _nextClassId : MaxClasses;
             int orderCount = 0;
             for (int c = 0; c < classCount; c++)
             {
@@ -577,7 +575,7 @@ namespace DorriVio.Mapping
                     {
                         _pitInSinceMs[idx] = nowMs;
                     }
-                    else if (!_pitVisitStopped[idx] && nowMs - _pitInSinceMs[idx] >= 2000)
+                    else if (!_pitVisitStopped[idx] && nowMs - _pitInSinceMs[idx] >= PitStopConfirmMs)
                     {
                         _pitVisitStopped[idx] = true;
                     }
@@ -600,7 +598,7 @@ namespace DorriVio.Mapping
                     {
                         _pitOutSinceMs[idx] = nowMs;
                     }
-                    else if (nowMs - _pitOutSinceMs[idx] >= 2000)
+                    else if (nowMs - _pitOutSinceMs[idx] >= PitExitConfirmMs)
                     {
                         // Arm the rest-count window with the entry lap so a later rest-count
                         // change can still commit it.
@@ -854,7 +852,7 @@ namespace DorriVio.Mapping
                         : cars[i].DriverName;
                     driverShortFinal = Truncate(driverShortCandidate, 16);
 
-                    carModelFinal = TruncateCarModel(cars[i].CarModel, 32);
+                    carModelFinal = TruncateCarModel(cars[i].CarModel, RosterPacket.Entry.MaxCarModelLength);
                     mfrFinal = CarNameTable.Manufacturer(cars[i].CarModel);
 
                     _lastDriverShortByIdx[idx] = driverShortFinal;
