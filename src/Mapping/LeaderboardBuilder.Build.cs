@@ -130,10 +130,10 @@ namespace DorriVio.Mapping
                     && !StringEquals(_classLastRawColorById[classId], colorRaw))
                 {
                     _classLastRawColorById[classId] = colorRaw;
-                    string packed = NormalizeColor(colorRaw);
-                    if (packed != null)
+                    string normalized = NormalizeColor(colorRaw);
+                    if (normalized != null)
                     {
-                        _classColorById[classId] = packed;
+                        _classColorById[classId] = normalized;
                     }
                 }
             }
@@ -177,7 +177,7 @@ namespace DorriVio.Mapping
             InsertionSort(_order, validCount, _compareCarsDelegate);
 
             // Fastest grid lap turns a distance gap (in laps) into milliseconds.
-            int race = globalBestMs == NoBest ? 0 : globalBestMs;
+            int refLapMs = globalBestMs == NoBest ? 0 : globalBestMs;
             bool haveLeader = leaderGridIdx >= 0
                               && cars[leaderGridIdx].IsConnected
                               && _distanceKnownForCar[leaderGridIdx];
@@ -187,7 +187,7 @@ namespace DorriVio.Mapping
                               && _distanceKnownForCar[playerGridIdx];
             double playerDist = havePlayer ? _distanceForCar[playerGridIdx] : 0;
 
-            int classRankStart = 0;
+            int classRank = 0;
             int currentDenseClassId = -1;
             // Reference values of the class's first connected car, and of the connected car
             // directly ahead.
@@ -209,12 +209,12 @@ namespace DorriVio.Mapping
                     currentDenseClassId = classId;
                     // Sorting by class first makes each class one contiguous run, so a class
                     // change resets the rank and the reference cars.
-                    classRankStart = 0;
+                    classRank = 0;
                     haveClassLeader = false;
                 }
                 // The rank counts unranked cars too, but those are sorted last in their class so
                 // ranked cars keep 1..n.
-                classRankStart++;
+                classRank++;
 
                 CarInput c = cars[carIdx];
 
@@ -242,7 +242,7 @@ namespace DorriVio.Mapping
 
                 // Positive game Position keeps its class rank; anything else is unplaced.
                 row.Pos = c.Position > 0 ? (int?)c.Position : null;
-                row.PosClass = c.Position > 0 ? (int?)classRankStart : null;
+                row.PosClass = c.Position > 0 ? (int?)classRank : null;
                 row.IsConnected = c.IsConnected;
 
                 if (c.IsPlayer)
@@ -256,10 +256,10 @@ namespace DorriVio.Mapping
                 {
                     row.GapLeaderMs = (int)Math.Round(c.GapToLeaderS.Value * 1000.0);
                 }
-                else if (carIdx != leaderGridIdx && haveLeader && carDistOk && race > 0
+                else if (carIdx != leaderGridIdx && haveLeader && carDistOk && refLapMs > 0
                          && leaderDist - carDist >= 0.0)
                 {
-                    row.GapLeaderMs = (int)Math.Round((leaderDist - carDist) * race);
+                    row.GapLeaderMs = (int)Math.Round((leaderDist - carDist) * refLapMs);
                 }
 
                 if (!c.IsPlayer)
@@ -268,11 +268,11 @@ namespace DorriVio.Mapping
                     {
                         row.GapToPlayerMs = (int)Math.Round(c.GapToPlayerS.Value * 1000.0);
                     }
-                    else if (havePlayer && carDistOk && race > 0)
+                    else if (havePlayer && carDistOk && refLapMs > 0)
                     {
                         // Positive means the player is ahead of this car; no sign clamp applies
                         // here.
-                        row.GapToPlayerMs = (int)Math.Round((playerDist - carDist) * race);
+                        row.GapToPlayerMs = (int)Math.Round((playerDist - carDist) * refLapMs);
                     }
                 }
 
@@ -330,15 +330,15 @@ namespace DorriVio.Mapping
                     // time gap within the lap.
                     if (carDistOk && classLeaderDistOk)
                     {
-                        double denseDelta = classLeaderDist - carDist;
-                        if (denseDelta >= 1.0)
+                        double classLeaderDelta = classLeaderDist - carDist;
+                        if (classLeaderDelta >= 1.0)
                         {
-                            row.LapsToLeader = (int)Math.Floor(denseDelta);
+                            row.LapsToLeader = (int)Math.Floor(classLeaderDelta);
                         }
-                        else if (denseDelta >= 0.0)
+                        else if (classLeaderDelta >= 0.0)
                         {
                             row.GapClassMs = GapWithinLapMs(gapLeaderOk, gapLeaderMs,
-                                classLeaderGapOk, classLeaderGapMs, denseDelta, race);
+                                classLeaderGapOk, classLeaderGapMs, classLeaderDelta, refLapMs);
                         }
                         else if (gapLeaderOk && classLeaderGapOk)
                         {
@@ -355,7 +355,7 @@ namespace DorriVio.Mapping
                         if (intervalDelta >= 0.0 && intervalDelta < 1.0)
                         {
                             int? interval = GapWithinLapMs(gapLeaderOk, gapLeaderMs,
-                                aheadGapOk, aheadGapMs, intervalDelta, race);
+                                aheadGapOk, aheadGapMs, intervalDelta, refLapMs);
                             if (interval.HasValue && interval.Value >= 0)
                             {
                                 row.IntervalMs = interval;
@@ -543,7 +543,7 @@ namespace DorriVio.Mapping
                 _pitOutSinceMs[idx] = NoTime;
             }
 
-            int? restStops = CountPitStops ? car.RestPitStops : car.PitCount;
+            int? gamePitCount = CountPitStops ? car.RestPitStops : car.PitCount;
 
             if (isInPit)
             {
@@ -642,7 +642,7 @@ namespace DorriVio.Mapping
                 {
                     _restWinArmed[idx] = false;
                 }
-                else if (!restStops.HasValue)
+                else if (!gamePitCount.HasValue)
                 {
                     _restWinArmed[idx] = false;
                     if (_restWinPluginStop[idx])
@@ -654,10 +654,10 @@ namespace DorriVio.Mapping
             }
 
             // A rising count commits the last pit lap.
-            if (restStops is int rs)
+            if (gamePitCount is int count)
             {
                 // The first reading only sets the baseline; a falling count commits nothing.
-                if (_lastGamePitCountByIdx[idx] is int prev && rs > prev)
+                if (_lastGamePitCountByIdx[idx] is int prev && count > prev)
                 {
                     if (_pitVisitFromTrack[idx])
                     {
@@ -672,7 +672,7 @@ namespace DorriVio.Mapping
                 }
 
                 // The baseline keeps its last value while the count is absent.
-                _lastGamePitCountByIdx[idx] = restStops;
+                _lastGamePitCountByIdx[idx] = gamePitCount;
             }
 
             return _pitStopCount[idx];
@@ -701,10 +701,10 @@ namespace DorriVio.Mapping
             }
             _lastPitLapByIdx[idx] = _pendingPitEntryLap[idx];
             _pendingPitEntryLap[idx] = null;
-            string entrySource = _lastPitLapByIdx[idx].HasValue ? _lastPitLapByIdx[idx].Value.ToString() : "nil";
+            string lastPitLap = _lastPitLapByIdx[idx].HasValue ? _lastPitLapByIdx[idx].Value.ToString() : "nil";
             string enterAt = car.PitEnterAtLap.HasValue ? car.PitEnterAtLap.Value.ToString("F3") : "nil";
             SimHub.Logging.Current.Info(
-                $"DorriVio: pit stop committed idx={idx} last_pit_lap={entrySource} " +
+                $"DorriVio: pit stop committed idx={idx} last_pit_lap={lastPitLap} " +
                 $"PitEnterAtLap={enterAt}");
         }
 
@@ -795,14 +795,14 @@ namespace DorriVio.Mapping
             for (int i = 1; i < count; i++)
             {
                 int v = order[i];
-                int j2 = i - 1;
+                int j = i - 1;
                 // Strictly greater only, so equal items keep their order and the sort is stable.
-                while (j2 >= 0 && compare(order[j2], v) > 0)
+                while (j >= 0 && compare(order[j], v) > 0)
                 {
-                    order[j2 + 1] = order[j2];
-                    j2--;
+                    order[j + 1] = order[j];
+                    j--;
                 }
-                order[j2 + 1] = v;
+                order[j + 1] = v;
             }
         }
 
