@@ -9,7 +9,7 @@ namespace DorriVio.Mapping
         private static bool SelfTestPitStateHold()
         {
             CarInput[] track;
-            var state = HoldBuilder(out LeaderboardPacket packet, out track, isStoppingLap: true);
+            var state = HoldBuilder(out LeaderboardPacket packet, out track, isPlayer: true);
             long now = 0L;
             var measured = HoldReal(state, track, packet, 0, HoldRealAState, HoldRealAPos,
                 ref now, default(LmuPitState?), NoBest, default(LmuPitState?));
@@ -19,7 +19,7 @@ namespace DorriVio.Mapping
                 return false;
             }
 
-            state = HoldBuilder(out packet, out track, isStoppingLap: true);
+            state = HoldBuilder(out packet, out track, isPlayer: true);
             now = 0L;
             measured = HoldReal(state, track, packet, 0, HoldRealBState, HoldRealBPos,
                 ref now, default(LmuPitState?), NoBest, default(LmuPitState?));
@@ -33,7 +33,7 @@ namespace DorriVio.Mapping
             // a stopping lap.
             foreach (bool onSector in new[] { true, false })
             {
-                state = HoldBuilder(out packet, out track, isStoppingLap: onSector);
+                state = HoldBuilder(out packet, out track, isPlayer: onSector);
                 now = 0L;
                 var immobile = new StringBuilder();
                 HoldSeg(immobile, state, track, packet, 0, ref now, 0, 3, 0.10f, 0f, null);
@@ -62,7 +62,7 @@ namespace DorriVio.Mapping
             }
 
             var window2 = new StringBuilder();
-            state = HoldBuilder(out packet, out track, isStoppingLap: false);
+            state = HoldBuilder(out packet, out track, isPlayer: false);
             now = 0L;
             HoldSeg(window2, state, track, packet, 0, ref now, 2, 2, 0.30f, 0f, null);
             // Each step is only 0.00007 lap, but the distance is measured from the hold anchor at
@@ -74,7 +74,7 @@ namespace DorriVio.Mapping
                 return false;
             }
 
-            state = HoldBuilder(out packet, out track, isStoppingLap: false);
+            state = HoldBuilder(out packet, out track, isPlayer: false);
             now = 0L;
             var driveThrough = new StringBuilder();
             HoldSeg(driveThrough, state, track, packet, 0, ref now, 0, 5, 0.10f, 0f, null);
@@ -95,7 +95,7 @@ namespace DorriVio.Mapping
                 return false;
             }
 
-            state = HoldBuilder(out packet, out track, isStoppingLap: false);
+            state = HoldBuilder(out packet, out track, isPlayer: false);
             now = 0L;
             var window = new StringBuilder();
             // With track_pos absent, the hold cannot measure any distance. The expected trace
@@ -107,7 +107,7 @@ namespace DorriVio.Mapping
                 return false;
             }
 
-            state = HoldBuilder(out packet, out track, isStoppingLap: false);
+            state = HoldBuilder(out packet, out track, isPlayer: false);
             now = 0L;
             window.Clear();
             HoldSeg(window, state, track, packet, 0, ref now, 2, 3, 0.40f, 0f, null);
@@ -120,7 +120,7 @@ namespace DorriVio.Mapping
                 return false;
             }
 
-            state = HoldBuilder(out packet, out track, isStoppingLap: true);
+            state = HoldBuilder(out packet, out track, isPlayer: true);
             now = 0L;
             var realWindow = new StringBuilder();
             HoldSeg(realWindow, state, track, packet, 0, ref now, 0, 5, 0.10f, 0f, null);
@@ -140,7 +140,7 @@ namespace DorriVio.Mapping
                 return false;
             }
 
-            state = HoldBuilder(out packet, out track, isStoppingLap: false);
+            state = HoldBuilder(out packet, out track, isPlayer: false);
             now = 0L;
             realWindow.Clear();
             HoldSeg(realWindow, state, track, packet, 0, ref now, 0, 5, 0.10f, 0f, null);
@@ -159,7 +159,7 @@ namespace DorriVio.Mapping
             }
 
             // Reset forgets the hold as it forgets everything else.
-            state = HoldBuilder(out packet, out track, isStoppingLap: false);
+            state = HoldBuilder(out packet, out track, isPlayer: false);
             now = 0L;
             var resetWindow = new StringBuilder();
             HoldSeg(resetWindow, state, track, packet, 0, ref now, 2, 3, 0.40f, 0f, null);
@@ -173,7 +173,7 @@ namespace DorriVio.Mapping
             }
 
             // The hold must not allocate, however long the stop lasts.
-            state = HoldBuilder(out packet, out track, isStoppingLap: false);
+            state = HoldBuilder(out packet, out track, isPlayer: false);
             now = 0L;
             HoldTick(state, track, packet, 0, 2, 0.40f, null, ref now);
             CarInput stationary = track[0];
@@ -205,7 +205,7 @@ namespace DorriVio.Mapping
         /// </summary>
         private static bool HoldBoundary(string name, float from, float to, char expected)
         {
-            var state = HoldBuilder(out LeaderboardPacket packet, out CarInput[] track, isStoppingLap: false);
+            var state = HoldBuilder(out LeaderboardPacket packet, out CarInput[] track, isPlayer: false);
             long now = 0L;
             HoldTick(state, track, packet, 0, 2, from, null, ref now);
             char measured = HoldTick(state, track, packet, 0, 3, to, null, ref now);

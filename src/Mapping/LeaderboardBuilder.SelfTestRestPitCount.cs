@@ -10,9 +10,9 @@ namespace DorriVio.Mapping
         // count, and a game without REST falls back to the plugin's counter.
         private static bool SelfTestRestPitCount()
         {
-            int[] game = {0, 5, 1, 20, 2, 50, 3, 20, 0, 30};
-            int[] bare = {2, 50, 3, 20, 0, 30};
-            int[] recapture = {0, 5, 1, 20, 2, 1, 1, 20, 0, 30};
+            int[] fullStop = {0, 5, 1, 20, 2, 50, 3, 20, 0, 30};
+            int[] garageStart = {2, 50, 3, 20, 0, 30};
+            int[] driveThrough = {0, 5, 1, 20, 2, 1, 1, 20, 0, 30};
 
             var commitWins = new LeaderboardBuilder { CountPitStops = true };
             // false makes the session untrusted. With no REST value the plugin's fallback count is
@@ -20,8 +20,7 @@ namespace DorriVio.Mapping
             commitWins.RestartPitStopCount(false);
             var packet = new LeaderboardPacket();
             CarInput[] cars = { MakeCar("T", "1", "A", "#FF0000", 1, 14, null, 90000, null) };
-            CarInput[] c = cars;
-            commitWins.BuildLeaderboard(c, c.Length, packet, 0);
+            commitWins.BuildLeaderboard(cars, cars.Length, packet, 0);
             if (packet.Entries[0].PitCount != null)
             {
                 LogFailure("REST: pit_count without REST on an untrusted session must stay nil, got " + packet.Entries[0].PitCount);
@@ -30,8 +29,8 @@ namespace DorriVio.Mapping
 
             // The game reports 2 stops with no stop seen by the plugin. The count shows at once,
             // but no lap can be attributed.
-            c[0].RestPitStops = 2;
-            commitWins.BuildLeaderboard(c, c.Length, packet, 100);
+            cars[0].RestPitStops = 2;
+            commitWins.BuildLeaderboard(cars, cars.Length, packet, 100);
             if (packet.Entries[0].PitCount != 2 ||
                 packet.Entries[0].LastPitLap != null)
             {
@@ -40,8 +39,8 @@ namespace DorriVio.Mapping
             }
 
             // The game's counter is gone again: the count falls back to the plugin's tally.
-            c[0].RestPitStops = null;
-            commitWins.BuildLeaderboard(c, c.Length, packet, 200);
+            cars[0].RestPitStops = null;
+            commitWins.BuildLeaderboard(cars, cars.Length, packet, 200);
             if (packet.Entries[0].PitCount != null)
             {
                 LogFailure("REST: fallback must go back to nil on an untrusted session, got " + packet.Entries[0].PitCount);
@@ -50,22 +49,22 @@ namespace DorriVio.Mapping
 
             // The game's 5 beats the plugin's own count. With no rise no stop is attributed, so
             // last_pit_lap stays nil.
-            if (!ExpectRestStop("game count wins over the plugin's", game, -1, 5, 5, 5, null)) return false;
+            if (!ExpectRestStop("game count wins over the plugin's", fullStop, -1, 5, 5, 5, null)) return false;
             // laps is 14, so a stop that commits lands on lap 15, the lap that was open.
-            if (!ExpectRestStop("rise at the exit of the lane", game, 4, 2, 3, 3, 15)) return false;
-            if (!ExpectRestStop("rise in the box", game, 2, 2, 3, 3, 15)) return false;
-            // In the recapture script state 2 lasts a single tick before going back to state 1.
+            if (!ExpectRestStop("rise at the exit of the lane", fullStop, 4, 2, 3, 3, 15)) return false;
+            if (!ExpectRestStop("rise in the box", fullStop, 2, 2, 3, 3, 15)) return false;
+            // In the drive-through script state 2 lasts a single tick before going back to state 1.
             // The game's count is unchanged (2 to 2), so neither pit_count nor last_pit_lap may
             // move.
-            if (!ExpectRestStop("drive-through not counted", recapture, -1, 2, 2, 2, null)) return false;
+            if (!ExpectRestStop("drive-through not counted", driveThrough, -1, 2, 2, 2, null)) return false;
             // The script starts in state 2, as a car sitting in the box at the start would. A rise
             // there still yields a count of 3 but no last_pit_lap.
-            if (!ExpectRestStop("garage start", bare, 2, 2, 3, 3, null)) return false;
+            if (!ExpectRestStop("garage start", garageStart, 2, 2, 3, 3, null)) return false;
             if (!SelfTestRestWindow()) return false;
 
             // With REST absent the plugin's counter still commits lap 15 from the same script on a
             // trusted session.
-            if (!ExpectLastPitLap("REST absent: the plugin's counter still commits", game, true, true, 14, 15)) return false;
+            if (!ExpectLastPitLap("REST absent: the plugin's counter still commits", fullStop, true, true, 14, 15)) return false;
 
             // Penalties: REST values win where present, the adapter's values fill the rest.
             var guard = new LeaderboardBuilder();
@@ -76,17 +75,16 @@ namespace DorriVio.Mapping
                 MakeCar("A2", "2", "A", "#FF0000", 2, 10, 20d, 90000, 0),
                 MakeCar("A3", "3", "A", "#FF0000", 3, 10, 30d, 91000, 0)
             };
-            CarInput[] g = gcars;
             // A REST value of 0 must win over the adapter just like a non-zero one. Car 3 has no
             // REST value, so the adapter's 4 must fill in.
-            g[0].RestPenalties = 0;
-            g[1].RestPenalties = 2;
-            guard.BuildLeaderboard(g, g.Length, gpacket, 0);
+            gcars[0].RestPenalties = 0;
+            gcars[1].RestPenalties = 2;
+            guard.BuildLeaderboard(gcars, gcars.Length, gpacket, 0);
             // The adapter's values are set after the first build. The second build at 100 ms shows
             // whether they are picked up, with REST still taking precedence for car 2.
             guard.SetCarPenalties("A2", 7);
             guard.SetCarPenalties("A3", 4);
-            guard.BuildLeaderboard(g, g.Length, gpacket, 100);
+            guard.BuildLeaderboard(gcars, gcars.Length, gpacket, 100);
             if (FindEntry(gpacket, "1").Penalties != 0 || FindEntry(gpacket, "2").Penalties != 2 ||
                 FindEntry(gpacket, "3").Penalties != 4)
             {
@@ -96,7 +94,7 @@ namespace DorriVio.Mapping
 
             // Without REST the car shows the adapter's own value.
             gcars[1].RestPenalties = null;
-            guard.BuildLeaderboard(g, g.Length, gpacket, 200);
+            guard.BuildLeaderboard(gcars, gcars.Length, gpacket, 200);
             if (FindEntry(gpacket, "2").Penalties != 7)
             {
                 LogFailure("REST penalties: without REST the adapter's value must show, got " + FindEntry(gpacket, "2").Penalties);
@@ -126,23 +124,22 @@ namespace DorriVio.Mapping
             var held = new LeaderboardBuilder { CountPitStops = true };
             held.RestartPitStopCount(true);
             var heldPacket = new LeaderboardPacket();
-            CarInput[] hcars = { MakeCar("T", "1", "A", "#FF0000", 1, 14, null, 90000, null) };
-            CarInput[] h = hcars;
-            h[0].RestPitStops = 2;
+            CarInput[] heldCars = { MakeCar("T", "1", "A", "#FF0000", 1, 14, null, 90000, null) };
+            heldCars[0].RestPitStops = 2;
             long hnowMs = 0;
-            // The same short single-tick state 2 as the recapture script. The final phase is 10 s
+            // The same short single-tick state 2 as the drive-through script. The final phase is 10 s
             // long, so the whole window elapses.
             int[] hscript = { 0, 5, 1, 20, 2, 1, 1, 20, 0, 100 };
             for (int i = 0; i + 1 < hscript.Length; i += 2)
             {
-                SetPitFlags(ref h[0], hscript[i]);
+                SetPitFlags(ref heldCars[0], hscript[i]);
                 for (int n = 0; n < hscript[i + 1]; n++)
                 {
                     // Only in the final out phase (i > 0, state 0), 4 s after the exit, is the
                     // snapshot dropped. That is inside the 9.5 s window, yet without a rise from
                     // the drive-through nothing may commit.
-                    if (hscript[i] == 0 && i > 0 && n == 40) h[0].RestPitStops = null;
-                    held.BuildLeaderboard(h, h.Length, heldPacket, hnowMs);
+                    if (hscript[i] == 0 && i > 0 && n == 40) heldCars[0].RestPitStops = null;
+                    held.BuildLeaderboard(heldCars, heldCars.Length, heldPacket, hnowMs);
                     hnowMs += 100;
                 }
             }
@@ -156,17 +153,16 @@ namespace DorriVio.Mapping
             var hold = new LeaderboardBuilder { CountPitStops = true };
             hold.RestartPitStopCount(false);
             var holdPacket = new LeaderboardPacket();
-            CarInput[] pcars = { MakeCar("T", "1", "A", "#FF0000", 1, 14, null, 90000, null) };
-            CarInput[] p = pcars;
-            // The hold only applies while the snapshot is marked fresh. Line 170 clears it to
+            CarInput[] holdCars = { MakeCar("T", "1", "A", "#FF0000", 1, 14, null, 90000, null) };
+            // The hold only applies while the snapshot is marked fresh. A later step clears it to
             // check the immediate fallback.
             hold.RestSnapshotFresh = true;
-            p[0].RestPitStops = 2;
-            p[0].RestPenalties = 1;
-            hold.BuildLeaderboard(p, p.Length, holdPacket, 0);
-            p[0].RestPitStops = null;
-            p[0].RestPenalties = null;
-            hold.BuildLeaderboard(p, p.Length, holdPacket, 1000);
+            holdCars[0].RestPitStops = 2;
+            holdCars[0].RestPenalties = 1;
+            hold.BuildLeaderboard(holdCars, holdCars.Length, holdPacket, 0);
+            holdCars[0].RestPitStops = null;
+            holdCars[0].RestPenalties = null;
+            hold.BuildLeaderboard(holdCars, holdCars.Length, holdPacket, 1000);
             if (holdPacket.Entries[0].PitCount != 2 || holdPacket.Entries[0].Penalties != 1)
             {
                 LogFailure("REST hold: 1 s after the last join expected 2 / 1, got " + holdPacket.Entries[0].PitCount + " / " + holdPacket.Entries[0].Penalties);
@@ -174,28 +170,28 @@ namespace DorriVio.Mapping
             }
             // Up to 3 s after the last join the values hold; past that the fallback
             // takes over, which here is nil.
-            hold.BuildLeaderboard(p, p.Length, holdPacket, RestHoldMs);
+            hold.BuildLeaderboard(holdCars, holdCars.Length, holdPacket, RestHoldMs);
             if (holdPacket.Entries[0].PitCount != 2)
             {
                 LogFailure("REST hold: 3 s after the last join must still hold, got " + holdPacket.Entries[0].PitCount);
                 return false;
             }
-            hold.BuildLeaderboard(p, p.Length, holdPacket, RestHoldMs + 1);
+            hold.BuildLeaderboard(holdCars, holdCars.Length, holdPacket, RestHoldMs + 1);
             if (holdPacket.Entries[0].PitCount != null || holdPacket.Entries[0].Penalties != null)
             {
                 LogFailure("REST hold: past 3 s the fallback must show (nil, untrusted), got " + holdPacket.Entries[0].PitCount);
                 return false;
             }
             // A stale snapshot falls back at once.
-            p[0].RestPitStops = 2;
+            holdCars[0].RestPitStops = 2;
             // This rejoins the REST values at a fresh time, so the stale test below starts from a
             // live join and not from an expired hold.
-            hold.BuildLeaderboard(p, p.Length, holdPacket, RestHoldMs + 1000);
-            p[0].RestPitStops = null;
+            hold.BuildLeaderboard(holdCars, holdCars.Length, holdPacket, RestHoldMs + 1000);
+            holdCars[0].RestPitStops = null;
             hold.RestSnapshotFresh = false;
             // Only 100 ms after the join, well inside RestHoldMs, but a stale snapshot must not be
             // held.
-            hold.BuildLeaderboard(p, p.Length, holdPacket, RestHoldMs + 1100);
+            hold.BuildLeaderboard(holdCars, holdCars.Length, holdPacket, RestHoldMs + 1100);
             if (holdPacket.Entries[0].PitCount != null)
             {
                 LogFailure("REST hold: a stale snapshot must fall back at once, got " + holdPacket.Entries[0].PitCount);
@@ -211,9 +207,8 @@ namespace DorriVio.Mapping
             var rb = new LeaderboardBuilder { CountPitStops = true };
             rb.RestartPitStopCount(true);
             var rpacket = new LeaderboardPacket();
-            CarInput[] rcars = { MakeCar("T", "1", "A", "#FF0000", 1, 14, null, 90000, null) };
-            CarInput[] r = rcars;
-            r[0].RestPitStops = 2;
+            CarInput[] cars = { MakeCar("T", "1", "A", "#FF0000", 1, 14, null, 90000, null) };
+            cars[0].RestPitStops = 2;
             long rnowMs = 0;
             // The pairs are (raw pit state, ticks at 100 ms): 0.5 s out, 2 s in state 1, 5 s in
             // state 2, 2 s in state 3, then outTicks out. With 200 out-ticks there are 20 s after
@@ -221,15 +216,15 @@ namespace DorriVio.Mapping
             int[] rscript = { 0, 5, 1, 20, 2, 50, 3, 20, 0, outTicks };
             for (int i = 0; i + 1 < rscript.Length; i += 2)
             {
-                SetPitFlags(ref r[0], rscript[i]);
+                SetPitFlags(ref cars[0], rscript[i]);
                 for (int n = 0; n < rscript[i + 1]; n++)
                 {
                     // A riseTick or unjoinTick of -1 never equals n, so passing -1 turns that
                     // event off. Both events only act in the final pit-out phase (i == 8), so tick
                     // n is n × 100 ms after the exit.
-                    if (i == 8 && n == riseTick) r[0].RestPitStops = 3;
-                    if (i == 8 && n == unjoinTick) r[0].RestPitStops = null;
-                    rb.BuildLeaderboard(r, r.Length, rpacket, rnowMs);
+                    if (i == 8 && n == riseTick) cars[0].RestPitStops = 3;
+                    if (i == 8 && n == unjoinTick) cars[0].RestPitStops = null;
+                    rb.BuildLeaderboard(cars, cars.Length, rpacket, rnowMs);
                     rnowMs += 100;
                 }
             }
@@ -248,20 +243,19 @@ namespace DorriVio.Mapping
             var rb = new LeaderboardBuilder { CountPitStops = true };
             rb.RestartPitStopCount(true);
             var rpacket = new LeaderboardPacket();
-            CarInput[] rcars = { MakeCar("T", "1", "A", "#FF0000", 1, 14, null, 90000, null) };
-            CarInput[] r = rcars;
-            r[0].RestPitStops = start;
+            CarInput[] cars = { MakeCar("T", "1", "A", "#FF0000", 1, 14, null, 90000, null) };
+            cars[0].RestPitStops = start;
             long rnowMs = 0;
             int i = 0, phase = 0;
             while (i + 1 < script.Length)
             {
-                SetPitFlags(ref r[0], script[i]);
+                SetPitFlags(ref cars[0], script[i]);
                 // The rise is applied when phase risePhase begins and stays for every later tick.
                 // A risePhase of -1 never matches, so the game's count stays at start throughout.
-                if (phase == risePhase) r[0].RestPitStops = rise;
+                if (phase == risePhase) cars[0].RestPitStops = rise;
                 for (int n = 0; n < script[i + 1]; n++)
                 {
-                    rb.BuildLeaderboard(r, r.Length, rpacket, rnowMs);
+                    rb.BuildLeaderboard(cars, cars.Length, rpacket, rnowMs);
                     rnowMs += 100;
                 }
                 i += 2;
@@ -280,9 +274,8 @@ namespace DorriVio.Mapping
             var lb = new LeaderboardBuilder { CountPitStops = countPitStops };
             lb.RestartPitStopCount(trusted);
             var lpacket = new LeaderboardPacket();
-            CarInput[] lcars = { MakeCar("T", "1", "A", "#FF0000", 1, laps, null, 90000, null) };
-            CarInput[] c = lcars;
-            RunPitScript(lb, c, lpacket, script, 0);
+            CarInput[] cars = { MakeCar("T", "1", "A", "#FF0000", 1, laps, null, 90000, null) };
+            RunPitScript(lb, cars, lpacket, script, 0);
             if (lpacket.Entries[0].LastPitLap != expected)
             {
                 LogFailure("last_pit_lap, " + name + ": got " + lpacket.Entries[0].LastPitLap + ", expected " + expected);
@@ -296,12 +289,11 @@ namespace DorriVio.Mapping
             var fb = new LeaderboardBuilder { CountPitStops = true };
             fb.RestartPitStopCount(trusted);
             var fpacket = new LeaderboardPacket();
-            CarInput[] fcars = { MakeCar("T", "1", "A", "#FF0000", 1, 5, null, 90000, null) };
-            CarInput[] c = fcars;
+            CarInput[] cars = { MakeCar("T", "1", "A", "#FF0000", 1, 5, null, 90000, null) };
             // The adapter's own pit count is preset to 7, so the expected value shows whether it
             // passes through or the plugin's counter replaces it.
-            c[0].PitCount = 7;
-            RunPitScript(fb, c, fpacket, script, 0);
+            cars[0].PitCount = 7;
+            RunPitScript(fb, cars, fpacket, script, 0);
             if (fpacket.Entries[0].PitCount != expected)
             {
                 LogFailure("pit stop counter, " + name + ": got " + fpacket.Entries[0].PitCount + ", expected " + expected);
@@ -319,13 +311,13 @@ namespace DorriVio.Mapping
             cars[car].RestPitState = rest;
             b.BuildLeaderboard(cars, cars.Length, pkt, nowMs);
             nowMs += 100;
-            var evt = FindEntry(pkt, cars[car].CarNumber).PitState;
+            var pitState = FindEntry(pkt, cars[car].CarNumber).PitState;
             // Any pit_state outside 0 to 3 becomes '?', so an unexpected value fails a string
             // comparison visibly.
-            return evt == 1 ? 'I'
-                : evt == 2 ? 'N'
-                : evt == 3 ? 'X'
-                : evt == 0 ? 'O'
+            return pitState == 1 ? 'I'
+                : pitState == 2 ? 'N'
+                : pitState == 3 ? 'X'
+                : pitState == 0 ? 'O'
                 : '?';
         }
 
@@ -361,15 +353,15 @@ namespace DorriVio.Mapping
             return true;
         }
 
-        private static LeaderboardBuilder HoldBuilder(out LeaderboardPacket pkt, out CarInput[] cars, bool isStoppingLap)
+        private static LeaderboardBuilder HoldBuilder(out LeaderboardPacket pkt, out CarInput[] cars, bool isPlayer)
         {
             var b = new LeaderboardBuilder { CountPitStops = true };
             b.RestartPitStopCount(true);
             pkt = new LeaderboardPacket();
-            // Five completed laps. isStoppingLap sets IsPlayer, so the same scripts can run against
+            // Five completed laps. isPlayer sets IsPlayer, so the same scripts can run against
             // both a player car and a non-player car.
             cars = new[] { MakeCar("T", "1", "A", "#FF0000", 1, 5, null, 90000, null) };
-            cars[0].IsPlayer = isStoppingLap;
+            cars[0].IsPlayer = isPlayer;
             return b;
         }
     }
