@@ -8,21 +8,21 @@ namespace DorriVio.Mapping
     {
         private static bool SelfTestPitStateHold()
         {
-            CarInput[] track;
-            var state = HoldBuilder(out LeaderboardPacket packet, out track, isPlayer: true);
+            CarInput[] cars;
+            var builder = HoldBuilder(out LeaderboardPacket packet, out cars, isPlayer: true);
             long now = 0L;
-            var measured = HoldReal(state, track, packet, 0, HoldRealAState, HoldRealAPos,
-                ref now, default(LmuPitState?), NoBest, default(LmuPitState?));
+            var measured = HoldReal(builder, cars, packet, 0, HoldRealAState, HoldRealAPos,
+                ref now, default(LmuPitState?), int.MaxValue, default(LmuPitState?));
             if (!HoldExpect("real flicker of the player (window A)", measured,
                 new string('N', 6) + new string('I', 33)))
             {
                 return false;
             }
 
-            state = HoldBuilder(out packet, out track, isPlayer: true);
+            builder = HoldBuilder(out packet, out cars, isPlayer: true);
             now = 0L;
-            measured = HoldReal(state, track, packet, 0, HoldRealBState, HoldRealBPos,
-                ref now, default(LmuPitState?), NoBest, default(LmuPitState?));
+            measured = HoldReal(builder, cars, packet, 0, HoldRealBState, HoldRealBPos,
+                ref now, default(LmuPitState?), int.MaxValue, default(LmuPitState?));
             if (!HoldExpect("real departure of the player (window B)", measured,
                 new string('I', 51) + new string('X', 13)))
             {
@@ -30,20 +30,20 @@ namespace DorriVio.Mapping
             }
 
             // The immobile trace must come out the same whether or not the builder is set up with
-            // a stopping lap.
-            foreach (bool onSector in new[] { true, false })
+            // the player's car.
+            foreach (bool isPlayer in new[] { true, false })
             {
-                state = HoldBuilder(out packet, out track, isPlayer: onSector);
+                builder = HoldBuilder(out packet, out cars, isPlayer: isPlayer);
                 now = 0L;
                 var immobile = new StringBuilder();
-                HoldSeg(immobile, state, track, packet, 0, ref now, 0, 3, 0.10f, 0f, null);
-                HoldSeg(immobile, state, track, packet, 0, ref now, 1, 10, 0.195f, 0.0005f, null);
-                HoldSeg(immobile, state, track, packet, 0, ref now, 2, 4, 0.200f, 0f, null);
-                HoldSeg(immobile, state, track, packet, 0, ref now, 3, 23, 0.200f, 0f, null);
-                HoldSeg(immobile, state, track, packet, 0, ref now, 2, 5, 0.200f, 0f, null);
-                HoldSeg(immobile, state, track, packet, 0, ref now, 3, 10, 0.2005f, 0.0005f, null);
-                HoldSeg(immobile, state, track, packet, 0, ref now, 0, 3, 0.30f, 0f, null);
-                if (!HoldExpect(onSector ? "immobile player" : "immobile opponent", immobile.ToString(),
+                HoldSeg(immobile, builder, cars, packet, 0, ref now, 0, 3, 0.10f, 0f, null);
+                HoldSeg(immobile, builder, cars, packet, 0, ref now, 1, 10, 0.195f, 0.0005f, null);
+                HoldSeg(immobile, builder, cars, packet, 0, ref now, 2, 4, 0.200f, 0f, null);
+                HoldSeg(immobile, builder, cars, packet, 0, ref now, 3, 23, 0.200f, 0f, null);
+                HoldSeg(immobile, builder, cars, packet, 0, ref now, 2, 5, 0.200f, 0f, null);
+                HoldSeg(immobile, builder, cars, packet, 0, ref now, 3, 10, 0.2005f, 0.0005f, null);
+                HoldSeg(immobile, builder, cars, packet, 0, ref now, 0, 3, 0.30f, 0f, null);
+                if (!HoldExpect(isPlayer ? "immobile player" : "immobile opponent", immobile.ToString(),
                     "OOO" + new string('N', 10) + new string('I', 32) + new string('X', 10) + "OOO"))
                 {
                     return false;
@@ -62,28 +62,28 @@ namespace DorriVio.Mapping
             }
 
             var window2 = new StringBuilder();
-            state = HoldBuilder(out packet, out track, isPlayer: false);
+            builder = HoldBuilder(out packet, out cars, isPlayer: false);
             now = 0L;
-            HoldSeg(window2, state, track, packet, 0, ref now, 2, 2, 0.30f, 0f, null);
+            HoldSeg(window2, builder, cars, packet, 0, ref now, 2, 2, 0.30f, 0f, null);
             // Each step is only 0.00007 lap, but the distance is measured from the hold anchor at
             // 0.30, not from the previous tick. The third flag-3 tick reaches 0.00021 and flips to
             // 'X'; a per-tick comparison would never flip.
-            HoldSeg(window2, state, track, packet, 0, ref now, 3, 4, 0.30007f, 0.00007f, null);
+            HoldSeg(window2, builder, cars, packet, 0, ref now, 3, 4, 0.30007f, 0.00007f, null);
             if (!HoldExpect("steps of 0.00007 lap", window2.ToString(), "IIIIXX"))
             {
                 return false;
             }
 
-            state = HoldBuilder(out packet, out track, isPlayer: false);
+            builder = HoldBuilder(out packet, out cars, isPlayer: false);
             now = 0L;
             var driveThrough = new StringBuilder();
-            HoldSeg(driveThrough, state, track, packet, 0, ref now, 0, 5, 0.10f, 0f, null);
-            HoldSeg(driveThrough, state, track, packet, 0, ref now, 1, 20, 0.200f, 0.002f, null);
+            HoldSeg(driveThrough, builder, cars, packet, 0, ref now, 0, 5, 0.10f, 0f, null);
+            HoldSeg(driveThrough, builder, cars, packet, 0, ref now, 1, 20, 0.200f, 0.002f, null);
             // The raw flag 2 lasts a single tick here. It is followed directly by movement, so
             // this pass must not count as a stop.
-            HoldSeg(driveThrough, state, track, packet, 0, ref now, 2, 1, 0.240f, 0f, null);
-            HoldSeg(driveThrough, state, track, packet, 0, ref now, 1, 20, 0.242f, 0.002f, null);
-            HoldSeg(driveThrough, state, track, packet, 0, ref now, 0, 30, 0.30f, 0f, null);
+            HoldSeg(driveThrough, builder, cars, packet, 0, ref now, 2, 1, 0.240f, 0f, null);
+            HoldSeg(driveThrough, builder, cars, packet, 0, ref now, 1, 20, 0.242f, 0.002f, null);
+            HoldSeg(driveThrough, builder, cars, packet, 0, ref now, 0, 30, 0.30f, 0f, null);
             if (!HoldExpect("drive-through", driveThrough.ToString(), new string('O', 5) + new string('N', 20) + "I" + new string('X', 20) + new string('O', 30)))
             {
                 return false;
@@ -95,40 +95,40 @@ namespace DorriVio.Mapping
                 return false;
             }
 
-            state = HoldBuilder(out packet, out track, isPlayer: false);
+            builder = HoldBuilder(out packet, out cars, isPlayer: false);
             now = 0L;
             var window = new StringBuilder();
             // With track_pos absent, the hold cannot measure any distance. The expected trace
             // still turns 'X' on the first flag-3 tick.
-            HoldSeg(window, state, track, packet, 0, ref now, 2, 3, null, 0f, null);
-            HoldSeg(window, state, track, packet, 0, ref now, 3, 5, null, 0f, null);
+            HoldSeg(window, builder, cars, packet, 0, ref now, 2, 3, null, 0f, null);
+            HoldSeg(window, builder, cars, packet, 0, ref now, 3, 5, null, 0f, null);
             if (!HoldExpect("track_pos absent at the in and after", window.ToString(), "IIIXXXXX"))
             {
                 return false;
             }
 
-            state = HoldBuilder(out packet, out track, isPlayer: false);
+            builder = HoldBuilder(out packet, out cars, isPlayer: false);
             now = 0L;
             window.Clear();
-            HoldSeg(window, state, track, packet, 0, ref now, 2, 3, 0.40f, 0f, null);
+            HoldSeg(window, builder, cars, packet, 0, ref now, 2, 3, 0.40f, 0f, null);
             // A single tick without track_pos during the hold is enough to end it. Positions that
             // return afterwards do not bring the hold back.
-            HoldSeg(window, state, track, packet, 0, ref now, 3, 1, null, 0f, null);
-            HoldSeg(window, state, track, packet, 0, ref now, 3, 2, 0.40f, 0f, null);
+            HoldSeg(window, builder, cars, packet, 0, ref now, 3, 1, null, 0f, null);
+            HoldSeg(window, builder, cars, packet, 0, ref now, 3, 2, 0.40f, 0f, null);
             if (!HoldExpect("track_pos lost during the hold", window.ToString(), "IIIXXX"))
             {
                 return false;
             }
 
-            state = HoldBuilder(out packet, out track, isPlayer: true);
+            builder = HoldBuilder(out packet, out cars, isPlayer: true);
             now = 0L;
             var realWindow = new StringBuilder();
-            HoldSeg(realWindow, state, track, packet, 0, ref now, 0, 5, 0.10f, 0f, null);
-            realWindow.Append(HoldReal(state, track, packet, 0, HoldRealAState, HoldRealAPos,
-                ref now, null, NoBest, null));
-            HoldSeg(realWindow, state, track, packet, 0, ref now, 2, 30, 0.085180715f, 0f, null);
-            HoldSeg(realWindow, state, track, packet, 0, ref now, 3, 10, 0.0856f, 0.0005f, null);
-            HoldSeg(realWindow, state, track, packet, 0, ref now, 0, 30, 0.20f, 0f, null);
+            HoldSeg(realWindow, builder, cars, packet, 0, ref now, 0, 5, 0.10f, 0f, null);
+            realWindow.Append(HoldReal(builder, cars, packet, 0, HoldRealAState, HoldRealAPos,
+                ref now, null, int.MaxValue, null));
+            HoldSeg(realWindow, builder, cars, packet, 0, ref now, 2, 30, 0.085180715f, 0f, null);
+            HoldSeg(realWindow, builder, cars, packet, 0, ref now, 3, 10, 0.0856f, 0.0005f, null);
+            HoldSeg(realWindow, builder, cars, packet, 0, ref now, 0, 30, 0.20f, 0f, null);
             // 5 settle ticks plus the 39 of window A put the replay at index 44, and 30 held ticks
             // follow. The first flag-3 tick then sits 0.00042 lap from 0.085180715, past the
             // 0.00021 bound, so the first 'X' must land at index 74 and nowhere earlier.
@@ -140,17 +140,17 @@ namespace DorriVio.Mapping
                 return false;
             }
 
-            state = HoldBuilder(out packet, out track, isPlayer: false);
+            builder = HoldBuilder(out packet, out cars, isPlayer: false);
             now = 0L;
             realWindow.Clear();
-            HoldSeg(realWindow, state, track, packet, 0, ref now, 0, 5, 0.10f, 0f, null);
-            // Mirrors the immobile trace on a non-stopping lap. The stop still counts once, even
+            HoldSeg(realWindow, builder, cars, packet, 0, ref now, 0, 5, 0.10f, 0f, null);
+            // Mirrors the immobile trace for an opponent car. The stop still counts once, even
             // though flag 2 lasted only 4 ticks.
-            HoldSeg(realWindow, state, track, packet, 0, ref now, 1, 10, 0.195f, 0.0005f, null);
-            HoldSeg(realWindow, state, track, packet, 0, ref now, 2, 4, 0.20f, 0f, null);
-            HoldSeg(realWindow, state, track, packet, 0, ref now, 3, 23, 0.20f, 0f, null);
-            HoldSeg(realWindow, state, track, packet, 0, ref now, 3, 10, 0.2005f, 0.0005f, null);
-            HoldSeg(realWindow, state, track, packet, 0, ref now, 0, 30, 0.30f, 0f, null);
+            HoldSeg(realWindow, builder, cars, packet, 0, ref now, 1, 10, 0.195f, 0.0005f, null);
+            HoldSeg(realWindow, builder, cars, packet, 0, ref now, 2, 4, 0.20f, 0f, null);
+            HoldSeg(realWindow, builder, cars, packet, 0, ref now, 3, 23, 0.20f, 0f, null);
+            HoldSeg(realWindow, builder, cars, packet, 0, ref now, 3, 10, 0.2005f, 0.0005f, null);
+            HoldSeg(realWindow, builder, cars, packet, 0, ref now, 0, 30, 0.30f, 0f, null);
             if (packet.Entries[0].PitCount != 1)
             {
                 LogFailure("pit_count of a stop whose raw `in` lasted 0.4 s but whose "
@@ -159,36 +159,36 @@ namespace DorriVio.Mapping
             }
 
             // Reset forgets the hold as it forgets everything else.
-            state = HoldBuilder(out packet, out track, isPlayer: false);
+            builder = HoldBuilder(out packet, out cars, isPlayer: false);
             now = 0L;
             var resetWindow = new StringBuilder();
-            HoldSeg(resetWindow, state, track, packet, 0, ref now, 2, 3, 0.40f, 0f, null);
-            HoldSeg(resetWindow, state, track, packet, 0, ref now, 3, 1, 0.40f, 0f, null);
+            HoldSeg(resetWindow, builder, cars, packet, 0, ref now, 2, 3, 0.40f, 0f, null);
+            HoldSeg(resetWindow, builder, cars, packet, 0, ref now, 3, 1, 0.40f, 0f, null);
             // After Reset the same stationary flag-3 input yields 'N' instead of 'I'.
-            state.Reset();
-            HoldSeg(resetWindow, state, track, packet, 0, ref now, 3, 1, 0.40f, 0f, null);
+            builder.Reset();
+            HoldSeg(resetWindow, builder, cars, packet, 0, ref now, 3, 1, 0.40f, 0f, null);
             if (!HoldExpect("Reset forgets the hold", resetWindow.ToString(), "IIIIN"))
             {
                 return false;
             }
 
             // The hold must not allocate, however long the stop lasts.
-            state = HoldBuilder(out packet, out track, isPlayer: false);
+            builder = HoldBuilder(out packet, out cars, isPlayer: false);
             now = 0L;
-            HoldTick(state, track, packet, 0, 2, 0.40f, null, ref now);
-            CarInput stationary = track[0];
+            HoldTick(builder, cars, packet, 0, 2, 0.40f, null, ref now);
+            CarInput stationary = cars[0];
             SetPitFlags(ref stationary, 3);
             stationary.TrackPos = 0.40f;
             // The first call, made before the measurement, lets any one-time setup happen outside
             // the counted window.
-            state.ResolvePitState(0, stationary);
+            builder.ResolvePitState(0, stationary);
             // GC.GetAllocatedBytesForCurrentThread counts only this thread. The 512-byte slack
             // over 100000 calls rules out any per-call allocation, since even 1 byte per call
             // would exceed it.
             long before = GC.GetAllocatedBytesForCurrentThread();
             for (int tick = 0; tick < 100000; tick++)
             {
-                state.ResolvePitState(0, stationary);
+                builder.ResolvePitState(0, stationary);
             }
             long allocated = GC.GetAllocatedBytesForCurrentThread() - before;
             if (allocated > 512)
@@ -200,15 +200,15 @@ namespace DorriVio.Mapping
         }
 
         /// <summary>
-        /// Builds a fresh state and gives one flag-2 tick at from, then one flag-3 tick at to. Only
+        /// Builds a fresh builder and gives one flag-2 tick at from, then one flag-3 tick at to. Only
         /// the second tick's state character is checked.
         /// </summary>
         private static bool HoldBoundary(string name, float from, float to, char expected)
         {
-            var state = HoldBuilder(out LeaderboardPacket packet, out CarInput[] track, isPlayer: false);
+            var builder = HoldBuilder(out LeaderboardPacket packet, out CarInput[] cars, isPlayer: false);
             long now = 0L;
-            HoldTick(state, track, packet, 0, 2, from, null, ref now);
-            char measured = HoldTick(state, track, packet, 0, 3, to, null, ref now);
+            HoldTick(builder, cars, packet, 0, 2, from, null, ref now);
+            char measured = HoldTick(builder, cars, packet, 0, 3, to, null, ref now);
             if (measured != expected)
             {
                 LogFailure("pit_state hold, boundary " + name + ": got " + measured + ", expected " + expected);
