@@ -7,141 +7,141 @@ namespace DorriVio.Mapping
 		private static bool SelfTestRestPitState()
 		{
 			LeaderboardPacket pkt;
-			CarInput[] cs;
+			CarInput[] cars;
 			long t;
-			LeaderboardBuilder b = HoldBuilder(out pkt, out cs, false);
+			LeaderboardBuilder b = HoldBuilder(out pkt, out cars, false);
 			t = 0;
 
 			var seq = new System.Text.StringBuilder();
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 0, 2, 0.100f, 0.000f, null);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 3, 0.195f, 0.0005f, null);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 5, 0.200f, 0.000f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 5, 0.200f, 0.000f, null);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 3, 0.200f, 0.000f, LmuPitState.None);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 0, 2, 0.100f, 0.000f, null);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 3, 0.195f, 0.0005f, null);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 5, 0.200f, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 5, 0.200f, 0.000f, null);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 3, 0.200f, 0.000f, LmuPitState.None);
 			if (!HoldExpect("STOPPED, then stale, then NONE at rest", seq.ToString(),
 				"OO" + Repeat('N', 3) + Repeat('I', 13)))
 				return false;
 
-			b = HoldBuilder(out pkt, out cs, false);
+			b = HoldBuilder(out pkt, out cars, false);
 			t = 0;
 			seq.Clear();
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 2, 3, 0.200f, 0.000f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 3, 1, 0.2003f, 0.000f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 3, 3, 0.2003f, 0.000f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 3, 2, 0.2003f, 0.000f, LmuPitState.Exiting);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 3, 2, 0.2003f, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 2, 3, 0.200f, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 3, 1, 0.2003f, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 3, 3, 0.2003f, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 3, 2, 0.2003f, 0.000f, LmuPitState.Exiting);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 3, 2, 0.2003f, 0.000f, LmuPitState.Stopped);
 			// A raw state of 3 does not re-arm the visit. Neither a later STOPPED nor a STOPPED
 			// after Exiting brings the car back from X to I.
 			if (!HoldExpect("raw in, then STOPPED and movement, no re-arming in the visit",
 				seq.ToString(), "IIIXXXXXXXX"))
 				return false;
 
-			b = HoldBuilder(out pkt, out cs, false);
+			b = HoldBuilder(out pkt, out cars, false);
 			t = 0;
 			seq.Clear();
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 3, 0.200f, 0.000f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 2, 3, 0.200f, 0.000f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 3, 2, 0.200f, 0.000f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 3, 4, 0.2005f, 0.0005f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 3, 0.200f, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 2, 3, 0.200f, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 3, 2, 0.200f, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 3, 4, 0.2005f, 0.0005f, LmuPitState.Stopped);
 			if (!HoldExpect("REST arms, SimHub confirms, departure with REST still STOPPED",
 				seq.ToString(), "IIIIIIIIXXXX"))
 				return false;
 
-			b = HoldBuilder(out pkt, out cs, false);
+			b = HoldBuilder(out pkt, out cars, false);
 			t = 0;
 			seq.Clear();
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 2, 3, null, 0.000f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 3, 3, 0.200f, 0.000f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 3, 4, 0.2005f, 0.0005f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 2, 3, null, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 3, 3, 0.200f, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 3, 4, 0.2005f, 0.0005f, LmuPitState.Stopped);
 			if (!HoldExpect("raw in without a position, then REST still STOPPED",
 				seq.ToString(), "IIIXXXXXXX"))
 				return false;
 
-			b = HoldBuilder(out pkt, out cs, false);
+			b = HoldBuilder(out pkt, out cars, false);
 			t = 0;
 			seq.Clear();
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 2, 3, 0.200f, 0.000f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 3, 2, 0.200f, 0.000f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 3, 1, null, 0.000f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 3, 6, 0.2005f, 0.0005f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 2, 3, 0.200f, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 3, 2, 0.200f, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 3, 1, null, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 3, 6, 0.2005f, 0.0005f, LmuPitState.Stopped);
 			if (!HoldExpect("raw in, one tick without a position, departure with REST still STOPPED",
 				seq.ToString(), "IIIIIXXXXXXX"))
 				return false;
 
-			b = HoldBuilder(out pkt, out cs, false);
+			b = HoldBuilder(out pkt, out cars, false);
 			t = 0;
 			seq.Clear();
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 3, 0.200f, 0.000f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 1, null, 0.000f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 4, 0.2005f, 0.0005f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 3, 0.200f, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 1, null, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 4, 0.2005f, 0.0005f, LmuPitState.Stopped);
 			if (!HoldExpect("REST alone, one tick without a position",
 				seq.ToString(), "IIIXXXXX"))
 				return false;
 
-			b = HoldBuilder(out pkt, out cs, false);
+			b = HoldBuilder(out pkt, out cars, false);
 			t = 0;
 			seq.Clear();
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 2, 2, 0.200f, 0.000f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 3, 1, 0.2005f, 0.000f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 0, 1, 0.300f, 0.000f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 3, 0.400f, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 2, 2, 0.200f, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 3, 1, 0.2005f, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 0, 1, 0.300f, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 3, 0.400f, 0.000f, LmuPitState.Stopped);
 			// After the car has left (O), the next visit is started by REST again, even though the
 			// earlier visit reached X.
 			if (!HoldExpect("a new visit after out is advanced by REST again",
 				seq.ToString(), "IIXOIII"))
 				return false;
 
-			b = HoldBuilder(out pkt, out cs, false);
+			b = HoldBuilder(out pkt, out cars, false);
 			t = 0;
 			seq.Clear();
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 2, 2, 0.200f, 0.000f, null);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 2, 2, 0.200f, 0.000f, null);
 			// Reset between segments of the same visit clears its confirmation. The STOPPED ticks
 			// that follow therefore read I, not X.
 			b.Reset();
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 3, 0.200f, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 3, 0.200f, 0.000f, LmuPitState.Stopped);
 			if (!HoldExpect("Reset forgets the confirmation of the visit",
 				seq.ToString(), "IIIII"))
 				return false;
 
-			b = HoldBuilder(out pkt, out cs, false);
+			b = HoldBuilder(out pkt, out cars, false);
 			t = 0;
 			seq.Clear();
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 3, 0.200f, 0.000f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 2, 0.201f, 0.0005f, LmuPitState.None);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 3, 0.203f, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 3, 0.200f, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 2, 0.201f, 0.0005f, LmuPitState.None);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 3, 0.203f, 0.000f, LmuPitState.Stopped);
 			// After NONE, a new STOPPED in the same visit moves the car back from X to I.
 			if (!HoldExpect("REST shows NONE, then a new STOPPED in the same visit",
 				seq.ToString(), "IIIXXIII"))
 				return false;
 
-			b = HoldBuilder(out pkt, out cs, false);
+			b = HoldBuilder(out pkt, out cars, false);
 			t = 0;
 			seq.Clear();
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 6, 0.200f, 0.0005f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 4, 0.20259f, 0.00009f, LmuPitState.Exiting);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 6, 0.200f, 0.0005f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 4, 0.20259f, 0.00009f, LmuPitState.Exiting);
 			if (!HoldExpect("STOPPED follows a rolling car, REST leaving STOPPED freezes it",
 				seq.ToString(), "IIIIIIIIXX"))
 				return false;
 
-			b = HoldBuilder(out pkt, out cs, false);
+			b = HoldBuilder(out pkt, out cars, false);
 			t = 0;
 			seq.Clear();
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 3, 0.200f, 0.000f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 2, 0.2003f, 0.0003f, null);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 3, 0.2009f, 0.0003f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 2, 0.2015f, 0.0003f, LmuPitState.None);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 3, 0.200f, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 2, 0.2003f, 0.0003f, null);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 3, 0.2009f, 0.0003f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 2, 0.2015f, 0.0003f, LmuPitState.None);
 			if (!HoldExpect("stale then STOPPED again after the car drove off",
 				seq.ToString(), "IIIXXXXXXX"))
 				return false;
 
-			b = HoldBuilder(out pkt, out cs, false);
+			b = HoldBuilder(out pkt, out cars, false);
 			t = 0;
 			seq.Clear();
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 0, 5, 0.100f, 0.000f, null);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 20, 0.200f, 0.0020f, null);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 3, 0.240f, 0.0020f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 20, 0.246f, 0.0020f, LmuPitState.Exiting);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 0, 30, 0.300f, 0.000f, null);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 0, 5, 0.100f, 0.000f, null);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 20, 0.200f, 0.0020f, null);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 3, 0.240f, 0.0020f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 20, 0.246f, 0.0020f, LmuPitState.Exiting);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 0, 30, 0.300f, 0.000f, null);
 			// A STOPPED run of only 3 ticks while rolling counts no stop, so PitCount must stay 0.
 			if (!HoldExpect("drive-through with a fugitive STOPPED", seq.ToString(),
 				Repeat('O', 5) + Repeat('N', 20) + "III" + Repeat('X', 20) + Repeat('O', 30))
@@ -152,14 +152,14 @@ namespace DorriVio.Mapping
 			// counts a stop (PitCount 1 instead of 0).
 			for (int streak = 20; streak <= 21; streak++)
 			{
-				b = HoldBuilder(out pkt, out cs, false);
+				b = HoldBuilder(out pkt, out cars, false);
 				t = 0;
 				seq.Clear();
-				HoldSeg(seq, b, cs, pkt, 0, ref t, 0, 5, 0.100f, 0.000f, null);
-				HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 20, 0.200f, 0.0020f, null);
-				HoldSeg(seq, b, cs, pkt, 0, ref t, 1, streak, 0.240f, 0.0020f, LmuPitState.Stopped);
-				HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 20, 0.240f + 0.0020f * streak, 0.0020f, LmuPitState.Exiting);
-				HoldSeg(seq, b, cs, pkt, 0, ref t, 0, 30, 0.300f, 0.000f, null);
+				HoldSeg(seq, b, cars, pkt, 0, ref t, 0, 5, 0.100f, 0.000f, null);
+				HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 20, 0.200f, 0.0020f, null);
+				HoldSeg(seq, b, cars, pkt, 0, ref t, 1, streak, 0.240f, 0.0020f, LmuPitState.Stopped);
+				HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 20, 0.240f + 0.0020f * streak, 0.0020f, LmuPitState.Exiting);
+				HoldSeg(seq, b, cars, pkt, 0, ref t, 0, 30, 0.300f, 0.000f, null);
 				if (!HoldExpect("rolling car, STOPPED for " + streak + " ticks", seq.ToString(),
 					Repeat('O', 5) + Repeat('N', 20) + Repeat('I', streak) + Repeat('X', 20) + Repeat('O', 30))
 					|| pkt.Entries[0].PitCount != (streak == 20 ? 0 : 1))
@@ -170,15 +170,15 @@ namespace DorriVio.Mapping
 				}
 			}
 
-			b = HoldBuilder(out pkt, out cs, false);
+			b = HoldBuilder(out pkt, out cars, false);
 			t = 0;
 			seq.Clear();
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 0, 5, 0.100f, 0.000f, null);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 10, 0.195f, 0.0005f, null);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 25, 0.200f, 0.000f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 5, 0.20009f, 0.00009f, LmuPitState.Exiting);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 10, 0.201f, 0.0020f, LmuPitState.None);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 0, 30, 0.300f, 0.000f, null);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 0, 5, 0.100f, 0.000f, null);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 10, 0.195f, 0.0005f, null);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 25, 0.200f, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 5, 0.20009f, 0.00009f, LmuPitState.Exiting);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 10, 0.201f, 0.0020f, LmuPitState.None);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 0, 30, 0.300f, 0.000f, null);
 			// A 25-tick STOPPED stop counts once even though SimHub never reports a pit-box state
 			// (1) for it. GetValueOrDefault turns a null count into 0, so null fails the check.
 			if (!HoldExpect("short stop never confirmed by SimHub", seq.ToString(),
@@ -195,15 +195,15 @@ namespace DorriVio.Mapping
 			var stoppedFrom = new int[] { 0, 5, 10, 16 };
 			for (int r = 0; r < stoppedFrom.Length; r++)
 			{
-				b = HoldBuilder(out pkt, out cs, true);
+				b = HoldBuilder(out pkt, out cars, true);
 				t = 0;
 				seq.Clear();
 				for (int i = 0; i < states.Length; i++)
-					seq.Append(HoldTick(b, cs, pkt, 0, states[i], HoldRealCPos[i],
+					seq.Append(HoldTick(b, cars, pkt, 0, states[i], HoldRealCPos[i],
 						i < stoppedFrom[r] ? (LmuPitState?)null : LmuPitState.Stopped, ref t));
-				seq.Append(HoldReal(b, cs, pkt, 0, HoldRealAState, HoldRealAPos, ref t, LmuPitState.Stopped, NoBest, null));
-				HoldSeg(seq, b, cs, pkt, 0, ref t, 2, 124, 0.085180715f, 0f, LmuPitState.Stopped);
-				seq.Append(HoldReal(b, cs, pkt, 0, HoldRealBState, HoldRealBPos, ref t, LmuPitState.Stopped, 36, LmuPitState.Exiting));
+				seq.Append(HoldReal(b, cars, pkt, 0, HoldRealAState, HoldRealAPos, ref t, LmuPitState.Stopped, int.MaxValue, null));
+				HoldSeg(seq, b, cars, pkt, 0, ref t, 2, 124, 0.085180715f, 0f, LmuPitState.Stopped);
+				seq.Append(HoldReal(b, cars, pkt, 0, HoldRealBState, HoldRealBPos, ref t, LmuPitState.Stopped, 36, LmuPitState.Exiting));
 				// The expected length adds up the ticks fed in: the C ticks (states.Length), then
 				// 39, 124 and 51 more for the A segment, the held segment and the B segment. Only
 				// the 13 ticks at the end are X. Ticks before stoppedFrom[r] stay N because they
@@ -214,74 +214,74 @@ namespace DorriVio.Mapping
 					return false;
 			}
 
-			b = HoldBuilder(out pkt, out cs, false);
+			b = HoldBuilder(out pkt, out cars, false);
 			t = 0;
 			seq.Clear();
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 2, 2, 0.400f, 0.000f, LmuPitState.None);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 2, 2, 0.400f, 0.000f, LmuPitState.None);
 			// seq is not cleared before the next builder, so the check at 211 covers both
 			// builders. "IIX" comes from this one, then "NNNNN" from the next.
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 3, 1, 0.500f, 0.000f, LmuPitState.Unknown);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 3, 1, 0.500f, 0.000f, LmuPitState.Unknown);
 
-			b = HoldBuilder(out pkt, out cs, false);
+			b = HoldBuilder(out pkt, out cars, false);
 			t = 0;
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 3, 0.400f, 0.000f, LmuPitState.None);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 2, 0.400f, 0.000f, LmuPitState.Unknown);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 3, 0.400f, 0.000f, LmuPitState.None);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 2, 0.400f, 0.000f, LmuPitState.Unknown);
 			// The expected string holds both runs: IIX from the 201 builder, NNNNN from the 207
 			// builder.
 			if (!HoldExpect("NONE with the raw in, unknown name", seq.ToString(),
 				"IIXNNNNN"))
 				return false;
 
-			b = HoldBuilder(out pkt, out cs, false);
+			b = HoldBuilder(out pkt, out cars, false);
 			t = 0;
 			seq.Clear();
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 3, 0.400f, 0.000f, null);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 2, 2, 0.400f, 0.000f, null);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 3, 2, 0.500f, 0.000f, null);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 3, 0.400f, 0.000f, null);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 2, 2, 0.400f, 0.000f, null);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 3, 2, 0.500f, 0.000f, null);
 			if (!HoldExpect("not joined", seq.ToString(),
 				"NNNIIXX"))
 				return false;
 
-			b = HoldBuilder(out pkt, out cs, false);
+			b = HoldBuilder(out pkt, out cars, false);
 			t = 0;
 			seq.Clear();
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 0, 2, 0.400f, 0.000f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 2, null, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 0, 2, 0.400f, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 2, null, 0.000f, LmuPitState.Stopped);
 			// STOPPED has no effect outside the lane (state 0) or on ticks without a position.
 			if (!HoldExpect("STOPPED out of the lane / without a position", seq.ToString(),
 				"OONN"))
 				return false;
 
-			b = HoldBuilder(out pkt, out cs, false);
+			b = HoldBuilder(out pkt, out cars, false);
 			// With a fresh snapshot, a STOPPED seen on a tick with no position is held. The next
 			// tick that has a position can then use it, giving "NI". The stale case at 244 gives
 			// "NN".
 			b.RestSnapshotFresh = true;
 			t = 0;
 			seq.Clear();
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 1, null, 0.000f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 1, 0.400f, 0.000f, null);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 1, null, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 1, 0.400f, 0.000f, null);
 			if (!HoldExpect("held STOPPED (fresh snapshot, join failed)", seq.ToString(),
 				"NI"))
 				return false;
-			b = HoldBuilder(out pkt, out cs, false);
+			b = HoldBuilder(out pkt, out cars, false);
 			b.RestSnapshotFresh = false;
 			t = 0;
 			seq.Clear();
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 1, null, 0.000f, LmuPitState.Stopped);
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 1, 0.400f, 0.000f, null);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 1, null, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 1, 0.400f, 0.000f, null);
 			if (!HoldExpect("STOPPED not held on a stale snapshot", seq.ToString(),
 				"NN"))
 				return false;
-			b = HoldBuilder(out pkt, out cs, false);
+			b = HoldBuilder(out pkt, out cars, false);
 			b.RestSnapshotFresh = true;
 			t = 0;
 			seq.Clear();
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 1, null, 0.000f, LmuPitState.Stopped);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 1, null, 0.000f, LmuPitState.Stopped);
 			// Moving the clock forward by RestHoldMs lets the held STOPPED expire, so the next
 			// positioned tick stays N instead of I.
 			t += RestHoldMs;
-			HoldSeg(seq, b, cs, pkt, 0, ref t, 1, 1, 0.400f, 0.000f, null);
+			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 1, 0.400f, 0.000f, null);
 			if (!HoldExpect("STOPPED held for 3 s only", seq.ToString(),
 				"NN"))
 				return false;
