@@ -17,17 +17,17 @@ namespace DorriVio.Mapping
             var garageStart = new[] { 2, 50, 3, 20, 0, 30 };
             // This script and the next differ only in how long the lane flag stays dropped
             // mid-stop, 1 versus 5. Both must still count exactly one stop.
-            var lapFlagDropped = new[] { 0, 5, 1, 20, 2, 30, 0, 1, 2, 30, 3, 20, 0, 30 };
+            var oneTickFlagDropped = new[] { 0, 5, 1, 20, 2, 30, 0, 1, 2, 30, 3, 20, 0, 30 };
             var halfSecondFlagDropped = new[] { 0, 5, 1, 20, 2, 30, 0, 5, 2, 30, 3, 20, 0, 30 };
             // This drive-through must count 0 stops.
-            var throughDriveThrough = new[] { 0, 5, 1, 20, 2, 1, 1, 20, 0, 30 };
+            var driveThrough = new[] { 0, 5, 1, 20, 2, 1, 1, 20, 0, 30 };
 
             // (name, script, from session start, expected count)
             if (!ExpectPitCount("full stop", fullStop, true, 1)
                 || !ExpectPitCount("garage start", garageStart, true, 0)
-                || !ExpectPitCount("lane flag dropped for one tick mid-stop", lapFlagDropped, true, 1)
+                || !ExpectPitCount("lane flag dropped for one tick mid-stop", oneTickFlagDropped, true, 1)
                 || !ExpectPitCount("lane flag dropped for 500 ms mid-stop", halfSecondFlagDropped, true, 1)
-                || !ExpectPitCount("drive-through with one tick in", throughDriveThrough, true, 0)
+                || !ExpectPitCount("drive-through with one tick in", driveThrough, true, 0)
                 || !ExpectPitCount("full stop, session not seen from its start", fullStop, false, null))
             {
                 return false;
@@ -43,14 +43,14 @@ namespace DorriVio.Mapping
             b.RestartPitStopCount(true);
             var packet = new LeaderboardPacket();
 
-            var car = new CarInput[1];
-            car[0] = MakeCar("T", "1", "A", "#FF0000", 1, 5, null, 90000, null);
+            var cars = new CarInput[1];
+            cars[0] = MakeCar("T", "1", "A", "#FF0000", 1, 5, null, 90000, null);
             // The game's 7 differs from the counted 1, so the final check can tell the
             // passed-through value from a counted one.
-            car[0].PitCount = 7;
+            cars[0].PitCount = 7;
 
             // The script's end time is reused so that later builds happen at the same moment.
-            long nowMs = RunPitScript(b, car, packet, fullStop, 0);
+            long nowMs = RunPitScript(b, cars, packet, fullStop, 0);
             if (packet.Entries[0].PitCount != 1)
             {
                 LogFailure("pit stop counter before the gap: got " + packet.Entries[0].PitCount + ", expected 1");
@@ -58,7 +58,7 @@ namespace DorriVio.Mapping
             }
 
             b.MarkPitCountGap();
-            b.BuildLeaderboard(car, car.Length, packet, nowMs);
+            b.BuildLeaderboard(cars, cars.Length, packet, nowMs);
             // After a gap the expected count is nil rather than 0, as in the case not seen from
             // session start.
             if (packet.Entries[0].PitCount != null)
@@ -69,7 +69,7 @@ namespace DorriVio.Mapping
 
             // Only the setting changes here; the car data and time stay the same.
             b.CountPitStops = false;
-            b.BuildLeaderboard(car, car.Length, packet, nowMs);
+            b.BuildLeaderboard(cars, cars.Length, packet, nowMs);
             if (packet.Entries[0].PitCount != 7)
             {
                 LogFailure("pit_count must pass the game's PitCount through when CountPitStops is off, got " + packet.Entries[0].PitCount);
