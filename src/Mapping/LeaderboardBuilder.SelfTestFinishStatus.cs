@@ -42,7 +42,7 @@ namespace DorriVio.Mapping
                 e.Serialize(w);
                 // A set status adds the key 0x21 (33) and its one-byte value at the very end, so
                 // the length grows by 3 and the header moves from 0x86 to 0x87.
-                if (w.Length != baseline.Length + 3 || w.Buffer[0] != 0x87 || w.Buffer[w.Length - 2] != (byte)0x21 || w.Buffer[w.Length - 1] != fs[c])
+                if (w.Length != baseline.Length + 3 || w.Buffer[0] != 0x87 || w.Buffer[w.Length - 2] != 0x21 || w.Buffer[w.Length - 1] != fs[c])
                 {
                     LogFailure("finish_status " + fs[c] + " must end the entry with 0x21 0x0" + fs[c] + ", header 0x" + w.Buffer[0].ToString("x2"));
                     return false;
@@ -139,15 +139,15 @@ namespace DorriVio.Mapping
             b = new LeaderboardBuilder();
             pkt = new LeaderboardPacket();
             // A fresh builder and packet keep hold state from the earlier checks out of this one.
-            var souls = new[] { MakeCar("T", "1", "A", "#FF0000", 1, 14, null, 90000, null) };
+            var holdCars = new[] { MakeCar("T", "1", "A", "#FF0000", 1, 14, null, 90000, null) };
             b.RestSnapshotFresh = true;
-            souls[0].RestFinishStatus = 3;
-            b.BuildLeaderboard(souls, souls.Length, pkt, 0);
+            holdCars[0].RestFinishStatus = 3;
+            b.BuildLeaderboard(holdCars, holdCars.Length, pkt, 0);
             b.SetCarFinishStatus("T", 2);
             // From here the car still joins but has no /rest status. The value last read at time 0
             // is what the hold keeps.
-            souls[0].RestFinishStatus = null;
-            b.BuildLeaderboard(souls, souls.Length, pkt, 1000);
+            holdCars[0].RestFinishStatus = null;
+            b.BuildLeaderboard(holdCars, holdCars.Length, pkt, 1000);
             if (pkt.Entries[0].FinishStatus != 3)
             {
                 LogFailure("finish_status hold: 1 s after the last join expected dq, got " + pkt.Entries[0].FinishStatus);
@@ -155,7 +155,7 @@ namespace DorriVio.Mapping
             }
             // The hold counts from the last join with a value (time 0). Exactly RestHoldMs later
             // it must still hold, so the bound is inclusive.
-            b.BuildLeaderboard(souls, souls.Length, pkt, LeaderboardBuilder.RestHoldMs);
+            b.BuildLeaderboard(holdCars, holdCars.Length, pkt, LeaderboardBuilder.RestHoldMs);
             if (pkt.Entries[0].FinishStatus != 3)
             {
                 LogFailure("finish_status hold: 3 s after the last join must still hold, got " + pkt.Entries[0].FinishStatus);
@@ -163,7 +163,7 @@ namespace DorriVio.Mapping
             }
             // One millisecond past the hold, the race control write of 2 from before must take
             // over.
-            b.BuildLeaderboard(souls, souls.Length, pkt, LeaderboardBuilder.RestHoldMs + 1);
+            b.BuildLeaderboard(holdCars, holdCars.Length, pkt, LeaderboardBuilder.RestHoldMs + 1);
             if (pkt.Entries[0].FinishStatus != 2)
             {
                 LogFailure("finish_status hold: past 3 s the adapter's value must show, got " + pkt.Entries[0].FinishStatus);
@@ -171,26 +171,26 @@ namespace DorriVio.Mapping
             }
             // A join that carries other /rest data but no finishStatus falls
             // back to the adapter's own reading at once.
-            souls[0].RestFinishStatus = 3;
-            b.BuildLeaderboard(souls, souls.Length, pkt, 4000);
-            souls[0].RestFinishStatus = null;
+            holdCars[0].RestFinishStatus = 3;
+            b.BuildLeaderboard(holdCars, holdCars.Length, pkt, 4000);
+            holdCars[0].RestFinishStatus = null;
             // The pit-stop value makes this a /rest join that has no finishStatus. It must not
             // start a hold.
-            souls[0].RestPitStops = 1;
-            b.BuildLeaderboard(souls, souls.Length, pkt, 4100);
+            holdCars[0].RestPitStops = 1;
+            b.BuildLeaderboard(holdCars, holdCars.Length, pkt, 4100);
             if (pkt.Entries[0].FinishStatus != 2)
             {
                 LogFailure("finish_status: a join without finishStatus must not keep an older dq, got " + pkt.Entries[0].FinishStatus);
                 return false;
             }
-            souls[0].RestPitStops = null;
-            souls[0].RestFinishStatus = 3;
-            b.BuildLeaderboard(souls, souls.Length, pkt, 5000);
-            souls[0].RestFinishStatus = null;
+            holdCars[0].RestPitStops = null;
+            holdCars[0].RestFinishStatus = 3;
+            b.BuildLeaderboard(holdCars, holdCars.Length, pkt, 5000);
+            holdCars[0].RestFinishStatus = null;
             // A stale snapshot must not keep a held value, even within RestHoldMs of the read at
             // 5000.
             b.RestSnapshotFresh = false;
-            b.BuildLeaderboard(souls, souls.Length, pkt, 5100);
+            b.BuildLeaderboard(holdCars, holdCars.Length, pkt, 5100);
             if (pkt.Entries[0].FinishStatus != 2)
             {
                 LogFailure("finish_status hold: a stale snapshot must fall back at once, got " + pkt.Entries[0].FinishStatus);
@@ -198,16 +198,16 @@ namespace DorriVio.Mapping
             }
             // A fresh snapshot resumes the hold, and Reset forgets it.
             b.RestSnapshotFresh = true;
-            souls[0].RestFinishStatus = 3;
-            b.BuildLeaderboard(souls, souls.Length, pkt, 6000);
+            holdCars[0].RestFinishStatus = 3;
+            b.BuildLeaderboard(holdCars, holdCars.Length, pkt, 6000);
             // Reset is called right after a value of 3 was read. Unless Reset drops it, the next
             // build would still hold it.
             b.Reset();
             b.RestSnapshotFresh = true;
-            souls[0].RestFinishStatus = null;
+            holdCars[0].RestFinishStatus = null;
             // After Reset the race control write of 2 is gone as well, so the car must come out
             // with no status.
-            b.BuildLeaderboard(souls, souls.Length, pkt, 6100);
+            b.BuildLeaderboard(holdCars, holdCars.Length, pkt, 6100);
             if (pkt.Entries[0].FinishStatus != null)
             {
                 LogFailure("finish_status must be forgotten by Reset, got " + pkt.Entries[0].FinishStatus);
