@@ -5,7 +5,7 @@ namespace DorriVio.Mapping
 {
     internal sealed partial class LeaderboardBuilder
     {
-        /// <summary>Runs the gap rules of BuildLeaderboard (P-09 (1)-(9)) against hand-built fields and
+        /// <summary>Runs the gap rules (1)-(9) of BuildLeaderboard against hand-built fields and
         /// logs the first mismatch. Returns false as soon as a check fails.</summary>
         private static bool SelfTestGapsFromDistance()
         {

@@ -158,7 +158,7 @@ namespace DorriVio.Mapping
             return true;
         }
 
-        // Spot-checks P-11: a disconnected car keeps pos/pos_class but loses gap_leader_ms,
+        // Spot-checks that a disconnected car keeps pos/pos_class but loses gap_leader_ms,
         // gap_class_ms, interval_ms, gap_to_player_ms and laps_to_leader; the next connected car
         // becomes the class reference; a disconnected player blanks gap_to_player_ms everywhere.
         // Logs the first failing assertion and returns false.
