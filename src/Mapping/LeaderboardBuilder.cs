@@ -66,34 +66,34 @@ namespace DorriVio.Mapping
 
             // Ratings join to grid cars by car key; dirty flagging; reset.
             var b = new LeaderboardBuilder();
-            var roster = new LeaderboardPacket();
-            var rp = new RosterPacket();
+            var board = new LeaderboardPacket();
+            var roster = new RosterPacket();
             var grid = new CarInput[2];
             grid[0] = MakeCar("A", "1", "GT3", "#00FF00", 1, 0, 0.0, null, null);
             grid[1] = MakeCar("B", "2", "GT3", "#00FF00", 2, 0, 1.0, null, null);
-            b.BuildLeaderboard(grid, 2, roster, 0L);
-            b.BuildRoster(grid, 2, rp);
+            b.BuildLeaderboard(grid, 2, board, 0L);
+            b.BuildRoster(grid, 2, roster);
 
             // Nothing changed, no causes -> not dirty.
-            if (b.BuildRoster(grid, 2, rp)) { LogFailure("roster must not be dirty twice in a row without a change"); return false; }
+            if (b.BuildRoster(grid, 2, roster)) { LogFailure("roster must not be dirty twice in a row without a change"); return false; }
 
             b.SetCarRating("A", 2843, 3);
             // An out-of-range class is stored as absent while the iRating of 1 is still kept.
             b.SetCarRating("B", 1, -1);                 // -1 = unknown licence class
             b.SetCarRating("not-on-the-grid", 5000, 4); // key not on the grid: dropped
-            if (!b.BuildRoster(grid, 2, rp)) { LogFailure("roster must be dirty when an iRating appears"); return false; }
+            if (!b.BuildRoster(grid, 2, roster)) { LogFailure("roster must be dirty when an iRating appears"); return false; }
 
-            var a = rp.Entries[0];
-            if (a.IRating != 2843 || a.LicClass != 3 || rp.Entries[1].IRating != 1 || rp.Entries[1].LicClass != null)
+            var a = roster.Entries[0];
+            if (a.IRating != 2843 || a.LicClass != 3 || roster.Entries[1].IRating != 1 || roster.Entries[1].LicClass != null)
             {
                 LogFailure("roster rating values: A " + a.IRating + "/" + a.LicClass
-                    + ", B " + rp.Entries[1].IRating + "/" + rp.Entries[1].LicClass);
+                    + ", B " + roster.Entries[1].IRating + "/" + roster.Entries[1].LicClass);
                 return false;
             }
             // An unchanged rating is not a cause.
-            if (b.BuildRoster(grid, 2, rp)) { LogFailure("roster must not be dirty on an unchanged rating"); return false; }
+            if (b.BuildRoster(grid, 2, roster)) { LogFailure("roster must not be dirty on an unchanged rating"); return false; }
             b.ClearAllRatings();
-            if (!b.BuildRoster(grid, 2, rp) || rp.Entries[0].IRating != null || rp.Entries[0].LicClass != null)
+            if (!b.BuildRoster(grid, 2, roster) || roster.Entries[0].IRating != null || roster.Entries[0].LicClass != null)
             {
                 LogFailure("ratings must be absent (and the roster dirty) after ClearAllRatings"); return false;
             }
