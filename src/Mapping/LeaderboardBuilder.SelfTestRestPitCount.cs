@@ -67,9 +67,9 @@ namespace DorriVio.Mapping
             if (!ExpectLastPitLap("REST absent: the plugin's counter still commits", fullStop, true, true, 14, 15)) return false;
 
             // Penalties: REST values win where present, the adapter's values fill the rest.
-            var guard = new LeaderboardBuilder();
-            var gpacket = new LeaderboardPacket();
-            CarInput[] gcars =
+            var penaltyBuilder = new LeaderboardBuilder();
+            var penaltyPacket = new LeaderboardPacket();
+            CarInput[] penaltyCars =
             {
                 MakeCar("A1", "1", "A", "#FF0000", 1, 10, null, 88000, null),
                 MakeCar("A2", "2", "A", "#FF0000", 2, 10, 20d, 90000, 0),
@@ -77,27 +77,27 @@ namespace DorriVio.Mapping
             };
             // A REST value of 0 must win over the adapter just like a non-zero one. Car 3 has no
             // REST value, so the adapter's 4 must fill in.
-            gcars[0].RestPenalties = 0;
-            gcars[1].RestPenalties = 2;
-            guard.BuildLeaderboard(gcars, gcars.Length, gpacket, 0);
+            penaltyCars[0].RestPenalties = 0;
+            penaltyCars[1].RestPenalties = 2;
+            penaltyBuilder.BuildLeaderboard(penaltyCars, penaltyCars.Length, penaltyPacket, 0);
             // The adapter's values are set after the first build. The second build at 100 ms shows
             // whether they are picked up, with REST still taking precedence for car 2.
-            guard.SetCarPenalties("A2", 7);
-            guard.SetCarPenalties("A3", 4);
-            guard.BuildLeaderboard(gcars, gcars.Length, gpacket, 100);
-            if (FindEntry(gpacket, "1").Penalties != 0 || FindEntry(gpacket, "2").Penalties != 2 ||
-                FindEntry(gpacket, "3").Penalties != 4)
+            penaltyBuilder.SetCarPenalties("A2", 7);
+            penaltyBuilder.SetCarPenalties("A3", 4);
+            penaltyBuilder.BuildLeaderboard(penaltyCars, penaltyCars.Length, penaltyPacket, 100);
+            if (FindEntry(penaltyPacket, "1").Penalties != 0 || FindEntry(penaltyPacket, "2").Penalties != 2 ||
+                FindEntry(penaltyPacket, "3").Penalties != 4)
             {
-                LogFailure("REST penalties: got " + FindEntry(gpacket, "1").Penalties + "/" + FindEntry(gpacket, "2").Penalties + "/" + FindEntry(gpacket, "3").Penalties + ", expected 0/2/4");
+                LogFailure("REST penalties: got " + FindEntry(penaltyPacket, "1").Penalties + "/" + FindEntry(penaltyPacket, "2").Penalties + "/" + FindEntry(penaltyPacket, "3").Penalties + ", expected 0/2/4");
                 return false;
             }
 
             // Without REST the car shows the adapter's own value.
-            gcars[1].RestPenalties = null;
-            guard.BuildLeaderboard(gcars, gcars.Length, gpacket, 200);
-            if (FindEntry(gpacket, "2").Penalties != 7)
+            penaltyCars[1].RestPenalties = null;
+            penaltyBuilder.BuildLeaderboard(penaltyCars, penaltyCars.Length, penaltyPacket, 200);
+            if (FindEntry(penaltyPacket, "2").Penalties != 7)
             {
-                LogFailure("REST penalties: without REST the adapter's value must show, got " + FindEntry(gpacket, "2").Penalties);
+                LogFailure("REST penalties: without REST the adapter's value must show, got " + FindEntry(penaltyPacket, "2").Penalties);
                 return false;
             }
             return true;
