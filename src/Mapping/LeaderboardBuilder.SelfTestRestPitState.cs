@@ -218,7 +218,7 @@ namespace DorriVio.Mapping
 			t = 0;
 			seq.Clear();
 			HoldSeg(seq, b, cars, pkt, 0, ref t, 2, 2, 0.400f, 0.000f, LmuPitState.None);
-			// seq is not cleared before the next builder, so the check at 211 covers both
+			// seq is not cleared before the next builder, so the check below covers both
 			// builders. "IIX" comes from this one, then "NNNNN" from the next.
 			HoldSeg(seq, b, cars, pkt, 0, ref t, 3, 1, 0.500f, 0.000f, LmuPitState.Unknown);
 
@@ -226,7 +226,7 @@ namespace DorriVio.Mapping
 			t = 0;
 			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 3, 0.400f, 0.000f, LmuPitState.None);
 			HoldSeg(seq, b, cars, pkt, 0, ref t, 1, 2, 0.400f, 0.000f, LmuPitState.Unknown);
-			// The expected string holds both runs: IIX from the 201 builder, NNNNN from the 207
+			// The expected string holds both runs: IIX from the first builder, NNNNN from the second
 			// builder.
 			if (!HoldExpect("NONE with the raw in, unknown name", seq.ToString(),
 				"IIXNNNNN"))
@@ -254,7 +254,7 @@ namespace DorriVio.Mapping
 
 			b = HoldBuilder(out pkt, out cars, false);
 			// With a fresh snapshot, a STOPPED seen on a tick with no position is held. The next
-			// tick that has a position can then use it, giving "NI". The stale case at 244 gives
+			// tick that has a position can then use it, giving "NI". The stale case below gives
 			// "NN".
 			b.RestSnapshotFresh = true;
 			t = 0;
