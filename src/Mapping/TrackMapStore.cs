@@ -113,8 +113,8 @@ namespace DorriVio.Mapping
             if (Interlocked.CompareExchange(ref _saveInProgress, 1, 0) != 0) return;
             // The inputs are copied so the caller can keep mutating its buffers while the save
             // runs. Both arrays must hold at least 400 and 3 elements.
-            var pointsCopy = new float[400]; Array.Copy(points400, pointsCopy, 400);
-            var boundariesCopy = new int?[3]; Array.Copy(sectorBoundaries3, boundariesCopy, 3);
+            var pointsCopy = new float[TrackRecorder.PointFloatCount]; Array.Copy(points400, pointsCopy, TrackRecorder.PointFloatCount);
+            var boundariesCopy = new int?[TrackRecorder.SectorBoundaryCount]; Array.Copy(sectorBoundaries3, boundariesCopy, TrackRecorder.SectorBoundaryCount);
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 try { SaveBlocking(pm, trackId, pointsCopy, boundariesCopy, frame); }
@@ -150,7 +150,7 @@ namespace DorriVio.Mapping
                 var m = JsonConvert.DeserializeObject<FileModel>(File.ReadAllText(path));
                 // Any version other than the current one is treated as not found so the map is
                 // re-recorded.
-                if (m == null || m.version != FileVersion || m.points == null || m.points.Length != 400 || m.sector_boundaries == null || m.sector_boundaries.Length != 3)
+                if (m == null || m.version != FileVersion || m.points == null || m.points.Length != TrackRecorder.PointFloatCount || m.sector_boundaries == null || m.sector_boundaries.Length != TrackRecorder.SectorBoundaryCount)
                 {
                     Current.Warn("DorriVio: track map file " + path + " is malformed or a different version, ignoring (will re-record)");
                     return new LoadedMap(trackId, false, null, null);
