@@ -176,7 +176,7 @@ namespace DorriVio
             // The store resolves its path lazily through PluginManager, which is only set in Init;
             // the path function must not be called before then.
             _pitGeometryStore = new PitGeometryStore(trackId => System.IO.Path.GetFullPath(
-                PluginManager.GetCommonStoragePath(true, "RallaRen", "pit", trackId + ".json")), true);
+                PluginManager.GetCommonStoragePath(true, PitGeometryStore.StorageFolder, PitGeometryStore.PitFolder, trackId + ".json")), true);
 
             _pitGeometryStore.BeginLoadRefuelRates();
 
